@@ -18,12 +18,6 @@ namespace KuaishouUploader
     {
         private readonly AccountService _accountService;
         private readonly MotionService _motionService;
-        private readonly ObservableCollection<SellerOrderItem> _sellerOrders = new();
-        private readonly ObservableCollection<SellerShippingGroup> _motionShippingGroups = new();
-        private readonly ObservableCollection<ExpressCompany> _expressCompanies = new();
-        private ObservableCollection<BuyerAccount> _buyerAccounts = new();
-        private ObservableCollection<MotionTaskItem> _motionTasks = new();
-        private readonly List<PaymentHistoryEntry> _paymentHistory = new();
         private System.Threading.CancellationTokenSource? _batchPaymentCts;
         private Views.PaymentBrowserWindow? _activePaymentWindow;
         private bool _isBatchPaymentRunning;
@@ -601,7 +595,7 @@ namespace KuaishouUploader
                 MotionShippingHint.Text = blockedReason;
                 return;
             }
-            await RefreshSellerOrdersAsync(shop, forceAuthRefresh: true);
+            await RefreshSellerOrdersAsync(shop, showErrors: true);
         }
 
         private async void MotionShippingRefresh_Click(object sender, RoutedEventArgs e)
@@ -616,7 +610,7 @@ namespace KuaishouUploader
                 MotionShippingHint.Text = blockedReason;
                 return;
             }
-            await RefreshSellerOrdersAsync(shop, forceAuthRefresh: true);
+            await RefreshSellerOrdersAsync(shop, showErrors: true);
         }
 
         private void OrderShopCombo_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -172,7 +172,7 @@ public partial class MainWindow
             // 选择导入到哪个货源列表：新建(可命名)或已有列表
             var (target, listName) = await AskImportTargetAsync(
                 SourcePlatform.Kuaishou, products.Count, importHint);
-            if (target == ImportTarget.None)
+            if (target == ImportTarget.Cancel)
             {
                 StatusBarText.Text = "已取消导入";
                 _logService.Info("已取消导入（未选择货源列表）");

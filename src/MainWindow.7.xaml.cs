@@ -119,7 +119,7 @@ public partial class MainWindow : Window
         }
         RefreshProductGrid();
         // The reset statuses are saved before the long upload begins.
-        SaveProductListSnapshot(immediate: true);
+        SaveProductListSnapshot(force: true);
 
         // 店铺级分配：每个货源只分给一家店（勾选顺序轮流均分），避免多店重复上同一商品
         var assignment = MultiShopAssignment.Plan(_settingsService.Settings.MultiShopAssignMode, selectedProducts,
@@ -352,7 +352,7 @@ public partial class MainWindow : Window
         if (skippedCount > 0)
         {
             RefreshProductGrid();
-            SaveProductListSnapshot(immediate: true);
+            SaveProductListSnapshot(force: true);
         }
 
         return products;
@@ -386,7 +386,7 @@ public partial class MainWindow : Window
             // 上传完成后就取消选择，下次启动只处理仍需上传的商品。
             product.IsSelected = false;
         });
-        SaveProductListSnapshot(immediate: true);
+        SaveProductListSnapshot(force: true);
     }
 
     /// <summary>
@@ -499,7 +499,7 @@ public partial class MainWindow : Window
         {
             product.BrandCheckResult = result;
             product.ProgressText = result;
-            SaveProductListSnapshot(immediate: true);
+            SaveProductListSnapshot(force: true);
         });
     }
 
@@ -640,21 +640,21 @@ public partial class MainWindow : Window
 
     private void CopyLogPage_Click(object sender, RoutedEventArgs e)
     {
-        CopyLogsToClipboard(errorOnly: false);
+        CopyLogsToClipboard(errorsOnly: false);
     }
 
     private void CopyLogErrors_Click(object sender, RoutedEventArgs e)
     {
-        CopyLogsToClipboard(errorOnly: true);
+        CopyLogsToClipboard(errorsOnly: true);
     }
 
     private void CopyInlineLog_Click(object sender, RoutedEventArgs e)
     {
-        CopyLogsToClipboard(errorOnly: false);
+        CopyLogsToClipboard(errorsOnly: false);
     }
 
     private void CopyInlineLogErrors_Click(object sender, RoutedEventArgs e)
     {
-        CopyLogsToClipboard(errorOnly: true);
+        CopyLogsToClipboard(errorsOnly: true);
     }
 }

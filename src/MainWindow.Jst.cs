@@ -15,8 +15,8 @@ public partial class MainWindow
     {
         if (sender is not Button button) return;
         ShowButtonMenu(button,
-            ("分组管理", ManageGroup_Click),
-            ("运费模板", SelectFreightTemplate_Click),
+            ("分组管理", ManageGroup_Click, false),
+            ("运费模板", SelectFreightTemplate_Click, false),
             ("删除店铺", DeleteShop_Click, true));
     }
 
@@ -24,11 +24,11 @@ public partial class MainWindow
     {
         if (sender is not Button button) return;
         ShowButtonMenu(button,
-            ("分组管理（加价）", DyManageGroup_Click),
-            ("商品管理", DyOpenGoodsList_Click),
-            ("打开后台", DyOpenBackend_Click),
-            ("订单管理", DyOpenOrderList_Click),
-            ("素材空间清理", DyOpenMaterialClean_Click),
+            ("分组管理（加价）", DyManageGroup_Click, false),
+            ("商品管理", DyOpenGoodsList_Click, false),
+            ("打开后台", DyOpenBackend_Click, false),
+            ("订单管理", DyOpenOrderList_Click, false),
+            ("素材空间清理", DyOpenMaterialClean_Click, false),
             ("删除店铺", DyDeleteShop_Click, true));
     }
 
@@ -37,18 +37,18 @@ public partial class MainWindow
         if (sender is not Button button) return;
         ShowButtonMenu(button,
             ("清空列表", ClearProducts_Click, true),
-            ("预览选中商品", Preview_Click),
-            ("打乱顺序", Shuffle_Click));
+            ("预览选中商品", Preview_Click, false),
+            ("打乱顺序", Shuffle_Click, false));
     }
 
     private void KsSelectMenu_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
         ShowButtonMenu(button,
-            ("向上全选", ProductSelectUp_Click),
-            ("向下全选", ProductSelectDown_Click),
-            ("全选", SelectAll_Click),
-            ("反选", InvertSelect_Click));
+            ("向上全选", ProductSelectUp_Click, false),
+            ("向下全选", ProductSelectDown_Click, false),
+            ("全选", SelectAll_Click, false),
+            ("反选", InvertSelect_Click, false));
     }
 
     private void DyToolMore_Click(object sender, RoutedEventArgs e)
@@ -56,18 +56,18 @@ public partial class MainWindow
         if (sender is not Button button) return;
         ShowButtonMenu(button,
             ("清空列表", DyClearProducts_Click, true),
-            ("预览选中商品", DyPreview_Click),
-            ("打乱顺序", DyShuffle_Click));
+            ("预览选中商品", DyPreview_Click, false),
+            ("打乱顺序", DyShuffle_Click, false));
     }
 
     private void DySelectMenu_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button button) return;
         ShowButtonMenu(button,
-            ("向上全选", DySelectUp_Click),
-            ("向下全选", DySelectDown_Click),
-            ("全选", DySelectAll_Click),
-            ("反选", DyInvertSelect_Click));
+            ("向上全选", DySelectUp_Click, false),
+            ("向下全选", DySelectDown_Click, false),
+            ("全选", DySelectAll_Click, false),
+            ("反选", DyInvertSelect_Click, false));
     }
 
     /// <summary>
@@ -77,7 +77,7 @@ public partial class MainWindow
     /// cookie file is missing is skipped, and the search moves on to later accounts. Returns null
     /// when nothing qualifies.
     /// </summary>
-    private (JstAccount account, BoundShop shop)? ResolveJstBindingForShop(Shop shop)
+    private (JstAccount Account, BoundShop BoundShop)? ResolveJstBindingForShop(Shop shop)
     {
         foreach (var account in _jstService.Accounts)
         {

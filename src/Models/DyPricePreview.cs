@@ -38,8 +38,8 @@ public static class DyPricePreview
     ///   原价  = round(货源价 × 倍率 + add, 2)（add 为固定加价，可正可负）
     ///   折扣 &lt; 1 时：挂牌价 = 原价 ÷ 折扣，按分向上取整（打折后约等于原价）
     ///   尾 99 且启用  结尾向上调到 ?.99
-    /// return (final 挂牌价, sellPrice 原价)。默认无折扣且不启用尾99 → (round(src,2), round(src,2))。</summary>
-    public static (decimal final, decimal sellPrice)? Calc(decimal src)
+    /// return (final 挂牌价, selling 原价)。默认无折扣且不启用尾99 → (round(src,2), round(src,2))。</summary>
+    public static (decimal final, decimal selling)? Calc(decimal src)
     {
         // A zero or negative source price gives null, shown as "-" by Format and as an empty
         // string by Tip.
@@ -77,7 +77,7 @@ public static class DyPricePreview
         if (c == null) return "";
         string baseExp = $"货源价 ¥{src:F2} × {Multiply:0.##} + {Add:0.##}";
         return Discount < 1m
-            ? $"{baseExp}\n挂牌价 ¥{c.Value.final:F2}（{Discount * 10m:0.#}折）\n折后价 ¥{c.Value.sellPrice:F2}"
+            ? $"{baseExp}\n挂牌价 ¥{c.Value.final:F2}（{Discount * 10m:0.#}折）\n折后价 ¥{c.Value.selling:F2}"
             : $"{baseExp}\n上架价 ¥{c.Value.final:F2}";
     }
 }

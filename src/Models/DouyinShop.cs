@@ -1,0 +1,41 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Models;
+
+public partial class DouyinShop : ObservableObject
+{
+    public string ShopId { get; set; } = "";
+    public string ShopName { get; set; } = "";
+    public string DisplayText { get; set; } = "";
+    public string CookieFilePath { get; set; } = "";
+    public string JstCookieFilePath { get; set; } = "";
+    public string JstAccountAlias { get; set; } = "";
+    public string GroupName { get; set; } = "";
+    public string GroupText { get; set; } = "";
+    public bool IsSelected { get; set; }
+    public bool IsOnline { get; set; }
+    public int TodayUploadedCount { get; set; }
+    public decimal PriceMultiply { get; set; }
+    public decimal PriceAdd { get; set; }
+    public decimal PriceDiscount { get; set; }
+    public bool PriceFreightEnabled { get; set; }
+    public bool LicenseLookupEnabled { get; set; }
+    public string FreightTemplateId { get; set; } = "";
+    public string FreightTemplateName { get; set; } = "";
+    public string FreightTemplateText { get; set; } = "";
+    public string FreightLimitTemplateId { get; set; } = "";
+    public string FreightLimitTemplateName { get; set; } = "";
+    public string FreightLimitTemplateText { get; set; } = "";
+    public bool HasFreightLimitTemplate { get; set; }
+    public bool HasJstShopId { get; set; }
+    public bool HasFreightTemplate { get; set; }
+}

@@ -1,0 +1,37 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Models;
+
+public partial class MotionTaskItem : ObservableObject
+{
+    public string OrderId { get; set; } = "";
+    public string BatchId { get; set; } = "";
+    public string BuyerId { get; set; } = "";
+    public string BuyerName { get; set; } = "";
+    public string BuyerCookie { get; set; } = "";
+    public decimal DisplayOrderAmount { get; set; }
+    public decimal SalePrice { get; set; }
+    public decimal OriginalPrice { get; set; }
+    public DateTime CreateTime { get; set; }
+    public DateTime? PaidTime { get; set; }
+    public DateTime? CompleteTime { get; set; }
+    public bool IsPaid { get; set; }
+    public bool IsPaymentRecord { get; set; }
+    public bool IsOrderClosed { get; set; }
+    public bool IsSelected { get; set; }
+    public string Message { get; set; } = "";
+    public MotionTaskStep Step { get; set; }
+    public string StepText { get; set; } = "";
+    public string DetailLink { get; set; } = "";
+    public string PrePayTransparentParam { get; set; } = "";
+    public decimal OrderAmount { get; set; }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Models;
+
+public partial class PaymentHistoryEntry
+{
+    public string OrderId { get; set; } = "";
+    public string BuyerName { get; set; } = "";
+    public decimal Amount { get; set; }
+    public DateTime PaidTime { get; set; }
+}

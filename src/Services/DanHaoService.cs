@@ -1,0 +1,19 @@
+using System;
+using System.Net.Http;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Services;
+
+public partial class DanHaoService
+{
+    public DanHaoService(object? arg) { }
+    public Task<DanHaoResult> AcquireNumberAsync(SellerShippingGroup group, CancellationToken ct, Action<string>? log) => throw new NotImplementedException();
+}

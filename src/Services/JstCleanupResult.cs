@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Services;
+
+public partial class JstCleanupResult
+{
+    public int DeletedCount { get; set; }
+    public string? TaskId { get; set; }
+}

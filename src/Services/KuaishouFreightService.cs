@@ -1,0 +1,18 @@
+using System;
+using System.Net.Http;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Services;
+
+public partial class KuaishouFreightService
+{
+    public Task<List<KuaishouFreightTemplate>> FetchTemplatesAsync(Shop shop) => throw new NotImplementedException();
+}

@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+
+namespace KuaishouUploader.Services;
+
+public partial class KuaishouTradeResult
+{
+    public bool Ok { get; set; }
+    public int Status { get; set; }
+    public JObject? Data { get; set; }
+    public JObject? RespData { get; set; }
+    public string? Error { get; set; }
+}

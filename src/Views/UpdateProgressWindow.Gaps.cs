@@ -1,0 +1,25 @@
+using System;
+using System.Net.Http;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+using CommunityToolkit.Mvvm.ComponentModel;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Threading;
+using KuaishouUploader.Views;
+using ModernWpf.Controls;
+
+namespace KuaishouUploader.Views;
+
+public partial class UpdateProgressWindow
+{
+    public void InitializeComponent() => throw new NotImplementedException();
+    internal System.Windows.Controls.ProgressBar DownloadProgress = new();
+    internal TextBlock ProgressText = new();
+}
