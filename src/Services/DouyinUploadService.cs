@@ -26,6 +26,8 @@ public partial class DouyinUploadService
     public void ResetCounters() => throw new NotImplementedException();
     public void Stop() => throw new NotImplementedException();
     public Task<MultiShopUploadResult> StartMultiShopUploadAsync(List<DouyinShopUploadJob> jobs) => throw new NotImplementedException();
+    public List<DouyinCertCredential> LoadCertCredentials() => throw new NotImplementedException();
+    public void SaveCertCredentials(List<DouyinCertCredential> credentials) => throw new NotImplementedException();
 
     public partial class DouyinShopUploadJob
     {

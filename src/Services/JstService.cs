@@ -26,4 +26,5 @@ public partial class JstService
     public void BindShop(JstAccount account, BoundShop boundShop, string kuaishouShopName) => throw new NotImplementedException();
     public void UnbindShop(BoundShop boundShop) => throw new NotImplementedException();
     public Task<List<BoundShop>> FetchBoundShopsAsync(JstAccount account) => throw new NotImplementedException();
+    public Task<List<DouyinShop>> FetchDouyinShopsAsync(JstAccount account) => throw new NotImplementedException();
 }

@@ -15,4 +15,5 @@ namespace KuaishouUploader.Services;
 public partial class KuaishouAiVideoService
 {
     public Task<(List<KuaishouAiVideoProductItem> products, string summary)> QueryProductsAsync(Shop shop, string keyword, int maxFetchCount, IProgress<KuaishouAiVideoQueryProgress>? progress) => throw new NotImplementedException();
+    public Task<(bool Success, string Message)> CreateAiVideoAsync(Shop shop, KuaishouAiVideoProductItem product, bool autoPublish, CancellationToken ct) => throw new NotImplementedException();
 }
