@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
-public partial class BuyerAccount : ObservableObject
+/// <summary>A buyer account (买手号) of the "动销" feature set, which is not provided: a bare declaration.</summary>
+public class BuyerAccount : ObservableObject
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

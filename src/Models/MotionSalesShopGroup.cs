@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class MotionSalesShopGroup
+/// <summary>A shop's products pulled for the "动销" feature set, which is not provided: a bare declaration.</summary>
+public class MotionSalesShopGroup
 {
     public string ShopName { get; set; } = "";
     public string Summary { get; set; } = "";

@@ -1,16 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
+/// <summary>Steps of the "动销" feature set, which is not provided.</summary>
 public enum MotionTaskStep
 {
     Payment, Completed, Failed

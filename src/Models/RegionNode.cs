@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class RegionNode
+/// <summary>A region of the buyers' address picker of the "动销" feature set, which is not provided.</summary>
+public class RegionNode
 {
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";

@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class DanHaoResult
+/// <summary>The answer of the "88" tracking-number service, which is not provided.</summary>
+public class DanHaoResult
 {
     public bool Success { get; set; }
     public string Message { get; set; } = "";

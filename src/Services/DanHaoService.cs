@@ -1,19 +1,17 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
 using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
-public partial class DanHaoService
+/// <summary>
+/// The "88" tracking-number service of the "动销" feature set is not provided: no number is ever
+/// acquired and no request is sent. The seller types the tracking number instead.
+/// </summary>
+public class DanHaoService
 {
-    public DanHaoService(object? arg) { }
-    public Task<DanHaoResult> AcquireNumberAsync(SellerShippingGroup group, CancellationToken ct, Action<string>? log) => throw new NotImplementedException();
+    public DanHaoService(object? options)
+    {
+    }
+
+    public Task<DanHaoResult> AcquireNumberAsync(SellerShippingGroup group, CancellationToken ct, Action<string>? log) =>
+        Task.FromResult(new DanHaoResult { Message = "该功能未提供" });
 }

@@ -1,17 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
-public partial class KuaishouTradeException : Exception
+/// <summary>A buyer-side trade failure of the "动销" feature set, which is not provided.</summary>
+public class KuaishouTradeException : Exception
 {
     public JObject? RespData { get; set; }
     public int Status { get; set; }

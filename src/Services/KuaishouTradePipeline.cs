@@ -1,27 +1,31 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
-public partial class KuaishouTradePipeline
+/// <summary>
+/// Buyer-side trade calls of the "动销" feature set, which is not provided: a bare declaration with
+/// the members MotionService names. Nothing here sends a request.
+/// </summary>
+public class KuaishouTradePipeline
 {
-    public string BuyerScope { get; set; } = "";
-    public static JObject BuildMultiItemOrderPageInfoBody(IEnumerable<MultiCartItem> items, long addressId) => throw new NotImplementedException();
-    public Task<KuaishouTradeResult> AddToCartAsync(long itemId, long skuId, int quantity, CancellationToken ct) => throw new NotImplementedException();
-    public Task<KuaishouTradeResult> ClearBuyerCartAsync(CancellationToken ct) => throw new NotImplementedException();
-    public Task<JObject?> GetOrderPageInfoAsync(JObject body, CancellationToken ct) => throw new NotImplementedException();
-    public Task<JObject?> CreateBuyerOrderAsync(JObject body, CancellationToken ct) => throw new NotImplementedException();
+    private const string NotProvided = "该功能未提供";
 
-    public partial class MultiCartItem
+    public string BuyerScope { get; } = "";
+
+    public static JObject BuildMultiItemOrderPageInfoBody(IEnumerable<MultiCartItem> items, long addressId) =>
+        throw new NotSupportedException(NotProvided);
+
+    public Task<KuaishouTradeResult> AddToCartAsync(long itemId, long skuId, int quantity, CancellationToken ct) =>
+        Task.FromResult(new KuaishouTradeResult { Error = NotProvided });
+
+    public Task<KuaishouTradeResult> ClearBuyerCartAsync(CancellationToken ct) =>
+        Task.FromResult(new KuaishouTradeResult { Error = NotProvided });
+
+    public Task<JObject?> GetOrderPageInfoAsync(JObject body, CancellationToken ct) => Task.FromResult<JObject?>(null);
+
+    public Task<JObject?> CreateBuyerOrderAsync(JObject body, CancellationToken ct) => Task.FromResult<JObject?>(null);
+
+    public class MultiCartItem
     {
         public long ItemId { get; set; }
         public long SkuId { get; set; }

@@ -1,22 +1,21 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using KuaishouUploader.Views;
-using ModernWpf.Controls;
 
 namespace KuaishouUploader.Views;
 
-public partial class BuyerLoginWindow : Window
+/// <summary>
+/// The buyer QR login of the "动销" feature set is not provided: the window says so and returns no cookie.
+/// </summary>
+public class BuyerLoginWindow : Window
 {
-    public string? ResultCookie { get; set; }
+    public BuyerLoginWindow()
+    {
+        Title = "扫码登录买手号";
+        Width = 320;
+        Height = 140;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Content = new TextBlock { Text = "该功能未提供", Margin = new Thickness(24) };
+    }
+
+    public string? ResultCookie => null;
 }

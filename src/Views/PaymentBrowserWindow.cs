@@ -1,32 +1,41 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 using System.Windows;
 using System.Windows.Controls;
-using System.Windows.Threading;
-using KuaishouUploader.Views;
-using ModernWpf.Controls;
 
 namespace KuaishouUploader.Views;
 
-public partial class PaymentBrowserWindow : Window
+/// <summary>
+/// The buyer-order payment of the "动销" feature set is not provided: the window says so, resolves
+/// no payment link and never reports a payment.
+/// </summary>
+public class PaymentBrowserWindow : Window
 {
-    public PaymentBrowserWindow(string buyerId, string cookie, string orderId, string detailLink, string prePayTransparentParam, string paymentPassword) { }
-    public string BuyerId { get; set; } = "";
-    public string OrderUrl { get; set; } = "";
-    public string OrderNo { get; set; } = "";
-    public string CookieHeader { get; set; } = "";
-    public event Action? PaymentSucceeded;
-    public event Action<bool, string>? PaymentUrlResolved;
-    public void ShowPreparingState() => throw new NotImplementedException();
-    public Task AutoClosePendingAndRefreshAsync() => throw new NotImplementedException();
-    public Task PrepareNextPaymentAsync(string buyerId, string cookie, string orderId, string prePayTransparentParam, string paymentPassword) => throw new NotImplementedException();
+    public PaymentBrowserWindow(string buyerId, string cookie, string orderId, string detailLink, string prePayTransparentParam, string paymentPassword)
+    {
+        BuyerId = buyerId;
+        Title = "支付";
+        Width = 320;
+        Height = 140;
+        Content = new TextBlock { Text = "该功能未提供", Margin = new Thickness(24) };
+    }
+
+    public string BuyerId { get; private set; }
+    public string OrderUrl => "";
+    public string OrderNo => "";
+    public string CookieHeader => "";
+
+    // Declared for the callers' subscriptions; never raised, since no payment is made.
+    public event Action? PaymentSucceeded { add { } remove { } }
+    public event Action<bool, string>? PaymentUrlResolved { add { } remove { } }
+
+    public void ShowPreparingState()
+    {
+    }
+
+    public Task AutoClosePendingAndRefreshAsync() => Task.CompletedTask;
+
+    public Task PrepareNextPaymentAsync(string buyerId, string cookie, string orderId, string prePayTransparentParam, string paymentPassword)
+    {
+        BuyerId = buyerId;
+        return Task.CompletedTask;
+    }
 }
