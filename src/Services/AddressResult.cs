@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class AddressResult
+/// <summary>What writing the receiver into the 1688 address book did.</summary>
+public class AddressResult
 {
     public string Message { get; set; } = "";
 }

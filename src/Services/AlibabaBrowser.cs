@@ -1,18 +1,16 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
+using Microsoft.Web.WebView2.Core;
 
 namespace KuaishouUploader.Services;
 
-public partial class AlibabaBrowser
+/// <summary>
+/// One WebView2 environment for every 1688 page (login, purchase, image search), so they share the
+/// purchase account's login.
+/// </summary>
+public static class AlibabaBrowser
 {
-    public static Task<Microsoft.Web.WebView2.Core.CoreWebView2Environment> GetEnvironmentAsync() => throw new NotImplementedException();
+    private static Task<CoreWebView2Environment>? _environment;
+
+    public static Task<CoreWebView2Environment> GetEnvironmentAsync() =>
+        _environment ??= CoreWebView2Environment.CreateAsync(null,
+            Path.Combine(UserDataService.Current.RootDir, "WebView2Data_Purchase1688"));
 }

@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class AlibabaLoginInfo
+/// <summary>The saved 1688 purchase login as the 「抖音拍单」 page shows it.</summary>
+public class AlibabaLoginInfo
 {
     public bool LoggedIn { get; set; }
     public string LoginName { get; set; } = "";

@@ -1,19 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class SourceCandidate
+/// <summary>A product of the source lists that may be an order's 1688 source.</summary>
+public class SourceCandidate
 {
     public string OfferId { get; set; } = "";
+    /// <summary>Title similarity, 0..1.</summary>
     public double Score { get; set; }
     public string Display { get; set; } = "";
 }
