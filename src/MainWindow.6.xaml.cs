@@ -149,7 +149,7 @@ public partial class MainWindow
                 StatusBarText.Text = $"正在导入文件商品（{dialog.FileNames.Length} 个文件）...";
                 _logService.Info($"开始导入商品文件: {dialog.FileNames.Length} 个文件");
                 importHint = FolderNameOf(dialog.FileNames.FirstOrDefault());
-                products = await Task.Run(() => JstProductParser.LoadFromFiles(dialog.FileNames, progress));
+                products = await Task.Run(() => _productParser.ImportFromFilesAsync(dialog.FileNames.ToList(), progress));
             }
             else
             {
@@ -166,7 +166,7 @@ public partial class MainWindow
                 StatusBarText.Text = "正在导入文件夹商品，请选择目录...";
                 _logService.Info("开始导入商品文件夹: " + dialog.SelectedPath);
                 importHint = FolderNameOf(dialog.SelectedPath);
-                products = await Task.Run(() => JstProductParser.LoadFromFolder(dialog.SelectedPath, progress));
+                products = await Task.Run(() => _productParser.ImportFromDirectoryAsync(dialog.SelectedPath, progress));
             }
 
             // 选择导入到哪个货源列表：新建(可命名)或已有列表

@@ -1,20 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>One named source product list in the index kept by SourceLibraryService.</summary>
 public partial class SourceListInfo
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
+    /// <summary>Product count last stored by the window, so the selector can show it without loading the file.</summary>
     public int Count { get; set; }
     public DateTime CreatedAt { get; set; }
     public DateTime UpdatedAt { get; set; }
