@@ -525,7 +525,7 @@ namespace KuaishouUploader
                     bindOnly: true,
                     bindingKuaishouShopCookiePath: shop.CookieFilePath,
                     managed: false,
-                    bindAppUid: "");
+                    profileKey: "");
                 bindWin.Show();
                 StatusBarText.Text = $"正在绑定: {account.DisplayName} 到 {shop.ShopName}";
             }

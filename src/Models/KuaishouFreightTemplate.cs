@@ -1,20 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
+/// <summary>One freight template of a Kuaishou shop, as the merchant site lists it.</summary>
 public partial class KuaishouFreightTemplate
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";
-    public string DisplayName { get; set; } = "";
+    /// <summary>The template the shop uses by default; the picker preselects it.</summary>
     public bool Used { get; set; }
+
+    // The id is shown because shops often keep several templates with the same name.
+    public string DisplayName => $"{Name} ({Id})" + (Used ? " · 默认" : "");
 }

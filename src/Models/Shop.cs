@@ -1,30 +1,23 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
 public partial class Shop : ObservableObject
 {
-    public string ShopId { get; set; } = "";
-    public string ShopName { get; set; } = "";
-    public string CookieFilePath { get; set; } = "";
-    public string GroupName { get; set; } = "";
-    public bool IsSelected { get; set; }
-    public bool IsOnline { get; set; }
-    public int TodayUploadedCount { get; set; }
-    public string FreightTemplateId { get; set; } = "";
-    public string FreightTemplateName { get; set; } = "";
-    public string BoundJstAccountName { get; set; } = "";
-    public decimal PriceMultiply { get; set; }
-    public decimal PriceAdd { get; set; }
-    public decimal PriceDiscount { get; set; }
-    public int SessionSuccessCount { get; set; }
+    [ObservableProperty] private string _shopId = "";
+    [ObservableProperty] private string _shopName = "";
+    [ObservableProperty] private string _cookieFilePath = "";
+    [ObservableProperty] private string _groupName = "";
+    [ObservableProperty] private bool _isSelected;
+    [ObservableProperty] private bool _isOnline;
+    [ObservableProperty] private int _todayUploadedCount;
+    [ObservableProperty] private string _freightTemplateId = "";
+    [ObservableProperty] private string _freightTemplateName = "";
+    [ObservableProperty] private string _boundJstAccountName = "";
+    // The markup is the group's, copied in by AccountService; x1 +0 at full price until a group
+    // sets it, so a shop never uploads at a zero price.
+    [ObservableProperty] private decimal _priceMultiply = 1m;
+    [ObservableProperty] private decimal _priceAdd;
+    [ObservableProperty] private decimal _priceDiscount = 1m;
+    [ObservableProperty] private int _sessionSuccessCount;
 }

@@ -1,21 +1,14 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
+/// <summary>
+/// A Kuaishou shop group and its markup. AccountService keeps Shops and the shops' own price fields
+/// in step with it; the tree is rebuilt by the window after each change.
+/// </summary>
 public partial class ShopGroup
 {
     public string GroupName { get; set; } = "";
     public List<Shop> Shops { get; set; } = new();
-    public decimal PriceMultiply { get; set; }
+    public decimal PriceMultiply { get; set; } = 1m;
     public decimal PriceAdd { get; set; }
-    public decimal PriceDiscount { get; set; }
+    public decimal PriceDiscount { get; set; } = 1m;
 }

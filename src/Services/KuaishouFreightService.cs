@@ -1,18 +1,52 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
+using System.IO;
 using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
 using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
+/// <summary>Reads a Kuaishou shop's freight templates from the merchant site, for the template picker.</summary>
 public partial class KuaishouFreightService
 {
-    public Task<List<KuaishouFreightTemplate>> FetchTemplatesAsync(Shop shop) => throw new NotImplementedException();
+    private const string ListUrl = "https://s.kwaixiaodian.com/rest/pc/logistics/template/list";
+    private const int PageSize = 50;
+
+    /// <summary>
+    /// Every template of the shop, all pages. A refusal (signed out, no permission) is thrown with
+    /// the site's message, which the caller shows.
+    /// </summary>
+    public async Task<List<KuaishouFreightTemplate>> FetchTemplatesAsync(Shop shop)
+    {
+        if (string.IsNullOrWhiteSpace(shop.CookieFilePath) || !File.Exists(shop.CookieFilePath))
+            throw new InvalidOperationException("店铺未登录，请重新登录");
+
+        using var client = PlatformHttp.CreateClient(shop.CookieFilePath);
+        var templates = new List<KuaishouFreightTemplate>();
+        var seen = 0;
+        for (var page = 1; ; page++)
+        {
+            var answer = await PlatformHttp.GetJsonAsync(client, $"{ListUrl}?pageNum={page}&pageSize={PageSize}");
+            if (answer.Value<int?>("result") != 1)
+            {
+                var message = (string?)answer["error_msg"] ?? (string?)answer["errorMsg"];
+                throw new InvalidOperationException(string.IsNullOrWhiteSpace(message) ? "运费模板接口未返回数据" : message);
+            }
+            var list = answer["data"]?["list"] as JArray ?? new JArray();
+            foreach (var item in list.OfType<JObject>())
+            {
+                var id = item["id"]?.ToString() ?? "";
+                if (id.Length == 0) continue;
+                templates.Add(new KuaishouFreightTemplate
+                {
+                    Id = id,
+                    Name = item["name"]?.ToString() ?? "",
+                    Used = item.Value<bool?>("used") ?? false
+                });
+            }
+            // The total ends the loop; a short page also does, in case the site leaves it out.
+            seen += list.Count;
+            var total = answer["data"]?.Value<int?>("total") ?? 0;
+            if (list.Count < PageSize || (total > 0 && seen >= total)) break;
+        }
+        return templates;
+    }
 }
