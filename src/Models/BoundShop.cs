@@ -1,21 +1,16 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
+/// <summary>
+/// A Kuaishou shop authorised in JST's store list, with the local Kuaishou shop it maps to.
+/// ShopId is JST's shop id, which uploading through JST needs.
+/// </summary>
 public partial class BoundShop : ObservableObject
 {
-    public string ShopId { get; set; } = "";
-    public string ShopName { get; set; } = "";
-    public string KuaishouShopName { get; set; } = "";
-    public string GroupName { get; set; } = "";
-    public bool IsBound { get; set; }
+    [ObservableProperty] private string _shopId = "";
+    [ObservableProperty] private string _shopName = "";
+    [ObservableProperty] private string _kuaishouShopName = "";
+    [ObservableProperty] private string _groupName = "";
+    [ObservableProperty] private bool _isBound;
 }

@@ -1,17 +1,8 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
+/// <summary>One step of a JST quota cleanup: what is happening, and how far of how many.</summary>
 public record JstCleanupProgress(string Stage, int Current, int Total)
 {
-    public int Percent { get; set; }
+    /// <summary>0-100; a zero total reads as 0 so the bar never divides by zero.</summary>
+    public int Percent => Total <= 0 ? 0 : Math.Clamp(Current * 100 / Total, 0, 100);
 }

@@ -1,16 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>
+/// One cleanup round: how many goods JST accepted for deletion, and the id of the last delete task
+/// (JST finishes deleting in the background, so the quota drops later).
+/// </summary>
 public partial class JstCleanupResult
 {
     public int DeletedCount { get; set; }

@@ -1,16 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>JST is still running an earlier delete task; the caller waits and tries again.</summary>
 public partial class JstDeleteBusyException : Exception
 {
+    public JstDeleteBusyException(string message) : base(message) { }
 }

@@ -1,16 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>A JST account's goods quota: goods (SPU) in use, the maximum, and how many more fit.</summary>
 public partial class JstQuotaResult
 {
     public int SpuTotal { get; set; }

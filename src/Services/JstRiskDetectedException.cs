@@ -1,16 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>JST answered with a risk check (verification, abnormal operation); cleanup must stop.</summary>
 public partial class JstRiskDetectedException : Exception
 {
+    public JstRiskDetectedException(string message) : base(message) { }
 }
