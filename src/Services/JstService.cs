@@ -284,7 +284,8 @@ public partial class JstService
         return stores;
     }
 
-    private static bool IsOk(JObject answer) => answer["code"]?.Type == JTokenType.Integer && (int)answer["code"]! == 0;
+    // The code is compared as text, so 0 and "0" both count.
+    private static bool IsOk(JObject answer) => (string?)answer["code"] == "0";
 
     private static string MessageOf(JObject answer, string action)
     {
