@@ -1,20 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class CouponCreateOptions
+public class CouponCreateOptions
 {
     public string CouponName { get; set; } = "";
+    /// <summary>Yuan; the order must reach this amount before the coupon applies.</summary>
     public decimal Threshold { get; set; }
+    /// <summary>Yuan taken off the order.</summary>
     public decimal Amount { get; set; }
     public int Stock { get; set; }
     public int ValidDays { get; set; }

@@ -1,20 +1,21 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
 public partial class CouponItem : ObservableObject
 {
-    public string CouponId { get; set; } = "";
-    public string ShopName { get; set; } = "";
-    public bool IsSelected { get; set; }
-    public bool CanEnd { get; set; }
+    [ObservableProperty] private string _couponId = "";
+    [ObservableProperty] private string _shopName = "";
+    [ObservableProperty] private string _couponName = "";
+    [ObservableProperty] private decimal _threshold;
+    [ObservableProperty] private decimal _amount;
+    [ObservableProperty] private int _stock;
+    [ObservableProperty] private int _receivedCount;
+    [ObservableProperty] private string _statusText = "";
+    [ObservableProperty] private string _validText = "";
+    [ObservableProperty] private bool _isSelected;
+    /// <summary>Only a coupon that is still running can be ended; the site refuses the rest.</summary>
+    [ObservableProperty] private bool _canEnd;
+
+    public string RuleText => $"满 {Threshold:0.##} 减 {Amount:0.##}";
 }

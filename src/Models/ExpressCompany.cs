@@ -1,18 +1,11 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class ExpressCompany
+public class ExpressCompany
 {
+    /// <summary>The site's courier code, sent with the shipment.</summary>
     public string Code { get; set; } = "";
     public string Name { get; set; } = "";
+
+    // The courier combo lists these objects; the name is what the user should see.
+    public override string ToString() => Name;
 }

@@ -1,17 +1,16 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
 public partial class KuaishouAiVideoProductItem : ObservableObject
 {
-    public string ItemId { get; set; } = "";
+    [ObservableProperty] private string _itemId = "";
+    [ObservableProperty] private string _shopName = "";
+    [ObservableProperty] private string _title = "";
+    [ObservableProperty] private string? _mainImage;
+    [ObservableProperty] private string? _priceText;
+    [ObservableProperty] private int _videoCount;
+    /// <summary>Row text: what the site says about the product's AI video, then this run's outcome.</summary>
+    [ObservableProperty] private string _status = "";
+    [ObservableProperty] private bool _isSelected;
 }

@@ -1,17 +1,9 @@
-using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
-public partial class KuaishouAiVideoQueryProgress
+/// <summary>One page of the AI-video product query, reported as soon as it arrives.</summary>
+public class KuaishouAiVideoQueryProgress
 {
     public List<KuaishouAiVideoProductItem> NewProducts { get; set; } = new();
     public int PageNum { get; set; }

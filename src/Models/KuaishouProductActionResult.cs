@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class KuaishouProductActionResult
+/// <summary>The site's answer for one item of a batch shelf or delete request.</summary>
+public class KuaishouProductActionResult
 {
     public bool Success { get; set; }
     public string ItemId { get; set; } = "";

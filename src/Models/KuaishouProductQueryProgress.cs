@@ -1,19 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Models;
 
-public partial class KuaishouProductQueryProgress
+public class KuaishouProductQueryProgress
 {
     public string ShopName { get; set; } = "";
     public int Loaded { get; set; }
+    /// <summary>What this query will load at most: the shop's count, capped by MaxFetchCount.</summary>
     public int Total { get; set; }
 }

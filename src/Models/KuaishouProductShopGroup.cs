@@ -1,17 +1,10 @@
-using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
-public partial class KuaishouProductShopGroup
+public class KuaishouProductShopGroup
 {
+    public string ShopName { get; set; } = "";
+    public string Summary { get; set; } = "";
     public List<KuaishouProductItem> Products { get; set; } = new();
 }

@@ -14,6 +14,7 @@ namespace KuaishouUploader.Models;
 public partial class MotionTaskItem : ObservableObject
 {
     public string OrderId { get; set; } = "";
+    public string ShopName { get; set; } = "";
     public string BatchId { get; set; } = "";
     public string BuyerId { get; set; } = "";
     public string BuyerName { get; set; } = "";

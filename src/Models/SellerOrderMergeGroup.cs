@@ -1,17 +1,9 @@
-using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
-public partial class SellerOrderMergeGroup
+/// <summary>Pending orders to one receiver at one address, which the site lets ship under one number.</summary>
+public class SellerOrderMergeGroup
 {
     public string Id { get; set; } = "";
     public string Receiver { get; set; } = "";
@@ -20,5 +12,6 @@ public partial class SellerOrderMergeGroup
     public string City { get; set; } = "";
     public string District { get; set; } = "";
     public string Town { get; set; } = "";
+    /// <summary>Oldest first.</summary>
     public List<SellerOrderItem> Orders { get; set; } = new();
 }

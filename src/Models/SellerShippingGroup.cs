@@ -1,31 +1,28 @@
-using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Models;
 
 public partial class SellerShippingGroup : ObservableObject
 {
-    public string ShopName { get; set; } = "";
-    public string MergeGroupId { get; set; } = "";
-    public string Receiver { get; set; } = "";
-    public string Address { get; set; } = "";
-    public string Province { get; set; } = "";
-    public string City { get; set; } = "";
-    public string District { get; set; } = "";
-    public string Town { get; set; } = "";
-    public List<SellerOrderItem> Orders { get; set; } = new();
-    public int OrderCount { get; set; }
-    public string Status { get; set; } = "";
-    public bool IsSelected { get; set; }
-    public string ExpressNo { get; set; } = "";
-    public string ExpressType { get; set; } = "";
-    public int TotalQuantity { get; set; }
+    [ObservableProperty] private string _shopName = "";
+    [ObservableProperty] private string _mergeGroupId = "";
+    [ObservableProperty] private string _receiver = "";
+    [ObservableProperty] private string _address = "";
+    [ObservableProperty] private string _province = "";
+    [ObservableProperty] private string _city = "";
+    [ObservableProperty] private string _district = "";
+    [ObservableProperty] private string _town = "";
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(OrderCount))]
+    [NotifyPropertyChangedFor(nameof(TotalQuantity))]
+    private List<SellerOrderItem> _orders = new();
+    [ObservableProperty] private string _status = "";
+    [ObservableProperty] private bool _isSelected;
+    [ObservableProperty] private string _expressNo = "";
+    [ObservableProperty] private string _expressType = "";
+
+    public int OrderCount => Orders.Count;
+    public int TotalQuantity => Orders.Sum(o => o.Quantity);
 }

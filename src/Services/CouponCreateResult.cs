@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class CouponCreateResult
+/// <summary>Outcome of creating or ending one coupon.</summary>
+public class CouponCreateResult
 {
     public bool Success { get; set; }
     public string CouponId { get; set; } = "";

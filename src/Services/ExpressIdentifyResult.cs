@@ -1,18 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
 using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
-public partial class ExpressIdentifyResult
+public class ExpressIdentifyResult
 {
     public List<ExpressCompany> Companies { get; set; } = new();
+    /// <summary>Why no company came back (empty when some did).</summary>
     public string Message { get; set; } = "";
 }

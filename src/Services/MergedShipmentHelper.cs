@@ -1,18 +1,20 @@
-using System;
-using System.Net.Http;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
 using KuaishouUploader.Models;
-using KuaishouUploader.Services;
 
 namespace KuaishouUploader.Services;
 
-public partial class MergedShipmentHelper
+public static class MergedShipmentHelper
 {
-    public static List<List<SellerOrderItem>> ChunkOrdersByGroupId(List<SellerOrderItem> orders) => throw new NotImplementedException();
+    /// <summary>The most orders the merchant site takes in one merged delivery.</summary>
+    public const int MaxOrdersPerShipment = 10;
+
+    /// <summary>
+    /// The batches one submission may carry: orders of one merge group only (the site merges a
+    /// delivery only for one receiver and address), at most MaxOrdersPerShipment each, in the
+    /// order given.
+    /// </summary>
+    public static List<List<SellerOrderItem>> ChunkOrdersByGroupId(List<SellerOrderItem> orders) =>
+        orders.GroupBy(o => o.MergeGroupId)
+            .SelectMany(group => group.Chunk(MaxOrdersPerShipment))
+            .Select(batch => batch.ToList())
+            .ToList();
 }
