@@ -7,8 +7,12 @@ public partial class CouponItem : ObservableObject
     [ObservableProperty] private string _couponId = "";
     [ObservableProperty] private string _shopName = "";
     [ObservableProperty] private string _couponName = "";
-    [ObservableProperty] private decimal _threshold;
-    [ObservableProperty] private decimal _amount;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(RuleText))]
+    private decimal _threshold;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(RuleText))]
+    private decimal _amount;
     [ObservableProperty] private int _stock;
     [ObservableProperty] private int _receivedCount;
     [ObservableProperty] private string _statusText = "";
