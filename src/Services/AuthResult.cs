@@ -1,19 +1,9 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class AuthResult
+public class AuthResult
 {
     public bool Success { get; set; }
     public string Message { get; set; } = "";
+    /// <summary>True only when the sign-in server could not be reached (AuthWindow then offers the offline path).</summary>
     public bool IsNetworkError { get; set; }
 }

@@ -1,17 +1,13 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class AuthSession
+/// <summary>
+/// A sign-in that the program's sign-in server accepted. Only AuthService creates one, from the
+/// server's answer; the token is what the server asks for when the session is confirmed again.
+/// </summary>
+public class AuthSession
 {
     public string Username { get; set; } = "";
+    public string Token { get; set; } = "";
+    /// <summary>When the server last accepted this session (UTC); bounds the offline fallback.</summary>
+    public DateTime ConfirmedAtUtc { get; set; }
 }

@@ -1,17 +1,12 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class IncrementalUpdatePlan
+public class IncrementalUpdatePlan
 {
+    public string Version { get; set; } = "";
+    /// <summary>Relative paths of the files that differ from the program folder and were downloaded.</summary>
     public List<string> NeededFiles { get; set; } = new();
+    /// <summary>Holds the downloaded files in the program folder's layout.</summary>
+    public string StagingDir { get; set; } = "";
+    /// <summary>The program folder the staged files are copied over.</summary>
+    public string TargetDir { get; set; } = "";
 }

@@ -1,17 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class UpdateCheckResult
+public class UpdateCheckResult
 {
     public bool Success { get; set; }
     public string Message { get; set; } = "";
@@ -19,4 +8,6 @@ public partial class UpdateCheckResult
     public string LatestVersion { get; set; } = "";
     public string UpdateLog { get; set; } = "";
     public bool ForceUpdate { get; set; }
+    /// <summary>The files of the latest version, as the update server lists them.</summary>
+    public List<UpdateManifestFile> Files { get; set; } = new();
 }
