@@ -53,9 +53,10 @@ public class AuthService
         if (failure != null) return failure;
         if (!IsAccepted(answer!)) return Fail(MessageOf(answer!, "登录失败"));
 
-        var token = answer!["data"]?["token"]?.ToString() ?? "";
+        var data = answer!["data"] as JObject;
+        var token = data?["token"]?.ToString() ?? "";
         if (token.Length == 0) return Fail("服务器未返回登录凭证");
-        var name = answer["data"]?["username"]?.ToString();
+        var name = data!["username"]?.ToString();
         Accept(new AuthSession
         {
             Username = string.IsNullOrWhiteSpace(name) ? username : name,
@@ -118,7 +119,7 @@ public class AuthService
             Logout();
             return Fail(MessageOf(answer!, "登录已失效，请重新登录"));
         }
-        Accept(new AuthSession { Username = saved.Username, Token = answer!["data"]?["token"]?.ToString() is { Length: > 0 } t ? t : saved.Token });
+        Accept(new AuthSession { Username = saved.Username, Token = (answer!["data"] as JObject)?["token"]?.ToString() is { Length: > 0 } t ? t : saved.Token });
         return new AuthResult { Success = true, Message = MessageOf(answer, "会话有效") };
     }
 
