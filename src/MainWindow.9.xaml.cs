@@ -260,6 +260,8 @@ namespace KuaishouUploader
 
             ApplyManagedProductSort(groups);
             UpdateManagedProductDisplayIndexes(groups);
+            // The sort reorders the groups' lists in place; the rows are rebuilt to show it.
+            ManagedProductListView.Items.Refresh();
         }
 
         private void ManagedProductSort_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -279,6 +281,7 @@ namespace KuaishouUploader
             var groups = GetDisplayedManagedProductGroups();
             ApplyManagedProductSort(groups);
             UpdateManagedProductDisplayIndexes(groups);
+            ManagedProductListView.Items.Refresh();
             ManagedProductStatusText.Text = _managedProductSortMode == "DEFAULT"
                 ? "已恢复默认顺序"
                 : $"已按{item.Content}排序";

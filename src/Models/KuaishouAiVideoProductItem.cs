@@ -14,4 +14,8 @@ namespace KuaishouUploader.Models;
 public partial class KuaishouAiVideoProductItem : ObservableObject
 {
     public string ItemId { get; set; } = "";
+
+    // Ticked rows are the ones CreateAiVideos_Click works on; the main window follows the change
+    // to update its selected count.
+    [ObservableProperty] private bool _isSelected;
 }
