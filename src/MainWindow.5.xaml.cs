@@ -251,6 +251,10 @@ namespace KuaishouUploader
                         // loop ends.
                         if (result.DeletedCount <= 0)
                         {
+                            // Earlier rounds may still be deleting in the background; their drop
+                            // is waited for before the final count.
+                            if (deletedByQuota < plannedTotal)
+                                deletedByQuota = await WaitForJstCleanupUntilZeroAsync(account, plannedTotal, $"第{currentRound}轮等待后台删除完成", deletedByQuota);
                             StatusBarText.Text = $"{account.DisplayName} 清理配额: 已删除 {deletedByQuota}/{plannedTotal}";
                             break;
                         }
@@ -490,6 +494,8 @@ namespace KuaishouUploader
             {
                 _jstService.RemoveAccount(account);
                 RefreshJstAccountList();
+                // The account's Douyin shops go with it.
+                RefreshDyShopList();
                 StatusBarText.Text = $"已删除聚水潭账号: {account.DisplayName}";
             }
         }

@@ -191,7 +191,11 @@ public partial class MainWindow
 
     private void DyOpenMaterialClean_Click(object sender, RoutedEventArgs e)
     {
-        var shop = ResolveDyShop(sender) ?? GetTargetDouyinShop();
+        OpenDyMaterialClean(ResolveDyShop(sender) ?? GetTargetDouyinShop());
+    }
+
+    private void OpenDyMaterialClean(DouyinShop? shop)
+    {
         if (shop == null)
         {
             MessageBox.Show("请先在左侧勾选一个抖店店铺。", "素材空间清理");
@@ -234,7 +238,7 @@ public partial class MainWindow
         Add("打开后台", () => OpenDyBackend(shop, DyHomeUrl, "抖店后台"));
         Add("商品管理", () => OpenDyBackend(shop, DyGoodsListUrl, "抖店商品管理"));
         Add("订单管理", () => OpenDyBackend(shop, DyOrderUrl, "抖店订单管理"));
-        Add("素材空间清理", () => DyOpenMaterialClean_Click(new FrameworkElement { Tag = shop }, new RoutedEventArgs()));
+        Add("素材空间清理", () => OpenDyMaterialClean(shop));
         menu.Items.Add(new Separator());
         Add("删除店铺", () =>
         {

@@ -343,6 +343,8 @@ public partial class MainWindow
         StatusBarText.Text = "正在刷新聚水潭账号...";
         await _jstService.LoadAccountsAsync();
         RefreshJstAccountList();
+        // Reloading replaces the accounts and the Douyin shops they hold.
+        RefreshDyShopList();
         StatusBarText.Text = "聚水潭账号已刷新";
     }
 

@@ -36,6 +36,28 @@ public partial class MainWindow
         return Tpl(FColumn(header, FItems(nameof(ShopGroup.Shops), Tpl(shopRow))));
     }
 
+    /// <summary>
+    /// Right-click on the empty part of the Kuaishou shop list. A row or group header handles its
+    /// own right-click first (and marks it handled), so this only opens off the rows.
+    /// </summary>
+    private void KsShopPanel_RightClick(object sender, MouseButtonEventArgs e)
+    {
+        var menu = new ContextMenu();
+        foreach (var (header, handler) in new (string, RoutedEventHandler)[]
+                 {
+                     ("添加店铺", LoginAccount_Click),
+                     ("刷新状态", RefreshAccount_Click),
+                     ("删除勾选的店铺", DeleteAccount_Click)
+                 })
+        {
+            var item = new MenuItem { Header = header };
+            item.Click += handler;
+            menu.Items.Add(item);
+        }
+        menu.IsOpen = true;
+        e.Handled = true;
+    }
+
     private void KsShopCheck_Click(object sender, RoutedEventArgs e)
     {
         // A shop ticked by hand is saved like the select-all buttons do, and the counts follow.
@@ -92,7 +114,7 @@ public partial class MainWindow
         buttons.AppendChild(FButton("清理配额", JstCleanupQuota_Click));
         buttons.AppendChild(FButton("后台", OpenJstBackend_Click));
         buttons.AppendChild(FButton("重新登录", JstRelogin_Click));
-        buttons.AppendChild(FButton("删除", JstDelete_Click));
+        buttons.AppendChild(FButton("删除", JstDeleteSingle_Click));
 
         var shopName = FText(nameof(BoundShop.ShopName), gray: true);
         card.AppendChild(FColumn(
