@@ -47,7 +47,7 @@ public partial class MainWindow
                  {
                      ("添加店铺", LoginAccount_Click),
                      ("刷新状态", RefreshAccount_Click),
-                     ("删除勾选的店铺", DeleteAccount_Click)
+                     ("删除店铺", DeleteAccount_Click)
                  })
         {
             var item = new MenuItem { Header = header };
