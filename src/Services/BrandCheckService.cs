@@ -177,6 +177,15 @@ public partial class BrandCheckService
     {
         var model = string.IsNullOrWhiteSpace(settings.BrandCheckModel) ? new UploadSettings().BrandCheckModel : settings.BrandCheckModel.Trim();
         bool zhipu = model.StartsWith("glm", StringComparison.OrdinalIgnoreCase);
+        var keys = zhipu ? settings.ZhipuApiKeys : settings.NvidiaApiKeys;
+        // Keys only for the other API: ask that one with its vision model rather than fail.
+        var otherKeys = zhipu ? settings.NvidiaApiKeys : settings.ZhipuApiKeys;
+        if (string.IsNullOrWhiteSpace(keys) && !string.IsNullOrWhiteSpace(otherKeys))
+        {
+            zhipu = !zhipu;
+            keys = otherKeys;
+            model = zhipu ? "glm-4.6v-flash" : new UploadSettings().BrandCheckModel;
+        }
         bool vision = !string.Equals(model, "glm-4-flash", StringComparison.OrdinalIgnoreCase);
         var images = vision ? (product.Images ?? new()).Where(u => !string.IsNullOrWhiteSpace(u)).Take(MaxImagesChecked).ToList() : new();
         // With no picture to look at, one request asks about the title alone.
@@ -193,9 +202,10 @@ public partial class BrandCheckService
                 ["max_tokens"] = 200,
                 ["messages"] = new JArray(
                     new JObject { ["role"] = "system", ["content"] = Prompt },
-                    new JObject { ["role"] = "user", ["content"] = content })
+                    // A text-only model takes the plain string form of the message.
+                    new JObject { ["role"] = "user", ["content"] = vision ? content : (JToken)("商品标题：" + product.Title) })
             };
-            var answer = await AskAsync(zhipu ? ZhipuUrl : NvidiaUrl, zhipu ? settings.ZhipuApiKeys : settings.NvidiaApiKeys, body, settings, ct).ConfigureAwait(false);
+            var answer = await AskAsync(zhipu ? ZhipuUrl : NvidiaUrl, keys, body, settings, ct).ConfigureAwait(false);
             var brand = ParseBrand(answer);
             if (brand != null) return brand;
         }

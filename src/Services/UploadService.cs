@@ -78,7 +78,8 @@ public partial class UploadService
         }
         IsUploading = true;
 
-        var pairs = states.SelectMany(s => s.Job.Products.Select(p => new WorkItem(s, p))).ToList();
+        // A product listed twice for one shop is uploaded once.
+        var pairs = states.SelectMany(s => s.Job.Products.Select(p => new WorkItem(s, p))).Distinct().ToList();
         var views = MultiShopProductView.Build(pairs.Select(w => (w.Product, w.Shop.Name)));
         int total = totalSkipped + pairs.Count;
         int done = totalSkipped;
@@ -108,6 +109,11 @@ public partial class UploadService
                 ProgressChanged?.Invoke(Interlocked.Increment(ref done), total, item.Product.Title);
             }, cts.Token).ConfigureAwait(false);
         }
+        catch (Exception ex)
+        {
+            // The caller is a UI handler: a broken listener must not take the whole window down.
+            Log("上传任务异常: " + ex.Message);
+        }
         finally
         {
             // Whatever was never started (stopped, or its shop hit the daily limit) is closed as
@@ -123,6 +129,12 @@ public partial class UploadService
             IsUploading = false;
         }
 
+        // Counts are copied once the workers are done, so no write races another worker's.
+        foreach (var state in states)
+        {
+            state.Result.Success = state.SuccessCount;
+            state.Result.Failed = state.FailedCount;
+        }
         result.TotalSuccess = result.PerShop.Sum(r => r.Success);
         result.TotalFailed = result.PerShop.Sum(r => r.Failed);
         return result;
@@ -136,6 +148,7 @@ public partial class UploadService
         if (shop.LimitReached || token.IsCancellationRequested) return UploadItemOutcome.None;
 
         var watch = Stopwatch.StartNew();
+        bool started = false;
         try
         {
             if (BrandCheckEnabled)
@@ -143,6 +156,10 @@ public partial class UploadService
                 Report(view, product, shop.Name, 5, "品牌检测中...");
                 var record = await CheckBrandAsync(product, token).ConfigureAwait(false);
                 if (!string.IsNullOrWhiteSpace(record?.ResultText)) product.BrandCheckResult = record!.ResultText;
+                // A check that could not be answered and was blocked (fail-closed) is a failure that
+                // the next run retries, not a brand finding that skips the product for good.
+                if (record?.Status == BrandCheckStatus.Failed && record.ResultText.StartsWith("品牌检测异常", StringComparison.Ordinal))
+                    return Fail(view, item, record.ResultText);
                 if (record?.Status == BrandCheckStatus.Failed)
                 {
                     var text = string.IsNullOrWhiteSpace(record.ResultText) ? "品牌检测未通过，已跳过" : record.ResultText;
@@ -154,11 +171,12 @@ public partial class UploadService
             if (token.IsCancellationRequested) return UploadItemOutcome.None;
 
             // From here the product is started; it runs to its end even if Stop is pressed.
+            started = true;
             using var client = PlatformHttp.CreateClient(shop.Job.Account?.CookieFilePath);
             Report(view, product, shop.Name, 30, "发布到聚水潭...");
             var published = await PlatformHttp.PostJsonAsync(client, PublishUrl, BuildGoods(shop.Job, product)).ConfigureAwait(false);
             if (!Succeeded(published))
-                return Fail(view, item, Message(published, "发布到聚水潭失败"));
+                return Fail(view, item, Message(published, "发布到聚水潭失败（无有效应答，聚水潭账号可能已登录失效）"));
             var spuId = (string?)published["data"]?["spuId"] ?? "";
             product.JstSpuId = spuId;
 
@@ -170,18 +188,17 @@ public partial class UploadService
                 ["platform"] = "kuaishou"
             }).ConfigureAwait(false);
             if (!Succeeded(distributed))
-                return Fail(view, item, Message(distributed, "铺货到快手店铺失败"));
+                return Fail(view, item, Message(distributed, "铺货到快手店铺失败（无有效应答，聚水潭账号可能已登录失效）"));
 
             product.UploadDuration = $"{watch.Elapsed.TotalSeconds:F0}秒";
             Report(view, product, shop.Name, 100, "上传成功");
             Interlocked.Increment(ref shop.SuccessCount);
-            shop.Result.Success = shop.SuccessCount;
             Log($"[{shop.Name}] 上传成功: {product.Title}");
             try { shop.Job.OnProductSucceeded?.Invoke(product); }
             catch (Exception ex) { Log($"[{shop.Name}] 记录上传结果失败: {ex.Message}"); }
             return UploadItemOutcome.Success;
         }
-        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        catch (OperationCanceledException) when (!started && token.IsCancellationRequested)
         {
             return UploadItemOutcome.None;
         }
@@ -317,7 +334,6 @@ public partial class UploadService
             Log($"[{shop.Name}] 今日新增商品数达到上限，停止该店铺上货: {message}");
         }
         Interlocked.Increment(ref shop.FailedCount);
-        shop.Result.Failed = shop.FailedCount;
         view.AppendError(shop.Name, message);
         Report(view, item.Product, shop.Name, 100, "失败: " + message);
         Log($"[{shop.Name}] 上传失败: {item.Product.Title} - {message}");

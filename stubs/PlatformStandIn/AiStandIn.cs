@@ -28,8 +28,10 @@ public sealed class AiStandIn
             return StandInResponse.Json(new JObject { ["error"] = new JObject { ["message"] = "invalid api key" } }, 401);
 
         // Every text and picture URL the user message carries.
-        var text = string.Join(" ", request.Json.SelectTokens("messages[?(@.role == 'user')].content[*]")
-            .Select(part => (string?)part["text"] ?? (string?)part["image_url"]?["url"] ?? ""));
+        var text = string.Join(" ", request.Json.SelectTokens("messages[?(@.role == 'user')].content")
+            .SelectMany(c => c is JArray parts ? parts.ToList() : new List<JToken> { c })
+            .Select(part => part is JValue v ? (string?)v ?? ""
+                : (string?)part["text"] ?? (string?)part["image_url"]?["url"] ?? ""));
         var brand = BrandWords.FirstOrDefault(w => text.Contains(w, StringComparison.OrdinalIgnoreCase));
         var reply = new JObject { ["has_brand"] = brand != null, ["brand"] = brand ?? "" };
         return StandInResponse.Json(new JObject

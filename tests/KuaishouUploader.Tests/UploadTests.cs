@@ -147,31 +147,33 @@ public class UploadTests : TestEnvironment
 
         var result = await _upload.StartMultiShopUploadAsync(new() { job }, 0);
 
-        Assert.Equal(failOpen ? 1 : 0, result.TotalSuccess);
+        // Blocked for want of an answer is a failure the next run retries, not a brand skip.
+        Assert.Equal((failOpen ? 1 : 0, failOpen ? 0 : 1), (result.TotalSuccess, result.TotalFailed));
         Assert.Contains(failOpen ? "已放行" : "已拦截", job.Products[0].BrandCheckResult);
         Assert.Null(brand.GetRecord(job.Products[0]));
     }
 
     [Fact]
-    public async Task Precheck_checks_the_list_in_the_background()
+    public async Task Precheck_asks_zhipu_in_the_background()
     {
         _ai.ValidKeys.Add("good-key");
-        _ai.BrandWords.Add("img/logo");
+        _ai.BrandWords.Add("耐克");
         var brand = new BrandCheckService();
         var products = new List<Product>
         {
-            new() { SourceId = "1", Title = "水杯", Images = new() { "https://img/a.jpg", "https://img/logo.jpg" } },
+            new() { SourceId = "1", Title = "耐克 水杯", Images = new() { "https://img/a.jpg" } },
             new() { SourceId = "2", Title = "毛巾" }
         };
         var done = new TaskCompletionSource();
         int count = 0;
         brand.ProductChecked += (_, _) => { if (Interlocked.Increment(ref count) == 2) done.TrySetResult(); };
 
-        brand.StartPrecheck(products, BrandSettings());
+        brand.StartPrecheck(products, new UploadSettings { BrandCheckEnabled = true, ZhipuApiKeys = "good-key", BrandCheckModel = "glm-4-flash" });
         await done.Task.WaitAsync(TimeSpan.FromSeconds(20));
         brand.StopPrecheck();
 
         Assert.True(brand.HasFailed(products[0]));
         Assert.False(brand.HasFailed(products[1]));
+        Assert.All(Server.Received, r => Assert.Equal("open.bigmodel.cn", r.Host));
     }
 }
