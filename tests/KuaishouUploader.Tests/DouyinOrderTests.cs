@@ -82,9 +82,9 @@ public class DouyinOrderTests : TestEnvironment
         settings.SetActiveProductsFile(SourceLibraryService.FileOf(SourcePlatform.Kuaishou, SourceLibraryService.ActiveId(SourcePlatform.Kuaishou)));
         settings.SaveProductList(new List<Product>
         {
-            new() { Title = "不锈钢保温杯", SourceId = "600000002", ProductId = "a" },
-            new() { Title = "纯棉宽松短袖T恤 男款", SourceId = "600000003", ProductId = "b" },
-            new() { Title = "纯棉短袖", SourceUrl = "https://detail.1688.com/offer/600000004.html", ProductId = "c" }
+            new() { Price = 10, FilePath = "src.json", Title = "不锈钢保温杯", SourceId = "600000002", ProductId = "a" },
+            new() { Price = 10, FilePath = "src.json", Title = "纯棉宽松短袖T恤 男款", SourceId = "600000003", ProductId = "b" },
+            new() { Price = 10, FilePath = "src.json", Title = "纯棉短袖", SourceUrl = "https://detail.1688.com/offer/600000004.html", ProductId = "c" }
         });
         settings.FlushProductList();
 
