@@ -1,16 +1,6 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
+/// <summary>The status filter of the product list; the values follow CmbStatus (全部 / 售卖中 / 已下架).</summary>
 public enum DyProductStatusKind
 {
     All, OnSale, OffShelf

@@ -1,0 +1,139 @@
+using System.Diagnostics;
+using KuaishouUploader.Models;
+using KuaishouUploader.Services;
+using PlatformStandIn;
+using Xunit;
+
+namespace KuaishouUploader.Tests;
+
+public class DouyinTests : TestEnvironment
+{
+    private readonly DouyinStandIn _dy;
+
+    public DouyinTests()
+    {
+        _dy = new DouyinStandIn(Server) { Token = "tok123" };
+        UserDataService.Configure(new AuthSession { Username = "dy" });
+    }
+
+    /// <summary>A shop login as the login window saves it: cookies plus the token file beside them.</summary>
+    private static string ShopLogin(string shop, bool loggedIn = true)
+    {
+        var dir = UserDataService.Current.DouyinCookieDir;
+        File.WriteAllText(Path.Combine(dir, shop + ".token.json"), "{\"token\":\"tok123\"}");
+        var path = Path.Combine(dir, shop + ".storage.json");
+        File.WriteAllText(path, $"{{\"cookies\":[{{\"name\":\"{(loggedIn ? "sessionid" : "ttwid")}\",\"value\":\"s\",\"domain\":\".jinritemai.com\"}}]}}");
+        return path;
+    }
+
+    private static string JstLogin()
+    {
+        var path = Path.Combine(UserDataService.Current.JstCookieDir, "jst.storage.json");
+        File.WriteAllText(path, "{\"cookies\":[{\"name\":\"u_sso_token\",\"value\":\"j\",\"domain\":\".scm121.com\"}]}");
+        return path;
+    }
+
+    [Fact]
+    public void Group_markup_is_saved_reloaded_and_priced_as_the_preview()
+    {
+        Assert.True(DouyinShopGroupService.Add("女鞋", 1.5m, 6m, 0.8m));
+
+        var group = DouyinShopGroupService.Find(DouyinShopGroupService.Load(), "女鞋")!;
+        Assert.Equal("x1.50 +6 · 8折", group.PriceText);
+        DyPricePreview.Configure(group.PriceMultiply, group.PriceAdd, group.PriceDiscount, true, "店A");
+        // 40 × 1.5 + 6 = 66 sold; listed at 66 ÷ 0.8 = 82.50, tail → 82.99.
+        Assert.Equal((82.99m, 66m), DyPricePreview.Calc(40m)!.Value);
+    }
+
+    [Fact]
+    public async Task Templates_are_listed_read_through_JST_when_the_login_expired_and_created()
+    {
+        _dy.Templates.Add(new DouyinStandIn.Template { Id = "11", Name = "包邮" });
+        _dy.Regions["36"] = ("江西省", new Dictionary<string, string> { ["360200"] = "景德镇市" });
+        var cookie = ShopLogin("店A");
+
+        var listed = await DouyinFreightTemplateService.FetchAsync(cookie);
+        Assert.Equal(new[] { "包邮（11）" }, listed.Templates.Select(t => t.DisplayText));
+
+        var expired = await DouyinFreightTemplateService.FetchAsync(ShopLogin("店B", loggedIn: false));
+        Assert.False(expired.Ok);
+        Assert.Equal("登录已失效，请重新登录", expired.Error);
+        var viaJst = await DouyinFreightTemplateService.FetchViaJstAsync(JstLogin(), "jst-1", default);
+        Assert.Equal("11", viaJst.Templates.Single().Id);
+
+        var regions = await DouyinFreightTemplateService.FetchRegionsAsync("jst-1", default);
+        var city = regions.Provinces.Single().Children.Single();
+        var options = new DouyinFreightTemplateService.CreateOptions
+        {
+            Name = "包邮+新疆西藏加价", DefaultStartNum = 1, DefaultStartAmount = "0", DefaultStepNum = 1, DefaultStepAmount = "0",
+            RemoteProvinceCodes = { "65", "54" }, RemoteStartNum = 1, RemoteStartAmount = "20", RemoteStepNum = 1, RemoteStepAmount = "10",
+            ProvinceCode = "36", CityCode = city.Code
+        };
+        var created = await DouyinFreightTemplateService.CreateAsync(cookie, options, default);
+        Assert.True(created.Ok, created.Error);
+        var after = await DouyinFreightTemplateService.FetchAsync(cookie);
+        Assert.Contains(after.Templates, t => t.Id == created.TemplateId && t.Name == "包邮+新疆西藏加价");
+        Assert.Equal("360200", (string?)_dy.Templates[^1].Body["template"]!["product_city"]);
+        Assert.Equal("20", (string?)_dy.Templates[^1].Body["columns"]![1]!["first_num_price"]);
+
+        var again = await DouyinFreightTemplateService.CreateAsync(cookie, options, default);
+        Assert.Equal("模板名称已存在", again.Error);
+    }
+
+    [Fact]
+    public async Task Upload_publishes_with_templates_and_marked_price_skips_live_titles_and_stops_at_the_daily_limit()
+    {
+        var cookie = ShopLogin("店A");
+        _dy.Products.Add(new DouyinStandIn.Item { Id = "1", Name = "【新】保温杯 500ml" });
+        _dy.DailyLimit["jst-1"] = 3;
+        _dy.LicenceWords.Add("饼干");
+        var certImage = Path.Combine(DataHome, "licence.png");
+        File.WriteAllBytes(certImage, new byte[] { 1, 2, 3 });
+        var service = new DouyinUploadService { TitlePrefix = "【新】" };
+        service.SaveCertCredentials(new() { new DouyinCertCredential { CertType = "食品经营许可证", CertNumber = "JY1", ImagePath = certImage } });
+        var shop = new DouyinShop { ShopId = "jst-1", ShopName = "店A", CookieFilePath = cookie, PriceMultiply = 1.5m, PriceAdd = 6m, PriceDiscount = 1m };
+
+        var live = await new DouyinLiveProductService().GetLiveTitlesAsync(cookie, forceRefresh: true);
+        var products = new[] { "保温杯500ml", "饼干礼盒", "不锈钢饭盒", "陶瓷碗", "竹筷子", "木勺" }
+            .Select((t, i) => new Product { Title = t, Price = 10m + i, Images = { "a.jpg" } }).ToList();
+        var toUpload = products.Where(p => !DouyinLiveProductService.IsTitleLive(p.Title, live)).ToList();
+        Assert.Equal(5, toUpload.Count);
+
+        var ids = new List<string>();
+        service.ResetCounters();
+        var result = await service.StartMultiShopUploadAsync(new()
+        {
+            new()
+            {
+                Shop = shop, Products = toUpload, CookieFilePath = JstLogin(), AccountKey = "jst", Concurrency = 1,
+                CostTemplateId = "11", LimitCostTemplateId = "12", OnProductSucceeded = (_, id, _) => ids.Add(id)
+            }
+        });
+
+        Assert.Equal((3, 1, true), (result.TotalSuccess, result.TotalFailed, result.PerShop.Single().DailyLimitReached));
+        Assert.True(service.IsDyDailyLimitReached);
+        Assert.Equal(toUpload.Take(3).Select(p => p.DouyinProductId), ids);
+        Assert.Equal(("失败", "已取消"), (toUpload[3].Status, toUpload[4].Status));
+        var biscuits = _dy.Published[0];
+        Assert.Equal("【新】饼干礼盒", (string?)biscuits["title"]);
+        Assert.Equal(22.5m, (decimal)biscuits["price"]!);
+        Assert.Equal(("11", "12"), ((string?)biscuits["costTemplateId"], (string?)biscuits["limitCostTemplateId"]));
+        Assert.Equal("JY1", (string?)biscuits["qualifications"]![0]!["number"]);
+        Assert.Null(_dy.Published[1]["qualifications"]);
+    }
+
+    [Fact]
+    public void Verify_script_writes_each_offer_price_and_a_blank_for_a_page_without_one()
+    {
+        _dy.OfferPrices["111"] = "12.50";
+        _dy.OfferPrices["222"] = null;
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(Path.Combine(dir.FullName, "tools", "_p1688_verify.js"))) dir = dir.Parent!;
+        var csv = Path.Combine(DataHome, "verify.csv");
+
+        var psi = new ProcessStartInfo(NodeResolver.Resolve()!) { ArgumentList = { Path.Combine(dir.FullName, "tools", "_p1688_verify.js"), "111,222", csv } };
+        using (var node = Process.Start(psi)!) Assert.True(node.WaitForExit(60000));
+
+        Assert.Equal(new[] { "offerId,price", "111,12.50", "222," }, File.ReadAllLines(csv));
+    }
+}
