@@ -1,17 +1,7 @@
-using System;
-using System.Collections.Generic;
-using System.Collections.ObjectModel;
-using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
-using Newtonsoft.Json.Linq;
-using CommunityToolkit.Mvvm.ComponentModel;
-using KuaishouUploader.Models;
-using KuaishouUploader.Services;
-
 namespace KuaishouUploader.Services;
 
-public partial class MaterialScanResult
+/// <summary>A scan of a Douyin shop's material space, as the cleanup window shows it and the report file keeps it.</summary>
+public class MaterialScanResult
 {
     public int Products { get; set; }
     public double UsedGb { get; set; }
@@ -24,8 +14,10 @@ public partial class MaterialScanResult
     public double OrphanMb { get; set; }
     public int Duplicate { get; set; }
     public double DuplicateMb { get; set; }
+    /// <summary>How many of the candidates the scan's scope and age let the cleanup move.</summary>
     public int Eligible { get; set; }
     public double EligibleMb { get; set; }
+    /// <summary>The eligible items.</summary>
     public List<MaterialCleanItem> Items { get; set; } = new();
     public string ReportPath { get; set; } = "";
 }

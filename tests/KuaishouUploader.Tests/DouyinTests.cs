@@ -136,4 +136,76 @@ public class DouyinTests : TestEnvironment
 
         Assert.Equal(new[] { "offerId,price", "111,12.50", "222," }, File.ReadAllLines(csv));
     }
+
+    [Fact]
+    public async Task Product_list_is_read_over_two_pages_with_status_keyword_price_and_date_filters()
+    {
+        var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        for (var i = 0; i < 130; i++)
+            _dy.Products.Add(new DouyinStandIn.Item { Id = $"p{i}", Name = (i % 2 == 0 ? "保温杯" : "饭盒") + i, PriceFen = i * 100, OnSale = i % 5 != 0, CreateTime = now - i * 86400L });
+        var query = new DouyinProductAdminService.ListQuery
+        {
+            Status = DyProductStatusKind.OnSale, Keyword = "保温杯", PriceMin = 10m, PriceMax = 100m,
+            CreateFrom = DateTime.Today.AddDays(-40), MaxPages = 0
+        };
+
+        var list = await DouyinProductAdminService.FetchAsync(ShopLogin("店A"), query, null);
+
+        Assert.True(list.Ok, list.Error);
+        Assert.Equal(52, list.ServerTotal);
+        Assert.Equal(2, Server.Received.Count(r => r.Path == "/product/tproduct/list"));
+        Assert.Equal(Enumerable.Range(10, 31).Where(i => i % 2 == 0 && i % 10 != 0).Select(i => $"p{i}"), list.Rows.Select(r => r.ProductId));
+        Assert.All(list.Rows, r => Assert.Equal("售卖中", r.StatusText));
+    }
+
+    [Fact]
+    public async Task Template_map_then_a_bind_where_one_product_is_refused_shows_the_bound_one()
+    {
+        var cookie = ShopLogin("店A");
+        _dy.Templates.AddRange(new[] { new DouyinStandIn.Template { Id = "11", Name = "包邮" }, new DouyinStandIn.Template { Id = "12", Name = "偏远加价" } });
+        _dy.Products.AddRange(new[] { new DouyinStandIn.Item { Id = "a", TemplateId = "11" }, new DouyinStandIn.Item { Id = "b", TemplateId = "11" }, new DouyinStandIn.Item { Id = "c" } });
+        _dy.BindRefused.Add("b");
+
+        var before = await DouyinProductAdminService.FetchTemplateMapAsync(cookie, null, null);
+        Assert.Equal(("11", "包邮"), before.Map["a"]);
+        Assert.Equal("", before.Map["c"].Id);
+
+        var bind = await DouyinProductAdminService.BindTemplateAsync(cookie, new() { "a", "b" }, "12", null);
+        Assert.True(bind.Ok, bind.Error);
+        Assert.Equal(new[] { "a" }, bind.SuccessIds);
+        Assert.Equal("商品审核中，暂不可编辑", bind.Failures["b"]);
+
+        var after = await DouyinProductAdminService.FetchTemplateMapAsync(cookie, new[] { "a", "b" }, null);
+        Assert.Equal(new[] { ("12", "偏远加价"), ("11", "包邮") }, new[] { after.Map["a"], after.Map["b"] });
+        Assert.False((await DouyinProductAdminService.BindTemplateAsync(ShopLogin("店B", loggedIn: false), new() { "a" }, "12", null)).Ok);
+    }
+
+    [Fact]
+    public async Task Material_scan_finds_the_orphan_and_the_duplicate_reloads_then_recycles_and_purges()
+    {
+        var cookie = ShopLogin("店A");
+        var old = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 40 * 86400L;
+        _dy.Products.Add(new DouyinStandIn.Item { Id = "p1", Images = { "https://p3.douyinpic.com/a.jpg?x=1" } });
+        _dy.Materials.AddRange(new[]
+        {
+            new DouyinStandIn.Material { Id = "m1", Url = "https://p3.douyinpic.com/a.jpg", Md5 = "x", Size = 2 << 20, CreateTime = old },
+            new DouyinStandIn.Material { Id = "m2", Url = "https://p3.douyinpic.com/b.jpg", Md5 = "y", Size = 1 << 20, CreateTime = old },
+            new DouyinStandIn.Material { Id = "m3", Url = "https://p3.douyinpic.com/c.jpg", Md5 = "x", Size = 2 << 20, CreateTime = old },
+            new DouyinStandIn.Material { Id = "m4", Url = "https://p3.douyinpic.com/d.jpg", Md5 = "z", Size = 1 << 20, CreateTime = old + 39 * 86400L }
+        });
+        var service = new DouyinMaterialService();
+
+        var scan = await service.ScanAsync(cookie, "all", 30, refresh: true, default);
+        Assert.Equal((2, 1, 2, 3.0), (scan!.Orphan, scan.Duplicate, scan.Eligible, scan.EligibleMb));
+        Assert.Equal(new[] { "m2", "m3" }, scan.Items.Select(i => i.MaterialId).Order());
+        var reloaded = service.LoadReport(DouyinMaterialService.ReportPathFor(cookie))!;
+        Assert.Equal(scan.Items.Select(i => i.MaterialId), reloaded.Items.Select(i => i.MaterialId));
+
+        Assert.True(await service.ApplyAsync(cookie, "recycle", "all", 30, 0, default), service.LastError);
+        Assert.Equal(new[] { "m2", "m3" }, _dy.Materials.Where(m => m.InBin).Select(m => m.Id));
+        Assert.Equal(new[] { "m4" }, (await service.ScanAsync(cookie, "all", 0, refresh: true, default))!.Items.Select(i => i.MaterialId));
+
+        Assert.True(await service.ApplyAsync(cookie, "purge-bin", "all", 0, 0, default), service.LastError);
+        Assert.Equal(new[] { "m1", "m4" }, _dy.Materials.Select(m => m.Id));
+    }
 }
