@@ -16,6 +16,13 @@ public class DouyinTests : TestEnvironment
         UserDataService.Configure(new AuthSession { Username = "dy" });
     }
 
+    // The preview is one static setting; other tests expect it unchanged.
+    public override void Dispose()
+    {
+        DyPricePreview.Configure(1m, 0m, 1m, false, "");
+        base.Dispose();
+    }
+
     /// <summary>A shop login as the login window saves it: cookies plus the token file beside them.</summary>
     private static string ShopLogin(string shop, bool loggedIn = true)
     {
