@@ -37,6 +37,7 @@ public partial class MainWindow
         _douyinUploadService.ProgressChanged += OnDyUploadProgress;
         _douyinUploadService.ProductProgressChanged += OnDyProductProgressChanged;
         _douyinUploadService.ProductProgressTextChanged += OnDyProductProgressTextChanged;
+        _douyinUploadService.LogMessage += OnLogMessage;
 
         RefreshDyShopList();
         // The page switch starts from the saved per-shop setting: on when the ticked shops (or,

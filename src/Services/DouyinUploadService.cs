@@ -135,6 +135,8 @@ public class DouyinUploadService
             Report(view, product, shop.Name, 100, "上传成功");
             lock (shop) shop.Result.Success++;
             Log($"[{shop.Name}] 上传成功: {product.Title}（商品ID {productId}）");
+            // Kept so that a Douyin order of this product later finds its 1688 source (抖音拍单).
+            DouyinOrderService.RecordProductOffer(productId, product.SourceUrlText);
             try { shop.Job.OnProductSucceeded?.Invoke(product, productId, spuId); }
             catch (Exception ex) { Log($"[{shop.Name}] 记录上传结果失败: {ex.Message}"); }
             return UploadItemOutcome.Success;

@@ -105,6 +105,7 @@ public class DouyinTests : TestEnvironment
             .Select((t, i) => new Product { Title = t, Price = 10m + i, Images = { "a.jpg" } }).ToList();
         var toUpload = products.Where(p => !DouyinLiveProductService.IsTitleLive(p.Title, live)).ToList();
         Assert.Equal(5, toUpload.Count);
+        toUpload[0].SourceId = "600000009";
 
         var ids = new List<string>();
         service.ResetCounters();
@@ -120,6 +121,7 @@ public class DouyinTests : TestEnvironment
         Assert.Equal((3, 1, true), (result.TotalSuccess, result.TotalFailed, result.PerShop.Single().DailyLimitReached));
         Assert.True(service.IsDyDailyLimitReached);
         Assert.Equal(toUpload.Take(3).Select(p => p.DouyinProductId), ids);
+        Assert.Equal("600000009", new DouyinOrderService().LoadDouyinProductOfferMap()[ids[0]]);
         Assert.Equal(("失败", "已取消"), (toUpload[3].Status, toUpload[4].Status));
         var biscuits = _dy.Published[0];
         Assert.Equal("【新】饼干礼盒", (string?)biscuits["title"]);
