@@ -226,6 +226,8 @@ namespace KuaishouUploader
                 }
 
                 MessageBox.Show($"需要更新 {plan.NeededFiles.Count} 个差异文件，程序将关闭并自动完成覆盖更新。", "准备更新", MessageBoxButton.OK, MessageBoxImage.Information);
+                // The update ends the process with Environment.Exit, so Closing never runs: save now.
+                MainWindow_Closing(this, new CancelEventArgs());
                 _updateService.ApplyIncrementalUpdateAndExit(plan);
             }
             catch (Exception ex)
@@ -426,6 +428,9 @@ namespace KuaishouUploader
             var total = _accountService.Shops.Count;
             var online = _accountService.Shops.Count(s => s.IsOnline);
             ShopStatusSummary.Text = $"店铺: {total} 个，{online} 个在线";
+            // The order pages list the same plain shop list, which raises no change of its own.
+            OrderShopCombo.Items.Refresh();
+            MotionShippingShopCombo.Items.Refresh();
         }
 
         private void MarkKuaishouShopJstAccount()

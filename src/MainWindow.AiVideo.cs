@@ -126,11 +126,14 @@ public partial class MainWindow
                 if (shop == null)
                 {
                     failed++;
+                    product.Status = "未找到店铺";
                     messages.Add($"{shopName} {product.ItemId}: 未找到店铺");
                 }
                 else
                 {
                     var (ok, message) = await _aiVideoService.CreateAiVideoAsync(shop, product, autoPublish, ct);
+                    // The row shows this run's outcome in place of what the query said.
+                    product.Status = message;
                     if (ok)
                     {
                         success++;

@@ -208,8 +208,13 @@ public partial class MainWindow
     {
         var coupon = FRow(
             FCheck(nameof(CouponItem.IsSelected), null),
-            FText(nameof(CouponItem.CouponId)),
-            FText(nameof(CouponItem.CanEnd), converter: new BoolText("进行中", "非进行中"), gray: true));
+            FText(nameof(CouponItem.CouponName), minWidth: 140),
+            FText(nameof(CouponItem.RuleText), minWidth: 100),
+            FText(nameof(CouponItem.StatusText)),
+            FText(nameof(CouponItem.Stock), "发行 {0}"),
+            FText(nameof(CouponItem.ReceivedCount), "已领 {0}"),
+            FText(nameof(CouponItem.ValidText), gray: true),
+            FText(nameof(CouponItem.CouponId), gray: true));
         return Tpl(FColumn(
             FRow(FText(nameof(CouponShopGroup.ShopName), bold: true), FText(nameof(CouponShopGroup.Summary), gray: true)),
             FItems(nameof(CouponShopGroup.Coupons), Tpl(coupon))));
@@ -226,13 +231,13 @@ public partial class MainWindow
             FText(nameof(KuaishouProductItem.Title), minWidth: 300),
             FText(nameof(KuaishouProductItem.ItemId), gray: true),
             FText(nameof(KuaishouProductItem.PriceText)),
+            FText(nameof(KuaishouProductItem.Stock), "库存 {0}"),
             FText(nameof(KuaishouProductItem.CreateTime), gray: true),
             FText(nameof(KuaishouProductItem.IsOnSale), converter: new BoolText("在售", "未在售")),
             imageLink,
             FText(nameof(KuaishouProductItem.Message), gray: true));
-        // The group type carries only its products; the header reads the shop from the first one.
         return Tpl(FColumn(
-            FRow(FText("Products[0].ShopName", bold: true), FText("Products.Count", "({0} 个)", gray: true)),
+            FRow(FText(nameof(KuaishouProductShopGroup.ShopName), bold: true), FText(nameof(KuaishouProductShopGroup.Summary), gray: true)),
             FItems(nameof(KuaishouProductShopGroup.Products), Tpl(product))));
     }
 
@@ -240,7 +245,10 @@ public partial class MainWindow
     {
         var product = FRow(
             FCheck(nameof(KuaishouAiVideoProductItem.IsSelected), null),
-            FText(nameof(KuaishouAiVideoProductItem.ItemId)));
+            FText(nameof(KuaishouAiVideoProductItem.Title), minWidth: 300),
+            FText(nameof(KuaishouAiVideoProductItem.ItemId), gray: true),
+            FText(nameof(KuaishouAiVideoProductItem.PriceText)),
+            FText(nameof(KuaishouAiVideoProductItem.Status)));
         return Tpl(FColumn(
             FRow(FText(nameof(KuaishouAiVideoShopGroup.ShopName), bold: true), FText(nameof(KuaishouAiVideoShopGroup.Summary), gray: true)),
             FItems(nameof(KuaishouAiVideoShopGroup.Products), Tpl(product))));

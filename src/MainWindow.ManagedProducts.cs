@@ -54,7 +54,12 @@ public partial class MainWindow
                     foreach (var product in products)
                         if (string.IsNullOrWhiteSpace(product.ShopName)) product.ShopName = shop.ShopName;
                     if (products.Count > 0)
-                        groups.Add(new KuaishouProductShopGroup { Products = products });
+                        groups.Add(new KuaishouProductShopGroup
+                        {
+                            ShopName = shop.ShopName,
+                            Summary = message == "查询成功" ? $"({products.Count}/{total} 个)" : $"({products.Count} 个，查询中断: {message})",
+                            Products = products
+                        });
                     totalProducts += products.Count;
                     messages.Add(ok ? $"{shop.ShopName}: {products.Count}/{total} 个" : $"{shop.ShopName}: 查询失败 {message}");
                     if (ok)
