@@ -463,6 +463,8 @@ namespace KuaishouUploader
             foreach (var account in _jstService.Accounts)
                 account.SetShopDisplayChannel(isDouyin);
 
+            // Accounts is a plain list kept as one instance, so the list is rebound to show adds and removals.
+            JstAccountList.ItemsSource = null;
             JstAccountList.ItemsSource = _jstService.Accounts;
 
             var total = _jstService.Accounts.Count;

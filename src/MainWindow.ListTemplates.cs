@@ -186,6 +186,8 @@ public partial class MainWindow
         SellerOrdersGrid.Columns.Add(CheckColumn(nameof(SellerOrderItem.IsSelected), null));
         SellerOrdersGrid.Columns.Add(TextColumn("订单号", nameof(SellerOrderItem.OrderId)));
         SellerOrdersGrid.Columns.Add(TextColumn("商品", nameof(SellerOrderItem.ProductSummary), 280));
+        SellerOrdersGrid.Columns.Add(TextColumn("数量", nameof(SellerOrderItem.Quantity)));
+        SellerOrdersGrid.Columns.Add(TextColumn("收件人", nameof(SellerOrderItem.Receiver)));
         SellerOrdersGrid.Columns.Add(TextColumn("收货地址", nameof(SellerOrderItem.Address), 280));
         SellerOrdersGrid.Columns.Add(TextColumn("下单时间", nameof(SellerOrderItem.CreateTime), format: "{0:yyyy-MM-dd HH:mm}"));
 

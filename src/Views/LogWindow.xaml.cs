@@ -136,6 +136,8 @@ public partial class LogWindow : Window
         // The log service is a long-lived singleton, so unsubscribing stops it from keeping this
         // closed window alive and calling into it.
         _logService.Logs.CollectionChanged -= Logs_CollectionChanged;
+        // The filter sits on the shared default view, which the main window's log lists also show.
+        if (_filteredView != null) _filteredView.Filter = null;
         base.OnClosed(e);
     }
 }
