@@ -270,9 +270,12 @@ public partial class MainWindow : Window
         // selected orders. The hint and the dialog still show the message from the number lookup.
         if (companies.Count == 0)
         {
+            // The shipping grid ticks address groups, so their orders count as selected too.
             var selectedOrderIds = _motionShippingOrders
                 .Where(o => o.IsSelected)
+                .Concat(_motionShippingGroups.Where(g => g.IsSelected).SelectMany(g => g.Orders))
                 .Select(o => o.OrderId)
+                .Distinct()
                 .ToList();
             if (selectedOrderIds.Count > 0)
             {

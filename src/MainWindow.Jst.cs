@@ -321,6 +321,8 @@ public partial class MainWindow
     {
         StatusBarText.Text = "正在刷新状态...";
         await _accountService.LoadShopsAsync();
+        // LoadShopsAsync builds new Shop objects, so today's counts are read again as ShopRefresh_Click does.
+        RefreshShopTodayCounts(_settingsService.LoadUploadedRecord());
         RefreshShopTree();
         StatusBarText.Text = "状态已刷新";
     }
