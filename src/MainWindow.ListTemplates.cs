@@ -261,13 +261,15 @@ public partial class MainWindow
     private static GridView BuildLogGridView()
     {
         var view = new GridView();
-        view.Columns.Add(new GridViewColumn { Header = "级别", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.Level)), Width = 70 });
+        view.Columns.Add(new GridViewColumn { Header = "时间", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.TimeText)), Width = 80 });
+        view.Columns.Add(new GridViewColumn { Header = "级别", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.LevelText)), Width = 70 });
         view.Columns.Add(new GridViewColumn { Header = "内容", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.Message)), Width = 900 });
         return view;
     }
 
     private static DataTemplate BuildLogLineTemplate() =>
-        Tpl(FRow(FText(nameof(Services.LogEntry.Level), gray: true, minWidth: 60), FText(nameof(Services.LogEntry.Message))));
+        Tpl(FRow(FText(nameof(Services.LogEntry.TimeText), gray: true), FText(nameof(Services.LogEntry.LevelText), gray: true, minWidth: 40),
+            FText(nameof(Services.LogEntry.Message))));
 
     // ---------------- factory helpers ----------------
 
