@@ -186,6 +186,8 @@ public partial class MainWindow
         SellerOrdersGrid.Columns.Add(CheckColumn(nameof(SellerOrderItem.IsSelected), null));
         SellerOrdersGrid.Columns.Add(TextColumn("订单号", nameof(SellerOrderItem.OrderId)));
         SellerOrdersGrid.Columns.Add(TextColumn("商品", nameof(SellerOrderItem.ProductSummary), 280));
+        SellerOrdersGrid.Columns.Add(TextColumn("数量", nameof(SellerOrderItem.Quantity)));
+        SellerOrdersGrid.Columns.Add(TextColumn("收件人", nameof(SellerOrderItem.Receiver)));
         SellerOrdersGrid.Columns.Add(TextColumn("收货地址", nameof(SellerOrderItem.Address), 280));
         SellerOrdersGrid.Columns.Add(TextColumn("下单时间", nameof(SellerOrderItem.CreateTime), format: "{0:yyyy-MM-dd HH:mm}"));
 
@@ -208,8 +210,13 @@ public partial class MainWindow
     {
         var coupon = FRow(
             FCheck(nameof(CouponItem.IsSelected), null),
-            FText(nameof(CouponItem.CouponId)),
-            FText(nameof(CouponItem.CanEnd), converter: new BoolText("进行中", "非进行中"), gray: true));
+            FText(nameof(CouponItem.CouponName), minWidth: 140),
+            FText(nameof(CouponItem.RuleText), minWidth: 100),
+            FText(nameof(CouponItem.StatusText)),
+            FText(nameof(CouponItem.Stock), "发行 {0}"),
+            FText(nameof(CouponItem.ReceivedCount), "已领 {0}"),
+            FText(nameof(CouponItem.ValidText), gray: true),
+            FText(nameof(CouponItem.CouponId), gray: true));
         return Tpl(FColumn(
             FRow(FText(nameof(CouponShopGroup.ShopName), bold: true), FText(nameof(CouponShopGroup.Summary), gray: true)),
             FItems(nameof(CouponShopGroup.Coupons), Tpl(coupon))));
@@ -226,13 +233,13 @@ public partial class MainWindow
             FText(nameof(KuaishouProductItem.Title), minWidth: 300),
             FText(nameof(KuaishouProductItem.ItemId), gray: true),
             FText(nameof(KuaishouProductItem.PriceText)),
+            FText(nameof(KuaishouProductItem.Stock), "库存 {0}"),
             FText(nameof(KuaishouProductItem.CreateTime), gray: true),
             FText(nameof(KuaishouProductItem.IsOnSale), converter: new BoolText("在售", "未在售")),
             imageLink,
             FText(nameof(KuaishouProductItem.Message), gray: true));
-        // The group type carries only its products; the header reads the shop from the first one.
         return Tpl(FColumn(
-            FRow(FText("Products[0].ShopName", bold: true), FText("Products.Count", "({0} 个)", gray: true)),
+            FRow(FText(nameof(KuaishouProductShopGroup.ShopName), bold: true), FText(nameof(KuaishouProductShopGroup.Summary), gray: true)),
             FItems(nameof(KuaishouProductShopGroup.Products), Tpl(product))));
     }
 
@@ -240,7 +247,10 @@ public partial class MainWindow
     {
         var product = FRow(
             FCheck(nameof(KuaishouAiVideoProductItem.IsSelected), null),
-            FText(nameof(KuaishouAiVideoProductItem.ItemId)));
+            FText(nameof(KuaishouAiVideoProductItem.Title), minWidth: 300),
+            FText(nameof(KuaishouAiVideoProductItem.ItemId), gray: true),
+            FText(nameof(KuaishouAiVideoProductItem.PriceText)),
+            FText(nameof(KuaishouAiVideoProductItem.Status)));
         return Tpl(FColumn(
             FRow(FText(nameof(KuaishouAiVideoShopGroup.ShopName), bold: true), FText(nameof(KuaishouAiVideoShopGroup.Summary), gray: true)),
             FItems(nameof(KuaishouAiVideoShopGroup.Products), Tpl(product))));
@@ -251,13 +261,15 @@ public partial class MainWindow
     private static GridView BuildLogGridView()
     {
         var view = new GridView();
-        view.Columns.Add(new GridViewColumn { Header = "级别", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.Level)), Width = 70 });
+        view.Columns.Add(new GridViewColumn { Header = "时间", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.TimeText)), Width = 80 });
+        view.Columns.Add(new GridViewColumn { Header = "级别", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.LevelText)), Width = 70 });
         view.Columns.Add(new GridViewColumn { Header = "内容", DisplayMemberBinding = new Binding(nameof(Services.LogEntry.Message)), Width = 900 });
         return view;
     }
 
     private static DataTemplate BuildLogLineTemplate() =>
-        Tpl(FRow(FText(nameof(Services.LogEntry.Level), gray: true, minWidth: 60), FText(nameof(Services.LogEntry.Message))));
+        Tpl(FRow(FText(nameof(Services.LogEntry.TimeText), gray: true), FText(nameof(Services.LogEntry.LevelText), gray: true, minWidth: 40),
+            FText(nameof(Services.LogEntry.Message))));
 
     // ---------------- factory helpers ----------------
 
