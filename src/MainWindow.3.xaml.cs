@@ -90,7 +90,8 @@ namespace KuaishouUploader
             InitializeData();
             DyManageView.Initialize(() => _dyShops.ToList());
 
-            ProductParser.DebugLog += msg => _logService.Info(msg);
+            Action<string> parserLog = msg => _logService.Info(msg);
+            ProductParser.DebugLog += parserLog;
             _uploadService.ProgressChanged += OnUploadProgress;
             _uploadService.LogMessage += OnLogMessage;
             _uploadService.ProductProgressChanged += OnProductProgressChanged;
@@ -98,6 +99,8 @@ namespace KuaishouUploader
             _brandCheckService.LogMessage += OnLogMessage;
             _brandCheckService.ProductChecked += OnBrandProductChecked;
             _logService.LogAdded += OnLogAdded;
+            // Both sources outlive this window (a log-out opens a new one), so the handlers leave with it.
+            Closed += (_, _) => { ProductParser.DebugLog -= parserLog; _logService.LogAdded -= OnLogAdded; };
             ProductGrid.PreviewMouseLeftButtonDown += ProductGrid_PreviewMouseLeftButtonDown;
             SourceInitialized += (_, _) =>
             {
