@@ -38,6 +38,10 @@ public partial class MainWindow
         _douyinUploadService.ProductProgressChanged += OnDyProductProgressChanged;
         _douyinUploadService.ProductProgressTextChanged += OnDyProductProgressTextChanged;
         _douyinUploadService.LogMessage += OnLogMessage;
+        // The 预估售价 column reads DyPricePreview; ConfigureDyPricePreview sets it from the shops.
+        // The event is static and a logout opens a new window, so it is hooked once.
+        DyPricePreview.Changed -= MainViewModel.Instance.RefreshDouyinPricePreview;
+        DyPricePreview.Changed += MainViewModel.Instance.RefreshDouyinPricePreview;
 
         RefreshDyShopList();
         // The page switch starts from the saved per-shop setting: on when the ticked shops (or,
@@ -48,6 +52,8 @@ public partial class MainWindow
 
     private void RefreshDyShopList()
     {
+        // Clearing the list also clears the order page's shop choice; it is put back below.
+        var orderShop = DyOrderShopCombo.SelectedItem as DouyinShop;
         _dyShops.Clear();
         var seenIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var account in _jstService.Accounts)
@@ -72,8 +78,24 @@ public partial class MainWindow
         DyShopCountLabel.Text = $"{_dyShops.Count} 个，已登录 {_dyShops.Count(s => s.IsOnline)} 个";
         DyShopEmptyHint.Visibility = _dyShops.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         UpdateDySelectionLabel();
+        if (orderShop != null && _dyShops.Contains(orderShop)) DyOrderShopCombo.SelectedItem = orderShop;
         SyncDyOrderShopCombo();
         RefreshJstAccountList();
+        // The product tab keeps its own copy of the list (its Initialize ran before the shops loaded).
+        DyManageView.RefreshShopList();
+    }
+
+    /// <summary>
+    /// The 预估售价 column previews the markup of the shop the upload prices first (the first
+    /// ticked shop, else the first shop), the way DouyinUploadService prices it.
+    /// </summary>
+    private void ConfigureDyPricePreview()
+    {
+        var shop = _dyShops.FirstOrDefault(s => s.IsSelected) ?? _dyShops.FirstOrDefault();
+        decimal multiply = shop?.PriceMultiply ?? 1m, add = shop?.PriceAdd ?? 0m, discount = shop?.PriceDiscount ?? 1m;
+        if (shop != null && multiply <= 0 && DouyinShopGroupService.TryGetSaved(shop.GroupName) is { } group)
+            (multiply, add, discount) = (group.PriceMultiply, group.PriceAdd, group.PriceDiscount);
+        DyPricePreview.Configure(multiply, add, discount, _settingsService.Settings.PriceTail99, shop?.ShopName ?? "");
     }
 
     private void RefreshDyShopGroupViews()
@@ -175,8 +197,10 @@ public partial class MainWindow
             return;
         }
         // One window per shop and page; "dy:" keeps these keys apart from Kuaishou and JST ones.
+        // Each shop gets its own profile (keyed by name, as the product tab's), so two shops'
+        // back offices open side by side never share one session.
         GetOrCreateShopBrowser("dy:" + shop.ShopName + "|" + url, () =>
-            new BrowserWindow(shop.CookieFilePath, url, title + " - " + shop.DisplayText, false, "", false, "")).Show();
+            new BrowserWindow(shop.CookieFilePath, url, title + " - " + shop.DisplayText, false, "", false, shop.ShopName)).Show();
         DyStatusBarText.Text = "已打开" + title + ": " + shop.DisplayText;
     }
 
@@ -309,6 +333,7 @@ public partial class MainWindow
 
         _jstService.SaveConfig();
         RefreshDyShopList();
+        DyManageView.FocusShop(shop);
         DyStatusBarText.Text = "已登录抖店: " + shop.DisplayText
             + (string.IsNullOrWhiteSpace(shop.ShopId) ? "（还没匹配到聚水潭店铺，请在聚水潭账号里点「更新店铺」）" : "");
     }

@@ -335,6 +335,9 @@ public partial class MainWindow : Window
                 account.DouyinShops = account.DouyinShops.Where(d => d.ShopId != shop.ShopId).ToList();
             }
         }
+        // A shop logged in before JST listed it has no id; it is removed as itself.
+        foreach (var account in _jstService.Accounts)
+            account.DouyinShops = account.DouyinShops.Where(d => !ReferenceEquals(d, shop)).ToList();
 
         try
         {
@@ -411,6 +414,7 @@ public partial class MainWindow : Window
 
     private void RefreshDyPriceSummary()
     {
+        ConfigureDyPricePreview();
         // Only the first three groups are summarised, joined by a full-width space. A discount
         // shows as e.g. "÷0.5" and is omitted at 1 or above.
         var parts = DouyinShopGroupService.Load()
