@@ -206,12 +206,16 @@ namespace KuaishouUploader
         private void DyShopSelectAll_Click(object sender, RoutedEventArgs e)
         {
             foreach (var shop in _dyShops) shop.IsSelected = true;
+            // The summary's shop count and the price preview follow the ticked shops.
+            UpdateDySelectionLabel();
             DyStatusBarText.Text = $"已勾选全部 {_dyShops.Count} 个抖店店铺";
         }
 
         private void DyShopInvert_Click(object sender, RoutedEventArgs e)
         {
             foreach (var shop in _dyShops) shop.IsSelected = !shop.IsSelected;
+            // The summary's shop count and the price preview follow the ticked shops.
+            UpdateDySelectionLabel();
             DyStatusBarText.Text = $"抖店店铺已反选：{_dyShops.Count(s => s.IsSelected)} / {_dyShops.Count}";
         }
 
