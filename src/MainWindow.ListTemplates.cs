@@ -137,7 +137,8 @@ public partial class MainWindow
         grid.Columns.Add(TextColumn("#", nameof(Product.RowIndex)));
         grid.Columns.Add(TextColumn("标题", nameof(Product.TitleDisplay), 320));
         grid.Columns.Add(TextColumn("价格", nameof(Product.PriceDisplay)));
-        grid.Columns.Add(TextColumn("预估售价", nameof(Product.EstPriceText)));
+        // The estimate follows the ticked Douyin shop's markup (DyPricePreview), so only the Douyin list shows it.
+        if (douyin) grid.Columns.Add(TextColumn("预估售价", nameof(Product.EstPriceText)));
         grid.Columns.Add(TextColumn("库存", nameof(Product.Stock)));
         grid.Columns.Add(TextColumn("来源", nameof(Product.SourceLabel)));
         grid.Columns.Add(TextColumn("状态", nameof(Product.StatusDisplay)));
