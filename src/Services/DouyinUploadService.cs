@@ -15,8 +15,6 @@ namespace KuaishouUploader.Services;
 public class DouyinUploadService
 {
     private const string PublishUrl = "https://sc.scm121.com/api/douyin/goods/publish";
-    private const int MaxDropPerEnd = 5;
-    private const int MinImagesKept = 1;
     // DyPricePreview is one static configuration; pricing borrows it for one shop at a time.
     private static readonly object PreviewGate = new();
 
@@ -119,13 +117,13 @@ public class DouyinUploadService
             var answer = await PlatformHttp.PostJsonAsync(client, PublishUrl, goods).ConfigureAwait(false);
             // A category that needs a licence is refused without one; the saved certificates are
             // then sent with this product only.
-            if (!Succeeded(answer) && NeedsLicence(Message(answer, "")) && certs.Count > 0)
+            if (!UploadService.Succeeded(answer) && NeedsLicence(UploadService.Message(answer, "")) && certs.Count > 0)
             {
                 Report(view, product, shop.Name, 60, "该类目需要资质，附上证件重试...");
                 goods["qualifications"] = Qualifications(certs);
                 answer = await PlatformHttp.PostJsonAsync(client, PublishUrl, goods).ConfigureAwait(false);
             }
-            if (!Succeeded(answer)) return Fail(view, item, Message(answer, "发布到抖店失败"));
+            if (!UploadService.Succeeded(answer)) return Fail(view, item, UploadService.Message(answer, "发布到抖店失败"));
 
             var productId = answer["data"]?["productId"]?.ToString() ?? "";
             var spuId = answer["data"]?["spuId"]?.ToString() ?? "";
@@ -152,7 +150,7 @@ public class DouyinUploadService
     {
         var job = shop.Job;
         var price = shop.Prices.GetValueOrDefault(product);
-        var main = CutImages(product.Images, DropMainFirst, DropMainLast);
+        var main = UploadService.CutImages(product.Images, DropMainFirst, DropMainLast);
         var goods = new JObject
         {
             ["shopId"] = job.Shop.ShopId,
@@ -164,7 +162,7 @@ public class DouyinUploadService
             ["salePrice"] = price.Sale,
             ["stock"] = product.Stock,
             ["mainImages"] = new JArray(main),
-            ["detailImages"] = new JArray(CutImages(product.DetailImages, DropDetailFirst, DropDetailLast)),
+            ["detailImages"] = new JArray(UploadService.CutImages(product.DetailImages, DropDetailFirst, DropDetailLast)),
             ["threeFourMainImages"] = new JArray(EnableThreeFourMainImage ? main : new List<string>()),
             ["licenseLookup"] = job.Shop.LicenseLookupEnabled,
             ["sourceUrl"] = product.SourceUrlText
@@ -227,24 +225,10 @@ public class DouyinUploadService
         }
     }
 
-    /// <summary>
-    /// Drops the first/last pictures, each end at most MaxDropPerEnd, while keeping MinImagesKept.
-    /// </summary>
-    private static List<string> CutImages(List<string>? images, int first, int last)
-    {
-        var list = (images ?? new()).Where(u => !string.IsNullOrWhiteSpace(u)).ToList();
-        first = Math.Clamp(first, 0, MaxDropPerEnd);
-        last = Math.Clamp(last, 0, MaxDropPerEnd);
-        var removable = Math.Max(0, list.Count - MinImagesKept);
-        first = Math.Min(first, removable);
-        last = Math.Min(last, removable - first);
-        return list.Skip(first).Take(list.Count - first - last).ToList();
-    }
-
     private UploadItemOutcome Fail(MultiShopProductView view, WorkItem item, string message)
     {
         var shop = item.Shop;
-        if (IsDailyLimit(message))
+        if (UploadService.IsDailyLimit(message))
         {
             shop.LimitReached = true;
             shop.Result.DailyLimitReached = true;
@@ -258,21 +242,8 @@ public class DouyinUploadService
         return UploadItemOutcome.Failed;
     }
 
-    private static bool IsDailyLimit(string message) =>
-        message.Contains("上限", StringComparison.Ordinal)
-        && (message.Contains("今日", StringComparison.Ordinal) || message.Contains("当日", StringComparison.Ordinal)
-            || message.Contains("每日", StringComparison.Ordinal));
-
     private static bool NeedsLicence(string message) =>
         message.Contains("资质", StringComparison.Ordinal) || message.Contains("许可证", StringComparison.Ordinal);
-
-    private static bool Succeeded(JObject answer) => answer.Value<bool?>("success") == true;
-
-    private static string Message(JObject answer, string fallback)
-    {
-        var msg = (string?)answer["message"] ?? (string?)answer["msg"];
-        return string.IsNullOrWhiteSpace(msg) ? fallback : msg!;
-    }
 
     private void Report(MultiShopProductView view, Product product, string shopName, int percent, string text)
     {
@@ -355,20 +326,5 @@ public class DouyinUploadService
         public string LimitCostTemplateId { get; set; } = "";
         /// <summary>(product, new Douyin product id, JST spu id).</summary>
         public Action<Product, string, string>? OnProductSucceeded { get; set; }
-    }
-
-    public class ShopUploadResult
-    {
-        public string ShopName { get; set; } = "";
-        public int Success { get; set; }
-        public int Failed { get; set; }
-        public bool DailyLimitReached { get; set; }
-    }
-
-    public class MultiShopUploadResult
-    {
-        public int TotalSuccess { get; set; }
-        public int TotalFailed { get; set; }
-        public List<ShopUploadResult> PerShop { get; set; } = new();
     }
 }

@@ -312,7 +312,7 @@ public partial class UploadService
     /// Drops the first/last pictures, each end at most MaxDropPerEnd, while keeping MinImagesKept:
     /// 3 pictures with first 1 and last 5 keep only the second.
     /// </summary>
-    private static List<string> CutImages(List<string>? images, int first, int last)
+    internal static List<string> CutImages(List<string>? images, int first, int last)
     {
         var list = (images ?? new()).Where(u => !string.IsNullOrWhiteSpace(u)).ToList();
         first = Math.Clamp(first, 0, MaxDropPerEnd);
@@ -340,14 +340,14 @@ public partial class UploadService
         return UploadItemOutcome.Failed;
     }
 
-    private static bool IsDailyLimit(string message) =>
+    internal static bool IsDailyLimit(string message) =>
         message.Contains("上限", StringComparison.Ordinal)
         && (message.Contains("今日", StringComparison.Ordinal) || message.Contains("当日", StringComparison.Ordinal)
             || message.Contains("每日", StringComparison.Ordinal));
 
-    private static bool Succeeded(JObject answer) => answer.Value<bool?>("success") == true;
+    internal static bool Succeeded(JObject answer) => answer.Value<bool?>("success") == true;
 
-    private static string Message(JObject answer, string fallback)
+    internal static string Message(JObject answer, string fallback)
     {
         var msg = (string?)answer["message"] ?? (string?)answer["msg"];
         return string.IsNullOrWhiteSpace(msg) ? fallback : msg!;
@@ -400,20 +400,5 @@ public partial class UploadService
         public decimal PriceDiscount { get; set; }
         public int Concurrency { get; set; }
         public Action<Product>? OnProductSucceeded { get; set; }
-    }
-
-    public partial class ShopUploadResult
-    {
-        public string ShopName { get; set; } = "";
-        public int Success { get; set; }
-        public int Failed { get; set; }
-        public bool DailyLimitReached { get; set; }
-    }
-
-    public partial class MultiShopUploadResult
-    {
-        public int TotalSuccess { get; set; }
-        public int TotalFailed { get; set; }
-        public List<ShopUploadResult> PerShop { get; set; } = new();
     }
 }
