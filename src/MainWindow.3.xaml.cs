@@ -210,9 +210,11 @@ namespace KuaishouUploader
                 return;
             }
 
+            // Declared outside the try so a failed download also closes it.
+            UpdateProgressWindow? progressWindow = null;
             try
             {
-                var progressWindow = new UpdateProgressWindow { Owner = this };
+                progressWindow = new UpdateProgressWindow { Owner = this };
                 progressWindow.Show();
                 // Progress<T> is created on the UI thread, so SetProgress callbacks are posted
                 // back to it.
@@ -235,6 +237,7 @@ namespace KuaishouUploader
             }
             catch (Exception ex)
             {
+                progressWindow?.Close();
                 MessageBox.Show($"更新失败: {ex.Message}", "检查更新", MessageBoxButton.OK, MessageBoxImage.Warning);
                 // A failed forced update also closes the window, the same as declining it.
                 if (result.ForceUpdate)

@@ -43,7 +43,9 @@ public partial class BrowserWindow : Window
         Height = 820;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
         Content = _webView;
-        InitializeWebView();
+        // Started once shown: a failure closes the window, and closing it inside the constructor
+        // would make the caller's Show() throw.
+        Loaded += (_, _) => InitializeWebView();
     }
 
     /// <summary>async void: every failure is reported here and the window closes.</summary>
