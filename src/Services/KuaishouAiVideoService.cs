@@ -102,5 +102,4 @@ public class KuaishouAiVideoService
             return (false, "网络错误: " + ex.Message);
         }
     }
-
-    }
+}

@@ -19,6 +19,8 @@ public sealed class KuaishouMerchantStandIn
         public long ReduceFen { get; set; }
         public int TotalStock { get; set; }
         public int ReceivePerLimit { get; set; }
+        /// <summary>How many buyers have taken one; a test sets it.</summary>
+        public int ReceivedCount { get; set; }
         public long StartTime { get; set; }
         public long EndTime { get; set; }
         /// <summary>0 not started, 1 running, 2 ended.</summary>
@@ -188,7 +190,7 @@ public sealed class KuaishouMerchantStandIn
             ["thresholdFen"] = c.ThresholdFen,
             ["reduceFen"] = c.ReduceFen,
             ["totalStock"] = c.TotalStock,
-            ["receivedCount"] = 0,
+            ["receivedCount"] = c.ReceivedCount,
             ["startTime"] = c.StartTime,
             ["endTime"] = c.EndTime,
             ["status"] = c.Status

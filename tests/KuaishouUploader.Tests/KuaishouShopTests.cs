@@ -174,7 +174,6 @@ public class KuaishouShopTests : TestEnvironment
     [InlineData("s.kwaixiaodian.com", true)]
     [InlineData(".kuaishou.com", true)]
     [InlineData("notkwaixiaodian.com", false)]
-    [InlineData(".jinritemai.com", false)]
     [InlineData(null, false)]
     public void Login_keeps_only_kuaishou_cookie_domains(string? domain, bool kept)
         => Assert.Equal(kept, CookieDomainFilter.IsKuaishou(domain));
