@@ -185,7 +185,9 @@ public partial class UploadService
             {
                 ["spuId"] = spuId,
                 ["shopId"] = shop.Job.BoundShop?.ShopId ?? "",
-                ["platform"] = "kuaishou"
+                ["platform"] = "kuaishou",
+                // The template chosen for the shop (J14); empty lets the site pick the shop's default.
+                ["freightTemplateId"] = shop.Job.Shop.FreightTemplateId ?? ""
             }).ConfigureAwait(false);
             if (!Succeeded(distributed))
                 return Fail(view, item, Message(distributed, "铺货到快手店铺失败（无有效应答，聚水潭账号可能已登录失效）"));

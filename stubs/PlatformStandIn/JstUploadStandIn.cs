@@ -20,8 +20,8 @@ public sealed class JstUploadStandIn
     /// <summary>Published goods by spu id (the body the client sent).</summary>
     public Dictionary<string, JObject> Goods { get; } = new();
 
-    /// <summary>(shop id, spu id) of every distribution accepted, in order.</summary>
-    public List<(string ShopId, string SpuId)> Distributed { get; } = new();
+    /// <summary>(shop id, spu id, freight template id) of every distribution accepted, in order.</summary>
+    public List<(string ShopId, string SpuId, string FreightTemplateId)> Distributed { get; } = new();
 
     /// <summary>Shop id → how many new items the shop may still take today; absent = no limit.</summary>
     public Dictionary<string, int> DailyLimit { get; } = new();
@@ -53,7 +53,7 @@ public sealed class JstUploadStandIn
                 if (left <= 0) return Answer(false, "该店铺今日新增商品数已达上限，请明日再试");
                 DailyLimit[shopId] = left - 1;
             }
-            Distributed.Add((shopId, spuId));
+            Distributed.Add((shopId, spuId, (string?)request.Json["freightTemplateId"] ?? ""));
             return Answer(true, "铺货成功", new JObject { ["itemId"] = "KS" + spuId });
         }
     }

@@ -39,6 +39,7 @@ public class UploadTests : TestEnvironment
         var succeeded = new List<Product>();
         var job = Job("店A", "J1", 2, succeeded);
         job.PriceMultiply = 1.5m; job.PriceAdd = 6m; job.PriceDiscount = 0.8m;
+        job.Shop.FreightTemplateId = "T9";
         foreach (var p in job.Products)
         {
             p.Images = new() { "m1", "m2", "m3", "m4" };
@@ -55,7 +56,7 @@ public class UploadTests : TestEnvironment
         Assert.Equal(2, result.PerShop.Single().Success);
         Assert.Equal(2, succeeded.Count);
         Assert.All(job.Products, p => Assert.Equal("成功", p.Status));
-        Assert.Equal(2, _jst.Distributed.Count(d => d.ShopId == "J1"));
+        Assert.Equal(2, _jst.Distributed.Count(d => d.ShopId == "J1" && d.FreightTemplateId == "T9"));
         foreach (var goods in _jst.Goods.Values)
         {
             // 40 × 1.5 + 6 = 66 to pay; ÷ 0.8 = 82.50 listed; .99 tail → 82.99.
