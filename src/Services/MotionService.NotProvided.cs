@@ -24,7 +24,12 @@ public partial class MotionService
         _logService = logService;
     }
 
-    public Task<bool> ValidateBuyerAsync(BuyerAccount buyer) => Task.FromResult(false);
+    // The caller marks the buyer "验证中..." and leaves the outcome to this call, so it says why.
+    public Task<bool> ValidateBuyerAsync(BuyerAccount buyer)
+    {
+        buyer.StatusText = NotProvided;
+        return Task.FromResult(false);
+    }
 
     public Task<(bool, string, string)> GetAlipayPayUrlAsync(string orderId, string cookie, CancellationToken ct, string? prePayTransparentParam) =>
         Task.FromResult((false, NotProvided, ""));
