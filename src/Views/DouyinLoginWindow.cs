@@ -135,23 +135,8 @@ public class DouyinLoginWindow : Window
             if (shopName.Length == 0) shopName = NormalizeFileName(await EvalStringAsync(ShopInfoJs));
             if (shopName.Length == 0) shopName = $"抖店_{DateTime.Now:HHmmss}";
 
-            var storage = new JObject
-            {
-                ["cookies"] = new JArray(picked.Select(c => new JObject
-                {
-                    ["name"] = c["name"]?.ToString() ?? "",
-                    ["value"] = c["value"]?.ToString() ?? "",
-                    ["domain"] = c["domain"]?.ToString() ?? "",
-                    ["path"] = string.IsNullOrEmpty(c["path"]?.ToString()) ? "/" : c["path"]!.ToString(),
-                    ["expires"] = c["expires"]?.ToObject<double>() ?? -1,
-                    ["httpOnly"] = c["httpOnly"]?.ToObject<bool>() ?? false,
-                    ["secure"] = c["secure"]?.ToObject<bool>() ?? false,
-                    ["sameSite"] = c["sameSite"]?.ToString() ?? "Lax"
-                })),
-                ["origins"] = new JArray()
-            };
             var cookiePath = Path.Combine(_cookieDir, shopName + ".storage.json");
-            await File.WriteAllTextAsync(cookiePath, storage.ToString(Formatting.Indented));
+            await File.WriteAllTextAsync(cookiePath, PlatformHttp.StorageStateJson(picked));
 
             // Without the token the shop site's product and template requests are refused; an empty
             // one is still written so DouyinFreightTemplateService.ReadToken falls back to the cookie.

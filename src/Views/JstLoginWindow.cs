@@ -117,25 +117,10 @@ public partial class JstLoginWindow : Window
                 ? ForceCookiePath
                 : Path.Combine(cookieDir, $"jst_{DateTime.Now:yyyyMMdd_HHmmss}.storage.json");
             Directory.CreateDirectory(Path.GetDirectoryName(cookiePath)!);
-            var storageState = new
-            {
-                cookies = picked.Select(c => new
-                {
-                    name = c["name"]?.ToString() ?? "",
-                    value = c["value"]?.ToString() ?? "",
-                    domain = c["domain"]?.ToString() ?? "",
-                    path = string.IsNullOrEmpty(c["path"]?.ToString()) ? "/" : c["path"]?.ToString(),
-                    expires = c["expires"]?.ToObject<double>() ?? -1,
-                    httpOnly = c["httpOnly"]?.ToObject<bool>() ?? false,
-                    secure = c["secure"]?.ToObject<bool>() ?? false,
-                    sameSite = c["sameSite"]?.ToString() ?? "Lax"
-                }).ToList(),
-                origins = new List<object>()
-            };
             // Checked from a file beside the target first, so a page that only looked signed in
             // never overwrites an account's cookie file on re-login.
             var pendingPath = cookiePath + ".pending";
-            await File.WriteAllTextAsync(pendingPath, JsonConvert.SerializeObject(storageState, Formatting.Indented));
+            await File.WriteAllTextAsync(pendingPath, PlatformHttp.StorageStateJson(picked));
 
             var alias = Path.GetFileName(cookiePath).Replace(".storage.json", "", StringComparison.OrdinalIgnoreCase);
             var account = new JstAccount { Alias = alias, DisplayName = alias, CookieFilePath = pendingPath };

@@ -214,24 +214,9 @@ public partial class LoginWindow : Window
                 shopName = $"快手店铺_{DateTime.Now:HHmmss}";
             }
 
-            var storageState = new
-            {
-                cookies = picked.Select(c => new
-                {
-                    name = c["name"]?.ToString() ?? "",
-                    value = c["value"]?.ToString() ?? "",
-                    domain = c["domain"]?.ToString() ?? "",
-                    path = string.IsNullOrEmpty(c["path"]?.ToString()) ? "/" : c["path"]?.ToString(),
-                    expires = c["expires"]?.ToObject<double>() ?? -1,
-                    httpOnly = c["httpOnly"]?.ToObject<bool>() ?? false,
-                    secure = c["secure"]?.ToObject<bool>() ?? false,
-                    sameSite = c["sameSite"]?.ToString() ?? "Lax"
-                }).ToList(),
-                origins = new List<object>()
-            };
 
             var cookiePath = Path.Combine(_cookieDir, $"{shopName}.storage.json");
-            var json = JsonConvert.SerializeObject(storageState, Formatting.Indented);
+            var json = PlatformHttp.StorageStateJson(picked);
             // An existing file for the same shop name is overwritten.
             await File.WriteAllTextAsync(cookiePath, json);
 
