@@ -12,9 +12,9 @@ namespace KuaishouUploader.Services;
 /// </summary>
 public class DouyinOrderService
 {
-    private const string OrderListUrl = "https://fxg.jinritemai.com/api/order/searchlist";
-    private const string ReceiverUrl = "https://fxg.jinritemai.com/api/order/receiveinfo";
-    private const string OrderDetailUrl = "https://fxg.jinritemai.com/api/order/orderDetail";
+    private const string OrderListPath = "/api/order/searchlist";
+    private const string ReceiverPath = "/api/order/receiveinfo";
+    private const string OrderDetailPath = "/api/order/orderDetail";
 
     private static readonly object FileLock = new();
 
@@ -38,7 +38,8 @@ public class DouyinOrderService
         for (var page = 0; page < maxPages; page++)
         {
             ct.ThrowIfCancellationRequested();
-            var url = $"{OrderListUrl}?page={page}&pageSize={pageSize}&tab={Uri.EscapeDataString(bucket)}&order_by=create_time&order=desc";
+            var url = DouyinFreightTemplateService.SiteUrl(OrderListPath, cookieFilePath,
+                $"page={page}&pageSize={pageSize}&tab={Uri.EscapeDataString(bucket)}&order_by=create_time&order=desc");
             var answer = await PlatformHttp.GetJsonAsync(client, url, ct);
             var rows = EnsureSuccess(answer)["data"] as JArray ?? new JArray();
             foreach (var row in rows.OfType<JObject>())
@@ -132,7 +133,7 @@ public class DouyinOrderService
     public async Task<DouyinReceiverInfo> FetchReceiverAsync(string orderId, string cookieFilePath, CancellationToken ct = default)
     {
         using var client = PlatformHttp.CreateClient(cookieFilePath);
-        var answer = await PlatformHttp.GetJsonAsync(client, $"{ReceiverUrl}?order_id={Uri.EscapeDataString(orderId)}", ct);
+        var answer = await PlatformHttp.GetJsonAsync(client, DouyinFreightTemplateService.SiteUrl(ReceiverPath, cookieFilePath, "order_id=" + Uri.EscapeDataString(orderId)), ct);
         var info = EnsureSuccess(answer)["data"]?["receive_info"] as JObject
                    ?? throw new InvalidOperationException("抖店没有返回收件信息");
         var addr = info["post_addr"] as JObject ?? new JObject();
@@ -179,7 +180,7 @@ public class DouyinOrderService
     {
         if (!string.IsNullOrWhiteSpace(order.ProductImage)) return order.ProductImage;
         using var client = PlatformHttp.CreateClient(cookieFilePath);
-        var answer = await PlatformHttp.GetJsonAsync(client, $"{OrderDetailUrl}?order_id={Uri.EscapeDataString(order.OrderId)}");
+        var answer = await PlatformHttp.GetJsonAsync(client, DouyinFreightTemplateService.SiteUrl(OrderDetailPath, cookieFilePath, "order_id=" + Uri.EscapeDataString(order.OrderId)));
         var image = (string?)EnsureSuccess(answer)["data"]?["product_item"]?.FirstOrDefault()?["img"];
         if (!string.IsNullOrWhiteSpace(image)) order.ProductImage = image;
         return image;
@@ -198,16 +199,9 @@ public class DouyinOrderService
         return file;
     }
 
-    private static JObject EnsureSuccess(JObject answer)
-    {
-        var code = (int?)answer["code"] ?? (int?)answer["st"] ?? -1;
-        if (code != 0)
-        {
-            var msg = (string?)answer["msg"] ?? (string?)answer["message"];
-            throw new InvalidOperationException(string.IsNullOrWhiteSpace(msg) ? "抖店接口返回异常（可能登录态已失效）" : msg);
-        }
-        return answer;
-    }
+    private static JObject EnsureSuccess(JObject answer) => DouyinFreightTemplateService.IsOk(answer)
+        ? answer
+        : throw new InvalidOperationException(DouyinFreightTemplateService.ErrorOf(answer, "抖店接口返回异常"));
 
     private static DouyinOrder ParseOrder(string shopName, JObject row)
     {
