@@ -25,11 +25,8 @@ public partial class KuaishouFreightService
         for (var page = 1; ; page++)
         {
             var answer = await PlatformHttp.GetJsonAsync(client, $"{ListUrl}?pageNum={page}&pageSize={PageSize}");
-            if (answer.Value<int?>("result") != 1)
-            {
-                var message = (string?)answer["error_msg"] ?? (string?)answer["errorMsg"];
-                throw new InvalidOperationException(string.IsNullOrWhiteSpace(message) ? "运费模板接口未返回数据" : message);
-            }
+            if (!KuaishouMerchantApi.IsOk(answer))
+                throw new InvalidOperationException(KuaishouMerchantApi.Error(answer, "运费模板接口未返回数据"));
             var list = answer["data"]?["list"] as JArray ?? new JArray();
             foreach (var item in list.OfType<JObject>())
             {
