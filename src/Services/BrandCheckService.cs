@@ -345,10 +345,7 @@ public partial class BrandCheckService
             if (_loadedFile.Length == 0) return;
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(_loadedFile)!);
-                var tmp = _loadedFile + ".tmp";
-                File.WriteAllText(tmp, JsonConvert.SerializeObject(_records, Formatting.Indented));
-                File.Move(tmp, _loadedFile, overwrite: true);
+                UserDataService.WriteAllTextAtomically(_loadedFile, JsonConvert.SerializeObject(_records, Formatting.Indented));
             }
             catch (IOException ex)
             {

@@ -299,9 +299,7 @@ public class DouyinMaterialService
     {
         report.Result.ReportPath = path;
         report.ScannedAt = report.ScannedAt == default ? DateTime.Now : report.ScannedAt;
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonConvert.SerializeObject(report, Formatting.Indented));
-        File.Move(tmp, path, overwrite: true);
+        UserDataService.WriteAllTextAtomically(path, JsonConvert.SerializeObject(report, Formatting.Indented));
     }
 
     private void Log(string line) => LogMessage?.Invoke(line);

@@ -60,7 +60,7 @@ public class DouyinOrderService
         {
             var saved = ReadList<OrderState>(OrdersFile).ToDictionary(o => o.Key, StringComparer.OrdinalIgnoreCase);
             foreach (var order in orders) saved[order.Key] = OrderState.From(order);
-            WriteJson(OrdersFile, saved.Values.OrderByDescending(o => o.CreateTimeText).ToList());
+            UserDataService.WriteAllTextAtomically(OrdersFile, JsonConvert.SerializeObject(saved.Values.OrderByDescending(o => o.CreateTimeText).ToList(), Formatting.Indented));
         }
     }
 
@@ -90,7 +90,7 @@ public class DouyinOrderService
         {
             var map = ReadMap(OfferMapFile);
             map[douyinProductId] = offerId;
-            WriteJson(OfferMapFile, map);
+            UserDataService.WriteAllTextAtomically(OfferMapFile, JsonConvert.SerializeObject(map, Formatting.Indented));
         }
     }
 
@@ -159,7 +159,7 @@ public class DouyinOrderService
 
     public void SavePurchaseRecords(IEnumerable<DouyinPurchaseRecord> records)
     {
-        lock (FileLock) WriteJson(RecordsFile, records.ToList());
+        lock (FileLock) UserDataService.WriteAllTextAtomically(RecordsFile, JsonConvert.SerializeObject(records.ToList(), Formatting.Indented));
     }
 
     /// <summary>
@@ -317,15 +317,6 @@ public class DouyinOrderService
         {
             return new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         }
-    }
-
-    // Written to a side file first, so a crash never leaves a half-written state file.
-    private static void WriteJson(string file, object value)
-    {
-        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-        var tmp = file + ".tmp";
-        File.WriteAllText(tmp, JsonConvert.SerializeObject(value, Formatting.Indented));
-        File.Move(tmp, file, true);
     }
 
     /// <summary>What is kept of an order between runs (the purchase side lives in the records).</summary>

@@ -274,11 +274,8 @@ public class DouyinUploadService
 
     public void SaveCertCredentials(List<DouyinCertCredential> credentials)
     {
-        var path = CertFile;
-        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-        var tmp = path + ".tmp";
-        File.WriteAllText(tmp, JsonConvert.SerializeObject(credentials ?? new List<DouyinCertCredential>(), Formatting.Indented));
-        File.Move(tmp, path, overwrite: true);
+        UserDataService.WriteAllTextAtomically(CertFile,
+            JsonConvert.SerializeObject(credentials ?? new List<DouyinCertCredential>(), Formatting.Indented));
     }
 
     /// <summary>Each certificate with its picture inline, since JST cannot read the seller's disk.</summary>

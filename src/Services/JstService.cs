@@ -38,11 +38,7 @@ public partial class JstService
         lock (_saveLock)
         {
             var config = new ConfigFile { Accounts = Accounts.Select(AccountRecord.From).ToList() };
-            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
-            // Written beside and then moved, so a crash mid-write never leaves half a file.
-            var temp = path + ".tmp";
-            File.WriteAllText(temp, JsonConvert.SerializeObject(config, Formatting.Indented));
-            File.Move(temp, path, overwrite: true);
+            UserDataService.WriteAllTextAtomically(path, JsonConvert.SerializeObject(config, Formatting.Indented));
         }
     }
 

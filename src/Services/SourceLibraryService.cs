@@ -225,10 +225,6 @@ public partial class SourceLibraryService
 
     private static void Save(LibraryIndex index)
     {
-        Directory.CreateDirectory(ListsDir);
-        // Written to a side file first so a crash mid-write cannot leave a half index.
-        var tmp = IndexFile + ".tmp";
-        File.WriteAllText(tmp, JsonSerializer.Serialize(index, new JsonSerializerOptions { WriteIndented = true }));
-        File.Move(tmp, IndexFile, overwrite: true);
+        UserDataService.WriteAllTextAtomically(IndexFile, JsonSerializer.Serialize(index, new JsonSerializerOptions { WriteIndented = true }));
     }
 }

@@ -70,6 +70,18 @@ public static class UserDataService
         Directory.CreateDirectory(dir);
     }
 
+    /// <summary>
+    /// Writes a data file beside its target and moves it over, so a crash mid-write never leaves a
+    /// half file (which would lose the whole file on the next start).
+    /// </summary>
+    internal static void WriteAllTextAtomically(string path, string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        var tmp = path + ".tmp";
+        File.WriteAllText(tmp, text);
+        File.Move(tmp, path, overwrite: true);
+    }
+
     private static string DataRootPath() =>
         Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), AppFolderName);
 
