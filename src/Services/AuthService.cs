@@ -166,8 +166,12 @@ public class AuthService
     {
         try
         {
+            // Sent to the sign-in server's own host as written, never through PlatformHttp.Resolve:
+            // the stand-in setting must not be able to answer a sign-in.
             using var client = PlatformHttp.CreateClient(null, TimeSpan.FromSeconds(15));
-            return (await PlatformHttp.PostJsonAsync(client, AuthBaseUrl + path, body), null);
+            using var content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
+            using var response = await client.PostAsync(AuthBaseUrl + path, content);
+            return (PlatformHttp.ParseObject(await response.Content.ReadAsStringAsync()), null);
         }
         catch (HttpRequestException ex) when (ex.HttpRequestError is HttpRequestError.ConnectionError
                                                   or HttpRequestError.NameResolutionError

@@ -1,18 +1,15 @@
 using KuaishouUploader.Services;
-using PlatformStandIn;
 using Xunit;
 
 namespace KuaishouUploader.Tests;
 
+// The stand-in setting is set (TestEnvironment) but must not reach the sign-in server, which has
+// no stand-in: every request fails to reach auth.ksu-app.example and nobody gets in.
 public class AuthTests : TestEnvironment
 {
     private readonly AuthService _auth = new();
 
-    public AuthTests()
-    {
-        UserDataService.ClearCurrent();
-        _ = new AuthStandIn(Server);
-    }
+    public AuthTests() => UserDataService.ClearCurrent();
 
     private string SessionFile => Path.Combine(UserDataService.Current.DataRoot, "session.dat");
 
@@ -21,25 +18,24 @@ public class AuthTests : TestEnvironment
         File.WriteAllText(SessionFile, $"{{\"Username\":\"seller\",\"Token\":\"t\",\"ConfirmedAtUtc\":\"{DateTime.UtcNow:O}\"}}");
 
     [Fact]
-    public async Task J1_refused_login_keeps_no_session()
+    public async Task J1_login_ignores_the_stand_in_setting_and_keeps_no_session()
     {
         var result = await _auth.LoginAsync(" seller ", "secret1");
 
         Assert.False(result.Success);
-        Assert.False(result.IsNetworkError);
-        Assert.Equal("账号 seller 不存在或密码错误", result.Message);
+        Assert.True(result.IsNetworkError);
         Assert.Null(_auth.CurrentSession);
         Assert.Null(_auth.LoadSession());
         Assert.False(File.Exists(SessionFile));
     }
 
     [Fact]
-    public async Task J2_refused_registration_gives_the_servers_message()
+    public async Task J2_registration_ignores_the_stand_in_setting()
     {
         var result = await _auth.RegisterAsync("seller", "secret1", "abcd-EFGH-1234-ijkl", "a@b.c");
 
         Assert.False(result.Success);
-        Assert.Equal("激活码 ABCD-**** 无效或已被使用", result.Message);
+        Assert.True(result.IsNetworkError);
         Assert.Null(_auth.CurrentSession);
     }
 
@@ -58,32 +54,13 @@ public class AuthTests : TestEnvironment
     }
 
     [Fact]
-    public async Task A_saved_session_the_server_refuses_is_dropped()
+    public async Task A_saved_session_no_server_confirmed_lets_nobody_in()
     {
-        CraftSessionFile();
+        Assert.False((await _auth.ValidateCachedSessionAsync()).Success);
 
-        var result = await _auth.ValidateCachedSessionAsync();
-
-        Assert.False(result.Success);
-        Assert.Null(_auth.CurrentSession);
-        Assert.Null(_auth.LoadSession());
-    }
-
-    [Fact]
-    public async Task Unreachable_server_is_a_network_error_and_lets_nobody_in()
-    {
-        Environment.SetEnvironmentVariable(PlatformHttp.StandInVariable, "http://127.0.0.1:1");
-
-        var login = await _auth.LoginAsync("seller", "secret1");
-        Assert.False(login.Success);
-        Assert.True(login.IsNetworkError);
-
-        var noSession = await _auth.ValidateCachedSessionAsync();
-        Assert.False(noSession.Success);
-
-        // A session file the server never issued is not trusted offline either.
         CraftSessionFile();
         var crafted = await _auth.ValidateCachedSessionAsync();
+
         Assert.False(crafted.Success);
         Assert.Null(_auth.CurrentSession);
     }
