@@ -82,8 +82,8 @@ public partial class MainWindow : Window
         else
         {
             // Each copy keeps only GroupName and the matching shops, and groups with no match are
-            // dropped. The Shop objects are the same instances, but other group fields keep their
-            // defaults in the copies.
+            // dropped. The Shop objects are the same instances; the copies carry no markup, so the
+            // group menu looks the real group up by name.
             var filtered = _accountService.ShopGroups
                 .Select(g => new ShopGroup
                 {
@@ -398,8 +398,10 @@ public partial class MainWindow : Window
 
     private void ShopGroup_RightClick(object sender, MouseButtonEventArgs e)
     {
-        if (sender is FrameworkElement fe && fe.Tag is ShopGroup group)
+        if (sender is FrameworkElement fe && fe.Tag is ShopGroup shown)
         {
+            // A filtered tree shows copies without the markup: act on the real group of that name.
+            var group = _accountService.ShopGroups.FirstOrDefault(g => g.GroupName == shown.GroupName) ?? shown;
             var menu = new ContextMenu();
 
             var renameMenuItem = new MenuItem { Header = "重命名分组" };

@@ -73,6 +73,8 @@ namespace KuaishouUploader
             {
                 _jstService.RemoveAccount(account);
                 RefreshJstAccountList();
+                // The account's Douyin shops go with it.
+                RefreshDyShopList();
                 StatusBarText.Text = $"已删除聚水潭账号: {account.DisplayName}";
             }
         }

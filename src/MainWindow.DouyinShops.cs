@@ -367,7 +367,8 @@ public partial class MainWindow
         var button = sender as Button;
         if (button != null) button.IsEnabled = false;
         DyStatusBarText.Text = "正在从聚水潭获取全部账号的抖店店铺...";
-        int total = 0, added = 0, failed = 0;
+        int total = 0, added = 0;
+        var failed = new List<string>();
         try
         {
             // Accounts are fetched one at a time; one failing account does not stop the others.
@@ -382,7 +383,7 @@ public partial class MainWindow
                 }
                 catch (Exception ex)
                 {
-                    failed++;
+                    failed.Add(account.DisplayName);
                     _logService.Error($"[抖店] {account.DisplayName}: 获取抖店店铺失败 {ex.Message}");
                 }
             }
@@ -394,7 +395,7 @@ public partial class MainWindow
 
         _jstService.SaveConfig();
         RefreshDyShopList();
-        DyStatusBarText.Text = $"已从聚水潭获取 {total} 个抖店店铺（新增 {added} 个）" + (failed > 0 ? $"，{failed} 个账号失败" : "");
+        DyStatusBarText.Text = $"已从聚水潭获取 {total} 个抖店店铺（新增 {added} 个）" + (failed.Count > 0 ? $"，获取失败: {string.Join("、", failed)}" : "");
     }
 
     private async Task DyFetchShopsForSingleAccountAsync(JstAccount account, Button btn)
@@ -416,7 +417,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
-            DyStatusBarText.Text = "获取抖店店铺失败: " + ex.Message;
+            DyStatusBarText.Text = $"{account.DisplayName} 获取抖店店铺失败: {ex.Message}";
             _logService.Error($"[抖店] {account.DisplayName}: 获取抖店店铺失败 {ex.Message}");
         }
         finally

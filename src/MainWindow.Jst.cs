@@ -221,6 +221,21 @@ public partial class MainWindow
             };
             menu.Items.Add(openBackendItem);
 
+            var groupItem = new MenuItem { Header = "移动到分组" };
+            foreach (var group in _accountService.ShopGroups)
+            {
+                var item = new MenuItem { Header = group.GroupName, IsCheckable = true, IsChecked = group.GroupName == shop.GroupName };
+                item.Click += (s, args) =>
+                {
+                    _accountService.MoveShopToGroup(shop, group.GroupName);
+                    RefreshShopTree();
+                    RefreshPriceSummary();
+                    StatusBarText.Text = $"已将 {shop.ShopName} 移到分组 {group.GroupName}";
+                };
+                groupItem.Items.Add(item);
+            }
+            menu.Items.Add(groupItem);
+
             var freightItem = new MenuItem { Header = "配置运费模板" };
             freightItem.Click += async (s, args) => await ConfigureFreightTemplateAsync(shop);
             menu.Items.Add(freightItem);
@@ -437,10 +452,18 @@ public partial class MainWindow
 
         StatusBarText.Text = "正在获取全部账号的绑定店铺...";
         var totalShops = 0;
-        // Accounts are fetched one at a time.
+        var failed = new List<string>();
+        // Accounts are fetched one at a time; one failing account does not stop the others.
         foreach (var account in _jstService.Accounts)
         {
-            var shops = await _jstService.FetchBoundShopsAsync(account);
+            List<BoundShop> shops;
+            try { shops = await _jstService.FetchBoundShopsAsync(account); }
+            catch (Exception ex)
+            {
+                failed.Add(account.DisplayName);
+                _logService.Error($"[聚水潭] {account.DisplayName}: 获取绑定店铺失败 {ex.Message}");
+                continue;
+            }
             // This must run before the assignment below; afterwards account.BoundShops would
             // already be the new list, and the earlier mappings would be lost.
             MarkJstShopBindStatus(shops, account.BoundShops);
@@ -456,7 +479,7 @@ public partial class MainWindow
         _jstService.SaveConfig();
         RefreshJstAccountList();
         RefreshShopTree();
-        StatusBarText.Text = $"已获取 {totalShops} 个绑定店铺";
+        StatusBarText.Text = $"已获取 {totalShops} 个绑定店铺" + (failed.Count > 0 ? $"，获取失败: {string.Join("、", failed)}" : "");
     }
 
     // 获取单个账号的店铺授权
@@ -473,7 +496,15 @@ public partial class MainWindow
             StatusBarText.Text = $"正在获取 {account.DisplayName} 的绑定店铺...";
             btn.IsEnabled = false;
 
-            var shops = await _jstService.FetchBoundShopsAsync(account);
+            List<BoundShop> shops;
+            try { shops = await _jstService.FetchBoundShopsAsync(account); }
+            catch (Exception ex)
+            {
+                StatusBarText.Text = $"{account.DisplayName} 获取绑定店铺失败: {ex.Message}";
+                _logService.Error($"[聚水潭] {account.DisplayName}: 获取绑定店铺失败 {ex.Message}");
+                btn.IsEnabled = true;
+                return;
+            }
             MarkJstShopBindStatus(shops, account.BoundShops);
             if (shops.Count > 0)
             {

@@ -147,7 +147,8 @@ public partial class JstService
     /// <summary>
     /// The Kuaishou shops authorised in JST, as new entries with nothing mapped yet: the account's
     /// current BoundShops are left as they are, because the caller reads their manual mappings
-    /// before replacing them. Empty when JST cannot be read (the callers report that).
+    /// before replacing them. Throws when JST refuses or cannot be reached, so the callers can tell
+    /// a failed account from one with no shops.
     /// </summary>
     public async Task<List<BoundShop>> FetchBoundShopsAsync(JstAccount account)
     {
@@ -159,7 +160,7 @@ public partial class JstService
     /// The Douyin shops in the same store list, with JST's shop id (HasJstShopId) and this account's
     /// login for publishing. A shop the account already lists (same id, or an id-less entry of the
     /// same name) is returned updated in place, so its Douyin login, group, markup and freight
-    /// templates stay. The account's list itself is not replaced.
+    /// templates stay. The account's list itself is not replaced. Throws as FetchBoundShopsAsync does.
     /// </summary>
     public async Task<List<DouyinShop>> FetchDouyinShopsAsync(JstAccount account)
     {
@@ -249,34 +250,31 @@ public partial class JstService
         return client;
     }
 
-    /// <summary>The store list, all pages, keeping the shops of one platform. Empty on any failure.</summary>
+    /// <summary>
+    /// The store list, all pages, keeping the shops of one platform. A missing login or a refused
+    /// page throws (InvalidOperationException), as do network failures.
+    /// </summary>
     private static async Task<List<(string Id, string Name)>> FetchStoresAsync(JstAccount account, string platform)
     {
         var stores = new List<(string Id, string Name)>();
-        if (!File.Exists(account.CookieFilePath)) return stores;
-        try
+        if (!File.Exists(account.CookieFilePath)) throw new InvalidOperationException("聚水潭登录已失效，请重新登录");
+        using var client = CreateClient(account);
+        int seen = 0;
+        for (int pageIndex = 1; pageIndex <= MaxStorePages; pageIndex++)
         {
-            using var client = CreateClient(account);
-            int seen = 0;
-            for (int pageIndex = 1; pageIndex <= MaxStorePages; pageIndex++)
+            var data = EnsureOk(await PlatformHttp.PostJsonAsync(client, BaseUrl + "/api/shop/list",
+                new { pageIndex, pageSize = StorePageSize }), "读取店铺");
+            var list = data["list"] as JArray ?? new JArray();
+            foreach (var s in list)
             {
-                var answer = await PlatformHttp.PostJsonAsync(client, BaseUrl + "/api/shop/list",
-                    new { pageIndex, pageSize = StorePageSize });
-                if (!IsOk(answer)) return new();
-                var list = answer["data"]?["list"] as JArray ?? new JArray();
-                foreach (var s in list)
-                {
-                    var id = ((string?)s["shopId"] ?? "").Trim();
-                    var name = ((string?)s["shopName"] ?? "").Trim();
-                    if (id.Length > 0 && string.Equals((string?)s["platform"], platform, StringComparison.OrdinalIgnoreCase))
-                        stores.Add((id, name));
-                }
-                seen += list.Count;
-                if (list.Count == 0 || seen >= ((int?)answer["data"]?["total"] ?? 0)) break;
+                var id = ((string?)s["shopId"] ?? "").Trim();
+                var name = ((string?)s["shopName"] ?? "").Trim();
+                if (id.Length > 0 && string.Equals((string?)s["platform"], platform, StringComparison.OrdinalIgnoreCase))
+                    stores.Add((id, name));
             }
+            seen += list.Count;
+            if (list.Count == 0 || seen >= ((int?)data["total"] ?? 0)) break;
         }
-        catch (HttpRequestException) { return new(); }
-        catch (TaskCanceledException) { return new(); }
         return stores;
     }
 

@@ -12,7 +12,8 @@ namespace KuaishouUploader.Views;
 /// An in-app browser on a shop's or account's back office (Kuaishou, JST or Douyin). It loads the
 /// saved cookie file into its own WebView2 profile, then opens the page.
 /// <para>profileKey names that profile: each shop gets its own folder, so two shops' sessions never
-/// mix; an empty key uses the platform's shared folder.</para>
+/// mix; an empty key uses a folder named after the cookie file (the platform's shared folder only
+/// when that is blank too).</para>
 /// <para>bindOnly: the JST shop-binding mode. JST opens the Kuaishou authorisation in a popup; that
 /// popup opens in a BrowserWindow signed in as the Kuaishou shop being bound
 /// (bindingKuaishouShopCookiePath) and in that shop's profile.</para>
@@ -36,7 +37,8 @@ public partial class BrowserWindow : Window
         _bindOnly = bindOnly;
         _bindingKuaishouShopCookiePath = bindingKuaishouShopCookiePath ?? "";
         _managed = managed;
-        _profileDir = ProfileDirFor(url, profileKey);
+        // A blank key falls back to the cookie file's own name, so each account keeps its own session.
+        _profileDir = ProfileDirFor(url, string.IsNullOrWhiteSpace(profileKey) ? ShopKeyOfCookieFile(_cookieFilePath) : profileKey);
 
         Title = title;
         Width = 1280;

@@ -121,8 +121,12 @@ public class JstTests : TestEnvironment
         Assert.Equal("jst_a", dy.JstAccountAlias);
         Assert.Equal("917", dy.FreightTemplateId);
 
+        // No shops is an empty list; a refused login is a failure, not an account without shops.
+        _remote.Stores.Clear();
+        Assert.Empty(await service.FetchDouyinShopsAsync(account));
         _remote.Expired = true;
-        Assert.Empty(await service.FetchBoundShopsAsync(account));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.FetchBoundShopsAsync(account));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => service.FetchDouyinShopsAsync(account));
     }
 
     [Fact] // J22

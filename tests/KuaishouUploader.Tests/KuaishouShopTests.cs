@@ -146,6 +146,23 @@ public class KuaishouShopTests : TestEnvironment
         Assert.Equal((1.5m, 8m, 0.85m), (again.PriceMultiply, again.PriceAdd, again.PriceDiscount));
     }
 
+    [Fact] // J12
+    public async Task A_shop_moved_into_a_group_takes_its_markup_and_keeps_both_after_a_reload()
+    {
+        var service = await ReloadAsync();
+        service.AddGroup("女鞋");
+        service.UpdateGroupPrice("女鞋", 1.35m, 6.5m, 0.88m);
+        var shop = NewShop("A");
+        service.AddShop(shop);
+
+        service.MoveShopToGroup(shop, "女鞋");
+
+        var reloaded = await ReloadAsync();
+        Assert.Empty(reloaded.ShopGroups.Single(g => g.GroupName == "默认分组").Shops);
+        var moved = Assert.Single(reloaded.ShopGroups.Single(g => g.GroupName == "女鞋").Shops);
+        Assert.Equal(("女鞋", 1.35m, 6.5m, 0.88m), (moved.GroupName, moved.PriceMultiply, moved.PriceAdd, moved.PriceDiscount));
+    }
+
     [Fact]
     public async Task Freight_templates_are_fetched_over_all_pages()
     {
