@@ -497,21 +497,16 @@ namespace KuaishouUploader
             _logService.Info($"货源列表「{info.Name}」已重命名为「{name.Trim()}」");
         }
 
-        private void DeleteSourceList(KuaishouUploader.Services.SourcePlatform platform)
+        private async void DeleteSourceList(KuaishouUploader.Services.SourcePlatform platform)
         {
             var id = SelectedSourceListId(platform);
             if (string.IsNullOrWhiteSpace(id)) return;
-            // The "default" id and the active list are both refused before confirmation, so only
-            // other lists reach Delete.
+            // The "default" id is refused before confirmation. The selected list is the active one
+            // (picking it in the selector switches to it), and Delete refuses the active list, so
+            // after confirmation the window switches to the default list first.
             if (id == "default")
             {
                 MessageBox.Show("「默认列表」不能删除。\n如果想清空内容，请用「清空」按钮。",
-                    "删除货源列表", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-            if (string.Equals(id, KuaishouUploader.Services.SourceLibraryService.ActiveId(platform), StringComparison.Ordinal))
-            {
-                MessageBox.Show("不能删除当前正在使用的列表。\n请先切换到别的列表再删除。",
                     "删除货源列表", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
@@ -521,6 +516,7 @@ namespace KuaishouUploader
                 $"确认删除货源列表「{info.Name}」？\n该列表包含 {info.Count} 个商品，删除后不可恢复。",
                 "删除货源列表", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (confirm != MessageBoxResult.Yes) return;
+            await SwitchSourceListAsync(platform, "default");
             if (KuaishouUploader.Services.SourceLibraryService.Delete(platform, id))
             {
                 RefreshSourceListUi(platform);

@@ -307,13 +307,8 @@ namespace KuaishouUploader
         private async void DyOrderFetchReceiver_Click(object sender, System.Windows.RoutedEventArgs e)
         {
             if (_dyOrderBusy) return;
-            var shop = SelectedDyOrderShop();
-            if (shop == null || !File.Exists(shop.CookieFilePath))
-            {
-                System.Windows.MessageBox.Show("请先选择店铺（且该店铺已登录抖店）。", "抖音拍单");
-                return;
-            }
-            // Only rows in the current filtered view are filled in, not every loaded order.
+            // Only rows in the current filtered view are filled in, not every loaded order. The
+            // view holds the orders of every shop pulled, so each is read with its own shop's login.
             var targets = _dyOrderRows.Where(o => o.IsPending && !o.HasPlainReceiver).ToList();
             if (targets.Count == 0)
             {
@@ -334,6 +329,9 @@ namespace KuaishouUploader
                     DyOrderStatusText.Text = $"正在读取收件信息 {i + 1}/{targets.Count}：{o.OrderId}";
                     try
                     {
+                        var shop = _dyShops.FirstOrDefault(s => SameShopName(s.ShopName, o.ShopName));
+                        if (shop == null || !File.Exists(shop.CookieFilePath))
+                            throw new InvalidOperationException("店铺「" + o.ShopName + "」未登录抖店");
                         var receiver = await _douyinOrderService.FetchReceiverAsync(o.OrderId, shop.CookieFilePath, _dyOrderCts.Token);
                         o.ReceiverName = receiver.Name;
                         o.ReceiverMobile = receiver.Mobile;

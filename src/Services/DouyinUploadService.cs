@@ -139,10 +139,10 @@ public class DouyinUploadService
             catch (Exception ex) { Log($"[{shop.Name}] 记录上传结果失败: {ex.Message}"); }
             return UploadItemOutcome.Success;
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException or UnauthorizedAccessException)
         {
             // One product fails; the other workers go on.
-            return Fail(view, item, (ex is IOException ? "读取证件图片失败: " : "网络错误: ") + ex.Message);
+            return Fail(view, item, (ex is IOException or UnauthorizedAccessException ? "读取证件图片失败: " : "网络错误: ") + ex.Message);
         }
     }
 

@@ -379,10 +379,12 @@ namespace KuaishouUploader.Services
                 {
                     if (File.Exists(file))
                         QuarantineCorruptedFile(file);
-                    candidates.Add(file + ".tmp");
+                    if (File.Exists(file + ".tmp"))
+                        candidates.Add(file + ".tmp");
                     // This pattern also matches the .bak_clear_ copies made when a list is
-                    // cleared, so those are candidates too.
+                    // cleared. Those are skipped, or a cleared list would come back.
                     candidates.AddRange(Directory.GetFiles(dir, Path.GetFileName(file) + ".bak_*")
+                        .Where(f => !Path.GetFileName(f).Contains(".bak_clear_"))
                         .OrderByDescending(File.GetLastWriteTimeUtc));
                 }
                 catch { }
@@ -596,8 +598,8 @@ namespace KuaishouUploader.Services
         public void ClearProductList()
         {
             try { _ksSaveDebounce.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); } catch { }
-            // The timer is stopped and the pending snapshot dropped before deleting, so a save
-            // queued earlier cannot recreate the file from that snapshot.
+            // The timer is stopped and the pending snapshot dropped before emptying, so a save
+            // queued earlier cannot refill the file from that snapshot.
             lock (_ksPendingLock) { _pendingKsData = null; }
             try
             {
@@ -608,7 +610,9 @@ namespace KuaishouUploader.Services
                     File.Copy(_productsFile, _productsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
                     // Keeps the 5 newest clear backups by last write time.
                     CleanupRollingBackups(dir, Path.GetFileName(_productsFile) + ".bak_clear_*", 5);
-                    File.Delete(_productsFile);
+                    // An empty list is written rather than the file deleted: a missing file is
+                    // recovered from the .bak_* copies on the next load.
+                    lock (_productsFileLock) UserDataService.WriteAllTextAtomically(_productsFile, "[]");
                 }
             }
             catch { }
@@ -656,7 +660,7 @@ namespace KuaishouUploader.Services
                     var dir = Path.GetDirectoryName(_douyinProductsFile)!;
                     File.Copy(_douyinProductsFile, _douyinProductsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
                     CleanupRollingBackups(dir, Path.GetFileName(_douyinProductsFile) + ".bak_clear_*", 5);
-                    File.Delete(_douyinProductsFile);
+                    lock (_douyinProductsFileLock) UserDataService.WriteAllTextAtomically(_douyinProductsFile, "[]");
                 }
             }
             catch { }

@@ -33,6 +33,8 @@ public partial class DouyinPurchaseWindow
         Path.Combine(UserDataService.Current.RootDir, "WebView2Data_Purchase1688");
 
     private readonly DouyinOrder _order;
+    // The auto-matched offer id at open; applying a source overwrites _order.OfferId.
+    private readonly string _autoOfferId;
     private readonly DouyinOrderService _service;
     private bool _mobileMode = true;
     private string _imageTempFile = "";
@@ -76,6 +78,7 @@ public partial class DouyinPurchaseWindow
     {
         InitializeComponent();
         _order = order;
+        _autoOfferId = order.OfferId;
         _service = service;
         _cookieFile = cookieFile;
         OpenCount++;
@@ -1234,11 +1237,11 @@ public partial class DouyinPurchaseWindow
 
     private string DefaultSourceUrl()
     {
-        if (!string.IsNullOrWhiteSpace(_order.OfferId))
+        if (!string.IsNullOrWhiteSpace(_autoOfferId))
         {
             // Used to decide whether the source URL is an override: a URL equal to this default is
             // stored as an empty override.
-            return $"https://detail.1688.com/offer/{_order.OfferId}.html";
+            return $"https://detail.1688.com/offer/{_autoOfferId}.html";
         }
         return "";
     }

@@ -45,4 +45,19 @@ public class SourceListTests : TestEnvironment
         Assert.Equal("杯子", Assert.Single(reloaded.LoadProductList()).Title);
         Assert.False(File.Exists(UserDataService.Current.ProductListFile));
     }
+
+    [Fact]
+    public void A_cleared_list_loads_empty_from_a_new_UploadSettingsService()
+    {
+        UserDataService.Configure(new AuthSession { Username = "t" });
+        var settings = new UploadSettingsService();
+        // Two writes, so a .bak_ copy exists beside the .bak_clear_ copy the clear makes.
+        settings.SaveProductList(new List<Product> { new() { Title = "杯子", Price = 5, SourceId = "1", FilePath = "a.json" } });
+        settings.FlushProductList();
+        settings.SaveProductList(new List<Product> { new() { Title = "盘子", Price = 6, SourceId = "2", FilePath = "b.json" } });
+        settings.FlushProductList();
+        settings.ClearProductList();
+
+        Assert.Empty(new UploadSettingsService().LoadProductList());
+    }
 }
