@@ -33,7 +33,8 @@ public partial class DouyinPurchaseWindow
         Path.Combine(UserDataService.Current.RootDir, "WebView2Data_Purchase1688");
 
     private readonly DouyinOrder _order;
-    // The auto-matched offer id at open; applying a source overwrites _order.OfferId.
+    // The auto-matched offer id at open, or "" when a stored override already set _order.OfferId
+    // (the automatic match is then unknown here); applying a source overwrites _order.OfferId.
     private readonly string _autoOfferId;
     private readonly DouyinOrderService _service;
     private bool _mobileMode = true;
@@ -78,8 +79,9 @@ public partial class DouyinPurchaseWindow
     {
         InitializeComponent();
         _order = order;
-        _autoOfferId = order.OfferId;
         _service = service;
+        _autoOfferId = service.LoadPurchaseRecords().TryGetValue(order.Key, out var record)
+                       && !string.IsNullOrWhiteSpace(record.SourceUrlOverride) ? "" : order.OfferId;
         _cookieFile = cookieFile;
         OpenCount++;
 
@@ -1129,7 +1131,12 @@ public partial class DouyinPurchaseWindow
             rec.SourceUrlOverride = "";
         }
         _service.SavePurchaseRecords(records.Values);
-        TxtSourceUrl.Text = string.IsNullOrWhiteSpace(_order.OfferId) ? "" : $"https://detail.1688.com/offer/{_order.OfferId}.html";
+        // The order takes the automatic source back (none when it is unknown here, until the next
+        // pull matches it again), so later saves store no override.
+        _order.SourceUrl = DefaultSourceUrl();
+        _order.OfferId = _autoOfferId;
+        _order.RefreshSourceText();
+        TxtSourceUrl.Text = _order.SourceUrl;
         NavigateToSource();
         LblHint.Text = "已恢复自动匹配的货源链接。";
     }
@@ -1240,7 +1247,7 @@ public partial class DouyinPurchaseWindow
         if (!string.IsNullOrWhiteSpace(_autoOfferId))
         {
             // Used to decide whether the source URL is an override: a URL equal to this default is
-            // stored as an empty override.
+            // stored as an empty override. With no known automatic match, any source URL is one.
             return $"https://detail.1688.com/offer/{_autoOfferId}.html";
         }
         return "";
