@@ -320,61 +320,67 @@ public partial class MainWindow : Window
             return;
         }
 
-        var plans = new List<(SellerShippingGroup Group, string ExpressNo, ExpressCompany Company)>();
-        // Every selected group is checked before anything is sent. One group with no number or no
-        // single courier aborts the whole submission, and no shipment goes out.
-        foreach (var group in selectedGroups)
-        {
-            // The typed number and the chosen courier are used only when exactly one group is
-            // selected. With several groups, each one needs its own ExpressNo, usually from the 88
-            // step.
-            var expressNo = !string.IsNullOrWhiteSpace(group.ExpressNo)
-                ? group.ExpressNo.Trim()
-                : selectedGroups.Count == 1 ? MotionExpressNoBox.Text.Trim() : "";
-            if (string.IsNullOrWhiteSpace(expressNo))
-            {
-                MessageBox.Show($"地址组“{group.Receiver} {group.Address}”还没有快递单号，请先使用 88 获取单号或单独填写",
-                    "动销发货", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-
-            ExpressCompany? company = null;
-            if (selectedGroups.Count == 1)
-                company = MotionExpressCompanyCombo.SelectedItem as ExpressCompany;
-            if (company == null)
-            {
-                var identification = await _orderService.IdentifyExpressAsync(shop, expressNo, CancellationToken.None);
-                // The courier is taken only when the number maps to exactly one company. Zero or
-                // several matches stop the submission, so a courier is never guessed.
-                if (identification.Companies.Count != 1)
-                {
-                    MessageBox.Show(identification.Companies.Count == 0
-                            ? $"快递单号 {expressNo} 未识别到快递公司，请单独选择快递公司后提交"
-                            : $"快递单号 {expressNo} 识别到多家快递公司，请单独选择后提交",
-                        "动销发货", MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                company = identification.Companies[0];
-            }
-
-            plans.Add((group, expressNo, company));
-        }
-
-        var previewText = $"确认按地址组串行发货？\n\n地址组：{plans.Count} 个\n订单：{plans.Sum(p => p.Group.OrderCount)} 笔\n每个地址组只使用该组对应的一个快递单号。";
-        var confirm = MessageBox.Show(previewText, "确认合并发货", MessageBoxButton.YesNo, MessageBoxImage.Question);
-        if (confirm != MessageBoxResult.Yes)
-            return;
-
         var shouldRefresh = false;
+        // Busy is set before the courier lookups below, so a second click while they are awaited
+        // is ignored instead of validating and shipping the same groups again. The returns below
+        // pass through the finally that clears it.
         _isOrderManagementBusy = true;
         SetOrderManagementBusy(true);
         try
         {
+            var plans = new List<(SellerShippingGroup Group, string ExpressNo, ExpressCompany Company)>();
+            // Every selected group is checked before anything is sent. One group with no number or no
+            // single courier aborts the whole submission, and no shipment goes out.
+            foreach (var group in selectedGroups)
+            {
+                // The typed number and the chosen courier are used only when exactly one group is
+                // selected. With several groups, each one needs its own ExpressNo, usually from the 88
+                // step.
+                var expressNo = !string.IsNullOrWhiteSpace(group.ExpressNo)
+                    ? group.ExpressNo.Trim()
+                    : selectedGroups.Count == 1 ? MotionExpressNoBox.Text.Trim() : "";
+                if (string.IsNullOrWhiteSpace(expressNo))
+                {
+                    MessageBox.Show($"地址组“{group.Receiver} {group.Address}”还没有快递单号，请先使用 88 获取单号或单独填写",
+                        "动销发货", MessageBoxButton.OK, MessageBoxImage.Information);
+                    return;
+                }
+
+                ExpressCompany? company = null;
+                if (selectedGroups.Count == 1)
+                    company = MotionExpressCompanyCombo.SelectedItem as ExpressCompany;
+                if (company == null)
+                {
+                    var identification = await _orderService.IdentifyExpressAsync(shop, expressNo, CancellationToken.None);
+                    // The courier is taken only when the number maps to exactly one company. Zero or
+                    // several matches stop the submission, so a courier is never guessed.
+                    if (identification.Companies.Count != 1)
+                    {
+                        MessageBox.Show(identification.Companies.Count == 0
+                                ? $"快递单号 {expressNo} 未识别到快递公司，请单独选择快递公司后提交"
+                                : $"快递单号 {expressNo} 识别到多家快递公司，请单独选择后提交",
+                            "动销发货", MessageBoxButton.OK, MessageBoxImage.Warning);
+                        return;
+                    }
+                    company = identification.Companies[0];
+                }
+
+                plans.Add((group, expressNo, company));
+            }
+
+            var previewText = $"确认按地址组串行发货？\n\n地址组：{plans.Count} 个\n订单：{plans.Sum(p => p.Group.OrderCount)} 笔\n每个地址组只使用该组对应的一个快递单号。";
+            var confirm = MessageBox.Show(previewText, "确认合并发货", MessageBoxButton.YesNo, MessageBoxImage.Question);
+            if (confirm != MessageBoxResult.Yes)
+                return;
+
             var succeeded = 0;
             var lastFailure = "";
+            // The hint shows the group's position, which differs from the success count once a group fails.
+            var position = 0;
             foreach (var plan in plans)
             {
-                MotionShippingHint.Text = $"正在提交第 {succeeded + 1}/{plans.Count} 个地址组...";
+                position++;
+                MotionShippingHint.Text = $"正在提交第 {position}/{plans.Count} 个地址组...";
                 plan.Group.Status = "正在提交发货";
                 // Orders are sorted oldest first before chunking, so batches follow creation time.
                 var orderedOrders = plan.Group.Orders.OrderBy(o => o.CreateTime).ToList();
@@ -386,7 +392,7 @@ public partial class MainWindow : Window
                 foreach (var batch in batches)
                 {
                     MotionShippingHint.Text =
-                        $"正在提交第 {succeeded + 1}/{plans.Count} 个地址组（第 {batchSuccessCount + 1}/{batches.Count} 批）...";
+                        $"正在提交第 {position}/{plans.Count} 个地址组（第 {batchSuccessCount + 1}/{batches.Count} 批）...";
                     var result = await _orderService.SubmitMergedShipmentAsync(
                         shop,
                         batch,
@@ -409,15 +415,16 @@ public partial class MainWindow : Window
                 }
 
                 // If the helper returns no batches, 0 equals 0 and the group still counts as
-                // shipped. A failure overwrites the earlier "发货失败" with a partial status, for
-                // example 1/3.
+                // shipped. A failure after some shipped batches overwrites the earlier "发货失败"
+                // with a partial status, for example 1/3; a failed first batch keeps "发货失败" and
+                // its error message.
                 if (batchSuccessCount == batches.Count)
                 {
                     succeeded++;
                     plan.Group.Status = "已发货";
                     OnLogMessage($"动销发货：{shop.ShopName} 地址组已合并发货 {plan.Group.OrderCount} 笔，快递 {plan.Company.Name}");
                 }
-                else
+                else if (batchSuccessCount > 0)
                 {
                     plan.Group.Status = $"部分发货（{batchSuccessCount}/{batches.Count} 批）";
                     lastFailure = $"地址组 {plan.Group.MergeGroupId} 部分发货成功";
