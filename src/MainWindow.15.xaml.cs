@@ -51,8 +51,8 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// Polls at most 20 times, 3 seconds apart (about a minute plus refresh time), and returns the
-    /// first refreshed value above lastDeleted. If none rises above it, one more refresh after the
-    /// loop gives the result.
+    /// refreshed deleted count once it reaches plannedTotal, that is once nothing remains. If it
+    /// never does, one more refresh after the loop gives the result.
     /// </summary>
     private async Task<int> WaitForJstCleanupUntilZeroAsync(KuaishouUploader.Models.JstAccount account, int plannedTotal, string stage, int lastDeleted)
     {
@@ -63,12 +63,13 @@ public partial class MainWindow : Window
             _jstCleanupCts?.Token.ThrowIfCancellationRequested();
             await Task.Delay(TimeSpan.FromSeconds(3), _jstCleanupCts?.Token ?? CancellationToken.None);
 
-            var remaining = await RefreshQuotaProgressAsync(account, plannedTotal, stage);
-            if (remaining > lastDeleted)
-                return remaining;
+            // The refresh returns the deleted count (plannedTotal minus what remains), not the remainder.
+            var deleted = await RefreshQuotaProgressAsync(account, plannedTotal, stage);
+            if (deleted >= plannedTotal)
+                return deleted;
         }
 
-        // Reached only when all 20 polls stayed at or below lastDeleted.
+        // Reached only when all 20 polls still left something to delete.
         return await RefreshQuotaProgressAsync(account, plannedTotal, stage);
     }
 }

@@ -81,11 +81,12 @@ public partial class MainWindow
     {
         foreach (var account in _jstService.Accounts)
         {
+            // The ShopId rule is part of the entry match, so a blank-id entry does not hide a later valid one.
             var boundShop = account.BoundShops.FirstOrDefault(b =>
-                b.IsBound && (string.Equals(b.KuaishouShopName, shop.ShopName, StringComparison.OrdinalIgnoreCase)
-                           || string.Equals(b.ShopName, shop.ShopName, StringComparison.OrdinalIgnoreCase)));
+                b.IsBound && !string.IsNullOrWhiteSpace(b.ShopId)
+                && (string.Equals(b.KuaishouShopName, shop.ShopName, StringComparison.OrdinalIgnoreCase)
+                    || string.Equals(b.ShopName, shop.ShopName, StringComparison.OrdinalIgnoreCase)));
             if (boundShop != null
-                && !string.IsNullOrWhiteSpace(boundShop.ShopId)
                 && File.Exists(account.CookieFilePath))
             {
                 return (account, boundShop);
@@ -419,9 +420,9 @@ public partial class MainWindow
         if (account != null)
         {
             var url = "https://sc.scm121.com/manage/goods/goodsManage/index";
-            // The key is built from DisplayName, so accounts sharing a display name produce the
-            // same key.
-            GetOrCreateShopBrowser("jst:" + account.DisplayName, () =>
+            // The key is the account's cookie file, which is unique per account (JstService.AddAccount
+            // merges a re-login into the same file), so accounts sharing a display name get their own windows.
+            GetOrCreateShopBrowser("jst:" + account.CookieFilePath, () =>
                 new BrowserWindow(
                     account.CookieFilePath,
                     url,

@@ -131,8 +131,15 @@ public partial class JstAccount : ObservableObject
     /// Only assigning a new list refreshes the display; adding to or removing from the current list
     /// does not.
     /// </summary>
-    partial void OnBoundShopsChanged(List<BoundShop> value) => RefreshShopChannel();
+    partial void OnBoundShopsChanged(List<BoundShop> value)
+    {
+        RefreshShopChannel();
+        OnPropertyChanged(nameof(Title));
+    }
     partial void OnDouyinShopsChanged(List<DouyinShop> value) => RefreshShopChannel();
+
+    // Title reads DisplayName and the bound shop count, so the card's name follows both.
+    partial void OnDisplayNameChanged(string value) => OnPropertyChanged(nameof(Title));
 
     partial void OnPerAccountConcurrencyChanged(int value) => OnPropertyChanged(nameof(ConcurrencyDisplay));
 }
