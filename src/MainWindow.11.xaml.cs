@@ -84,6 +84,11 @@ namespace KuaishouUploader
                     OnLogMessage($"支付管理：正在支付第 {index + 1}/{selectedTasks.Count} 笔，订单 {task.OrderId}");
 
                     var outcome = await OpenPaymentWindowAndWaitAsync(task, cookie, token);
+                    // A closed order was already marked and cleaned up; the batch goes on with the next one.
+                    if (outcome == PaymentWindowOutcome.OrderClosed)
+                    {
+                        continue;
+                    }
                     if (outcome != PaymentWindowOutcome.Succeeded)
                     {
                         if (outcome == PaymentWindowOutcome.LinkFailed)
@@ -93,6 +98,8 @@ namespace KuaishouUploader
                         }
                         else if (outcome == PaymentWindowOutcome.Closed)
                         {
+                            // The user closed the window itself; nothing is left to close or reuse.
+                            _activePaymentWindow = null;
                             task.StepText = "等待支付";
                             task.Message = "支付窗口已关闭，串行支付已停止";
                         }
@@ -111,7 +118,11 @@ namespace KuaishouUploader
                         break;
                     }
 
-                    MarkPaymentTaskPaid(task);
+                    // An order reported as already paid while its link was fetched is marked there.
+                    if (!task.IsPaid)
+                    {
+                        MarkPaymentTaskPaid(task);
+                    }
                     completedCount++;
                     OnLogMessage($"支付管理：订单 {task.OrderId} 支付成功，准备打开下一笔");
                     if (index < selectedTasks.Count - 1)
@@ -128,7 +139,8 @@ namespace KuaishouUploader
             {
                 var openWindow = _activePaymentWindow;
                 _activePaymentWindow = null;
-                if (openWindow?.IsVisible == true)
+                // A finished payment hides its window for reuse, so a hidden one is closed here too.
+                if (openWindow != null)
                 {
                     openWindow.Close();
                 }
@@ -151,10 +163,10 @@ namespace KuaishouUploader
         {
             var completion = new TaskCompletionSource<PaymentWindowOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
             var window = _activePaymentWindow;
+            // The window of a finished payment is hidden, not closed, so a hidden one is reused or closed too.
             var reusableWindow = window != null
-                && window.IsVisible
                 && string.Equals(window.BuyerId, task.BuyerId, StringComparison.Ordinal);
-            if (window != null && window.IsVisible && !reusableWindow)
+            if (window != null && !reusableWindow)
             {
                 OnLogMessage("支付管理：买手账号已切换，正在重建支付窗口");
                 window.Close();
@@ -218,7 +230,7 @@ namespace KuaishouUploader
                 if (!success && IsOrderClosedMessage(message))
                 {
                     MarkOrderClosed(task, message);
-                    Finish(PaymentWindowOutcome.Cancelled);
+                    Finish(PaymentWindowOutcome.OrderClosed);
                     return;
                 }
                 task.StepText = success ? "收银台已打开" : "支付链接获取失败";
@@ -241,6 +253,7 @@ namespace KuaishouUploader
 
             if (reusableWindow)
             {
+                window.Show();
                 window.Activate();
                 window.PrepareNextPaymentAsync(task.BuyerId, cookie, task.OrderId, task.PrePayTransparentParam, GetPaymentPasswordForBrowser());
             }

@@ -46,7 +46,8 @@ public partial class MainWindow : Window
         Succeeded,
         LinkFailed,
         Closed,
-        Cancelled
+        Cancelled,
+        OrderClosed
     }
 
     /// <summary>

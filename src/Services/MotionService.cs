@@ -126,7 +126,8 @@ namespace KuaishouUploader.Services
                         : (string.IsNullOrWhiteSpace(resultCode) ? "" : $"（result={resultCode}）");
                     return (false, msg + hint, 0);
                 }
-                catch (Exception ex)
+                // The caller's own cancellation is passed on as cancellation, not returned as a failure.
+                catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
                 {
                     _logService?.Error(
                         $"买手加购异常: itemId={itemId}, skuId={skuId}, quantity={quantity}, message={ex.Message}");
