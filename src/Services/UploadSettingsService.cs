@@ -209,9 +209,10 @@ namespace KuaishouUploader.Services
             try
             {
                 var json = JsonSerializer.Serialize(Settings, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_settingsFile, json);
+                // Atomic, so a failed write leaves the old file whole instead of a cut one.
+                UserDataService.WriteAllTextAtomically(_settingsFile, json);
             }
-            catch { }
+            catch (Exception ex) { LogService.Instance.Error($"[上货设置] 保存失败：{ex.Message}"); }
         }
 
         // 上传记录：店铺名 -> { 货源ID -> 上传时间 }
@@ -226,7 +227,13 @@ namespace KuaishouUploader.Services
                            ?? new Dictionary<string, Dictionary<string, string>>();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The unreadable file is set aside, so the next mark cannot write the empty record
+                // over the whole upload history.
+                QuarantineCorruptedFile(_uploadedFile);
+                LogService.Instance.Error($"[上货记录] 读取失败：{ex.Message}（原文件已改名留存，本次按无记录去重）");
+            }
             return new Dictionary<string, Dictionary<string, string>>();
         }
 
@@ -235,9 +242,10 @@ namespace KuaishouUploader.Services
             try
             {
                 var json = JsonSerializer.Serialize(record, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_uploadedFile, json);
+                // Atomic, so a load never meets a half-written record.
+                UserDataService.WriteAllTextAtomically(_uploadedFile, json);
             }
-            catch { }
+            catch (Exception ex) { LogService.Instance.Error($"[上货记录] 保存失败：{ex.Message}（本次上货未写入记录文件，下次保存会重试）"); }
         }
 
         public bool IsProductUploaded(string shopName, string productId, Dictionary<string, Dictionary<string, string>> record)

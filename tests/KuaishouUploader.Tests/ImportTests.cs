@@ -84,6 +84,18 @@ public class ImportTests : TestEnvironment
     }
 
     [Fact]
+    public void An_unreadable_upload_record_is_set_aside_not_overwritten_by_the_next_mark()
+    {
+        const string cut = """{"店A":{"1":"2026-""";
+        var file = Write(Path.GetRelativePath(DataHome, UserDataService.Current.UploadedProductsFile), cut);
+        var settings = new UploadSettingsService();
+        settings.MarkProductsUploaded("店A", new[] { "2" }, settings.LoadUploadedRecord());
+
+        var aside = Directory.GetFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file) + ".corrupt_*");
+        Assert.Equal(cut, File.ReadAllText(Assert.Single(aside)));
+    }
+
+    [Fact]
     public void Without_auto_dedupe_only_repeats_within_the_batch_are_dropped()
     {
         var kept = ProductDedupService.NormalizeAndDedupe(new List<Product> { P(" 7 "), P("7"), P(""), P("") });
