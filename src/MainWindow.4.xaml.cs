@@ -557,10 +557,13 @@ public partial class MainWindow : Window
         {
             // The discount is rounded to two places before saving. For example, 0.855 becomes
             // 0.86, since Math.Round uses banker's rounding and the nearer value wins here.
-            decimal discount = Math.Round((decimal)discountBox.Value, 2);
+            // An emptied box holds NaN, which no decimal can take: it keeps the group's saved value.
+            decimal discount = Math.Round(double.IsNaN(discountBox.Value) ? group.PriceDiscount : (decimal)discountBox.Value, 2);
+            decimal multiply = double.IsNaN(multiplyBox.Value) ? group.PriceMultiply : (decimal)multiplyBox.Value;
+            decimal add = double.IsNaN(addBox.Value) ? group.PriceAdd : (decimal)addBox.Value;
             _accountService.UpdateGroupPrice(group.GroupName,
-                (decimal)multiplyBox.Value,
-                (decimal)addBox.Value,
+                multiply,
+                add,
                 discount);
             RefreshShopTree();
             // The discount is shown in Chinese zhe notation: 0.85 becomes "8.5折" and 0.5 becomes
@@ -568,7 +571,7 @@ public partial class MainWindow : Window
             string discountText = discount < 1.0m ? $" · {discount * 10m:0.#}折" : "";
             // The status shows the markup with F0, so a markup of 12.5 appears rounded to a whole
             // number even though the full value is saved.
-            StatusBarText.Text = $"已设置分组 {group.GroupName} 加价: x{multiplyBox.Value:F2} +{addBox.Value:F0}{discountText}";
+            StatusBarText.Text = $"已设置分组 {group.GroupName} 加价: x{multiply:F2} +{add:F0}{discountText}";
             RefreshPriceSummary();
         }
     }

@@ -287,10 +287,11 @@ public partial class MainWindow : Window
             ResultFailedBorder.Visibility = Visibility.Collapsed;
         }
 
-        TodayStatsLabel.Text = $"今日: {totalSuccess}";
-        StatusBarText.Text = $"上传完成 ({totalDuration.Minutes}分{totalDuration.Seconds}秒)";
+        // The day's total across the Kuaishou shops, as recorded, not only this run's successes.
+        TodayStatsLabel.Text = $"今日: {_accountService.Shops.Sum(s => _settingsService.GetTodayUploadedCount(s.ShopName, uploadedRecord))}";
+        StatusBarText.Text = $"上传完成 ({(int)totalDuration.TotalMinutes}分{totalDuration.Seconds}秒)";
         ProgressText.Text = $"完成 - 成功 {totalSuccess} / 失败 {totalFailed} / 跳过 {totalSkipped}";
-        _logService.Success($"全部上传完成: 成功 {totalSuccess}, 失败 {totalFailed}, 跳过 {totalSkipped}，耗时 {totalDuration.Minutes}分{totalDuration.Seconds}秒");
+        _logService.Success($"全部上传完成: 成功 {totalSuccess}, 失败 {totalFailed}, 跳过 {totalSkipped}，耗时 {(int)totalDuration.TotalMinutes}分{totalDuration.Seconds}秒");
         RefreshShopTree();
     }
 

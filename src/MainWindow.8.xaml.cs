@@ -558,6 +558,8 @@ public partial class MainWindow : Window
             if (shop != null)
             {
                 ManagedProductStatusText.Text = $"正在加载商品 {product.ItemId} 图片...";
+                // Routing is over once the fetch below awaits, so the click is claimed before it.
+                e.Handled = true;
                 // The fetched image is stored on the product, so later clicks skip the request. If
                 // the shop is not found by name, no request is made and the image stays empty.
                 mainImage = await _productManageService.GetMainImageAsync(shop, product.ItemId);
@@ -572,8 +574,8 @@ public partial class MainWindow : Window
         }
 
         ShowImagePreviewWindow(mainImage, product.Title, product.ItemId);
-        // The event is marked handled only once a preview opens. On the early returns it keeps
-        // bubbling.
+        // The event is marked handled once a preview opens or an image is fetched. On the other
+        // early returns it keeps bubbling.
         e.Handled = true;
     }
     #endregion

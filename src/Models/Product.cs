@@ -352,6 +352,24 @@ public partial class Product : ObservableObject
         OnPropertyChanged(nameof(BrandCheckBg));
     }
 
+    partial void OnPriceAuditNoteChanged(string value)
+    {
+        OnPropertyChanged(nameof(HasPriceAuditNote));
+    }
+
+    /// <summary>
+    /// TitleDisplay reads both Title and ArticleNo, so it is raised from both hooks.
+    /// </summary>
+    partial void OnTitleChanged(string value)
+    {
+        OnPropertyChanged(nameof(TitleDisplay));
+    }
+
+    partial void OnArticleNoChanged(string value)
+    {
+        OnPropertyChanged(nameof(TitleDisplay));
+    }
+
     partial void OnSourceLabelChanged(string value)
     {
         OnPropertyChanged(nameof(IsAiMainSource));

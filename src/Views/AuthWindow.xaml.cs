@@ -210,8 +210,9 @@ namespace KuaishouUploader.Views
                 var login = await _authService.LoginAsync(RegisterUsernameBox.Text, RegisterPasswordBox.Password);
                 if (!login.Success)
                 {
-                    SetStatus("注册成功，但自动登录失败: " + login.Message);
+                    // ShowPage clears the status bar, so the reason is set after it.
                     ShowPage(false);
+                    SetStatus("注册成功，但自动登录失败: " + login.Message);
                     LoginUsernameBox.Text = RegisterUsernameBox.Text.Trim();
                     return;
                 }

@@ -300,7 +300,8 @@ public partial class LoginWindow : Window
                 // "\"\"", and undefined as "null".
                 if (!string.IsNullOrEmpty(result) && result != "null" && result != "\"\"" && result != "{}")
                 {
-                    var cleaned = result.Trim('"');
+                    // A string result is JSON-escaped, so it is decoded rather than only unquoted.
+                    var cleaned = result.StartsWith("\"") ? JsonConvert.DeserializeObject<string>(result) ?? "" : result;
                     if (!string.IsNullOrEmpty(cleaned) && !cleaned.StartsWith("{") && !cleaned.StartsWith("["))
                     {
                         return cleaned;

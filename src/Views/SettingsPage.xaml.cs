@@ -118,7 +118,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
         settings.AlipayAccount = AlipayAccountBox.Text?.Trim() ?? "";
         settings.AlipayCookie  = AlipayCookieBox.Text?.Trim() ?? "";
         settings.DedupeMode    = (DedupeGlobal.IsChecked ?? false) ? "global" : "shop";
-        settings.AutoStopCount = (int)AutoStopCountBox.Value;
+        settings.AutoStopCount = ToCount(AutoStopCountBox.Value, settings.AutoStopCount);
         settings.AutoDedupOnImport = AutoDedupOnImportCb.IsChecked ?? false;
         settings.PersistProductList = PersistProductListCb.IsChecked ?? false;
         settings.MultiShopAssignMode = (AssignSingleShopRb.IsChecked ?? false) ? "single" : "all";
@@ -141,13 +141,13 @@ public partial class SettingsPage : System.Windows.Controls.Page
         }
 
         settings.BrandCheckFailOpen      = BrandCheckStrategyCombo.SelectedIndex == 1;
-        settings.BrandCheckTimeoutSeconds = (int)BrandCheckTimeoutBox.Value;
-        settings.BrandCheckMaxRetries     = (int)BrandCheckMaxRetriesBox.Value;
-        settings.BrandCheckKeyCooldownSeconds = (int)BrandCheckCooldownBox.Value;
-        settings.BrandCheckKeyFailureDisableThreshold = (int)BrandCheckFailureThresholdBox.Value;
+        settings.BrandCheckTimeoutSeconds = ToCount(BrandCheckTimeoutBox.Value, settings.BrandCheckTimeoutSeconds);
+        settings.BrandCheckMaxRetries     = ToCount(BrandCheckMaxRetriesBox.Value, settings.BrandCheckMaxRetries);
+        settings.BrandCheckKeyCooldownSeconds = ToCount(BrandCheckCooldownBox.Value, settings.BrandCheckKeyCooldownSeconds);
+        settings.BrandCheckKeyFailureDisableThreshold = ToCount(BrandCheckFailureThresholdBox.Value, settings.BrandCheckKeyFailureDisableThreshold);
 
-        settings.Concurrency        = (int)ConcurrencyBox.Value;
-        settings.PerProductTimeout  = (int)PerProductTimeoutBox.Value;
+        settings.Concurrency        = ToCount(ConcurrencyBox.Value, settings.Concurrency);
+        settings.PerProductTimeout  = ToCount(PerProductTimeoutBox.Value, settings.PerProductTimeout);
         settings.RetryOnFail        = RetryOnFailCb.IsChecked ?? false;
         settings.SkipUploaded       = SkipUploadedCb.IsChecked ?? false;
 
@@ -177,6 +177,11 @@ public partial class SettingsPage : System.Windows.Controls.Page
     {
         UpdateDropImageHint();
     }
+
+    /// <summary>
+    /// An emptied box (NaN) keeps the saved value: cast to int, NaN would save as int.MinValue.
+    /// </summary>
+    private static int ToCount(double value, int saved) => double.IsNaN(value) ? saved : (int)value;
 
     /// <summary>
     /// Rounds to the nearest integer (2.6 → 3; midpoints go to even, so 2.5 → 2), then clamps to
