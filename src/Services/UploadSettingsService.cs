@@ -611,16 +611,21 @@ namespace KuaishouUploader.Services
             lock (_ksPendingLock) { _pendingKsData = null; }
             try
             {
-                if (File.Exists(_productsFile))
+                // Held from the check on: a flush already writing finishes first, and cannot create
+                // the file again after this check found none.
+                lock (_productsFileLock)
                 {
-                    var dir = Path.GetDirectoryName(_productsFile)!;
-                    // The copy does not overwrite. The millisecond timestamp keeps names distinct.
-                    File.Copy(_productsFile, _productsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
-                    // Keeps the 5 newest clear backups by last write time.
-                    CleanupRollingBackups(dir, Path.GetFileName(_productsFile) + ".bak_clear_*", 5);
-                    // An empty list is written rather than the file deleted: a missing file is
-                    // recovered from the .bak_* copies on the next load.
-                    lock (_productsFileLock) UserDataService.WriteAllTextAtomically(_productsFile, "[]");
+                    if (File.Exists(_productsFile))
+                    {
+                        var dir = Path.GetDirectoryName(_productsFile)!;
+                        // The copy does not overwrite. The millisecond timestamp keeps names distinct.
+                        File.Copy(_productsFile, _productsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+                        // Keeps the 5 newest clear backups by last write time.
+                        CleanupRollingBackups(dir, Path.GetFileName(_productsFile) + ".bak_clear_*", 5);
+                        // An empty list is written rather than the file deleted: a missing file is
+                        // recovered from the .bak_* copies on the next load.
+                        UserDataService.WriteAllTextAtomically(_productsFile, "[]");
+                    }
                 }
             }
             catch { }
@@ -663,12 +668,17 @@ namespace KuaishouUploader.Services
             lock (_douyinPendingLock) { _pendingDouyinData = null; }
             try
             {
-                if (File.Exists(_douyinProductsFile))
+                // Held from the check on: a flush already writing finishes first, and cannot create
+                // the file again after this check found none.
+                lock (_douyinProductsFileLock)
                 {
-                    var dir = Path.GetDirectoryName(_douyinProductsFile)!;
-                    File.Copy(_douyinProductsFile, _douyinProductsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
-                    CleanupRollingBackups(dir, Path.GetFileName(_douyinProductsFile) + ".bak_clear_*", 5);
-                    lock (_douyinProductsFileLock) UserDataService.WriteAllTextAtomically(_douyinProductsFile, "[]");
+                    if (File.Exists(_douyinProductsFile))
+                    {
+                        var dir = Path.GetDirectoryName(_douyinProductsFile)!;
+                        File.Copy(_douyinProductsFile, _douyinProductsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+                        CleanupRollingBackups(dir, Path.GetFileName(_douyinProductsFile) + ".bak_clear_*", 5);
+                        UserDataService.WriteAllTextAtomically(_douyinProductsFile, "[]");
+                    }
                 }
             }
             catch { }
