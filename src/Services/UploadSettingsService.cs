@@ -197,11 +197,17 @@ namespace KuaishouUploader.Services
                 {
                     var json = File.ReadAllText(_settingsFile);
                     // A file holding only null gives default settings. Any parse error also resets
-                    // every setting to its default.
+                    // every setting to its default, and the file is set aside so that the next save
+                    // of those defaults does not write over the user's settings and keys.
                     Settings = JsonSerializer.Deserialize<UploadSettings>(json) ?? new UploadSettings();
                 }
             }
-            catch { Settings = new UploadSettings(); }
+            catch (Exception ex)
+            {
+                QuarantineCorruptedFile(_settingsFile);
+                LogService.Instance.Error($"[上货设置] 读取失败：{ex.Message}（原文件已改名留存，本次使用默认设置）");
+                Settings = new UploadSettings();
+            }
         }
 
         public void SaveSettings()

@@ -84,15 +84,18 @@ public class ImportTests : TestEnvironment
     }
 
     [Fact]
-    public void An_unreadable_upload_record_is_set_aside_not_overwritten_by_the_next_mark()
+    public void An_unreadable_upload_record_or_settings_file_is_set_aside_not_overwritten_by_the_next_save()
     {
         const string cut = """{"店A":{"1":"2026-""";
-        var file = Write(Path.GetRelativePath(DataHome, UserDataService.Current.UploadedProductsFile), cut);
+        var ctx = UserDataService.Current;
+        var files = new[] { ctx.UploadedProductsFile, ctx.UploadSettingsFile }.Select(f => Write(Path.GetRelativePath(DataHome, f), cut)).ToList();
         var settings = new UploadSettingsService();
         settings.MarkProductsUploaded("店A", new[] { "2" }, settings.LoadUploadedRecord());
+        settings.LoadSettings();
+        settings.SaveSettings();
 
-        var aside = Directory.GetFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file) + ".corrupt_*");
-        Assert.Equal(cut, File.ReadAllText(Assert.Single(aside)));
+        foreach (var file in files)
+            Assert.Equal(cut, File.ReadAllText(Assert.Single(Directory.GetFiles(Path.GetDirectoryName(file)!, Path.GetFileName(file) + ".corrupt_*"))));
     }
 
     [Fact]
