@@ -197,11 +197,17 @@ namespace KuaishouUploader.Services
                 {
                     var json = File.ReadAllText(_settingsFile);
                     // A file holding only null gives default settings. Any parse error also resets
-                    // every setting to its default.
+                    // every setting to its default, and the file is set aside so that the next save
+                    // of those defaults does not write over the user's settings and keys.
                     Settings = JsonSerializer.Deserialize<UploadSettings>(json) ?? new UploadSettings();
                 }
             }
-            catch { Settings = new UploadSettings(); }
+            catch (Exception ex)
+            {
+                QuarantineCorruptedFile(_settingsFile);
+                LogService.Instance.Error($"[上货设置] 读取失败：{ex.Message}（原文件已改名留存，本次使用默认设置）");
+                Settings = new UploadSettings();
+            }
         }
 
         public void SaveSettings()
@@ -209,9 +215,10 @@ namespace KuaishouUploader.Services
             try
             {
                 var json = JsonSerializer.Serialize(Settings, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_settingsFile, json);
+                // Atomic, so a failed write leaves the old file whole instead of a cut one.
+                UserDataService.WriteAllTextAtomically(_settingsFile, json);
             }
-            catch { }
+            catch (Exception ex) { LogService.Instance.Error($"[上货设置] 保存失败：{ex.Message}"); }
         }
 
         // 上传记录：店铺名 -> { 货源ID -> 上传时间 }
@@ -226,7 +233,13 @@ namespace KuaishouUploader.Services
                            ?? new Dictionary<string, Dictionary<string, string>>();
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                // The unreadable file is set aside, so the next mark cannot write the empty record
+                // over the whole upload history.
+                QuarantineCorruptedFile(_uploadedFile);
+                LogService.Instance.Error($"[上货记录] 读取失败：{ex.Message}（原文件已改名留存，本次按无记录去重）");
+            }
             return new Dictionary<string, Dictionary<string, string>>();
         }
 
@@ -235,9 +248,10 @@ namespace KuaishouUploader.Services
             try
             {
                 var json = JsonSerializer.Serialize(record, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_uploadedFile, json);
+                // Atomic, so a load never meets a half-written record.
+                UserDataService.WriteAllTextAtomically(_uploadedFile, json);
             }
-            catch { }
+            catch (Exception ex) { LogService.Instance.Error($"[上货记录] 保存失败：{ex.Message}（本次上货未写入记录文件，下次保存会重试）"); }
         }
 
         public bool IsProductUploaded(string shopName, string productId, Dictionary<string, Dictionary<string, string>> record)
@@ -603,16 +617,21 @@ namespace KuaishouUploader.Services
             lock (_ksPendingLock) { _pendingKsData = null; }
             try
             {
-                if (File.Exists(_productsFile))
+                // Held from the check on: a flush already writing finishes first, and cannot create
+                // the file again after this check found none.
+                lock (_productsFileLock)
                 {
-                    var dir = Path.GetDirectoryName(_productsFile)!;
-                    // The copy does not overwrite. The millisecond timestamp keeps names distinct.
-                    File.Copy(_productsFile, _productsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
-                    // Keeps the 5 newest clear backups by last write time.
-                    CleanupRollingBackups(dir, Path.GetFileName(_productsFile) + ".bak_clear_*", 5);
-                    // An empty list is written rather than the file deleted: a missing file is
-                    // recovered from the .bak_* copies on the next load.
-                    lock (_productsFileLock) UserDataService.WriteAllTextAtomically(_productsFile, "[]");
+                    if (File.Exists(_productsFile))
+                    {
+                        var dir = Path.GetDirectoryName(_productsFile)!;
+                        // The copy does not overwrite. The millisecond timestamp keeps names distinct.
+                        File.Copy(_productsFile, _productsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+                        // Keeps the 5 newest clear backups by last write time.
+                        CleanupRollingBackups(dir, Path.GetFileName(_productsFile) + ".bak_clear_*", 5);
+                        // An empty list is written rather than the file deleted: a missing file is
+                        // recovered from the .bak_* copies on the next load.
+                        UserDataService.WriteAllTextAtomically(_productsFile, "[]");
+                    }
                 }
             }
             catch { }
@@ -655,12 +674,17 @@ namespace KuaishouUploader.Services
             lock (_douyinPendingLock) { _pendingDouyinData = null; }
             try
             {
-                if (File.Exists(_douyinProductsFile))
+                // Held from the check on: a flush already writing finishes first, and cannot create
+                // the file again after this check found none.
+                lock (_douyinProductsFileLock)
                 {
-                    var dir = Path.GetDirectoryName(_douyinProductsFile)!;
-                    File.Copy(_douyinProductsFile, _douyinProductsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
-                    CleanupRollingBackups(dir, Path.GetFileName(_douyinProductsFile) + ".bak_clear_*", 5);
-                    lock (_douyinProductsFileLock) UserDataService.WriteAllTextAtomically(_douyinProductsFile, "[]");
+                    if (File.Exists(_douyinProductsFile))
+                    {
+                        var dir = Path.GetDirectoryName(_douyinProductsFile)!;
+                        File.Copy(_douyinProductsFile, _douyinProductsFile + ".bak_clear_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff"));
+                        CleanupRollingBackups(dir, Path.GetFileName(_douyinProductsFile) + ".bak_clear_*", 5);
+                        UserDataService.WriteAllTextAtomically(_douyinProductsFile, "[]");
+                    }
                 }
             }
             catch { }
