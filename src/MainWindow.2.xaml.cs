@@ -50,7 +50,13 @@ namespace KuaishouUploader
 
             // The order is the group record, then every member shop, then one SaveConfig that
             // covers all of them.
-            DouyinShopGroupService.SetPrice(target, r.multiply, r.add, r.discount);
+            try { DouyinShopGroupService.SetPrice(target, r.multiply, r.add, r.discount); }
+            catch (Exception ex)
+            {
+                // The groups file could not be read or written: nothing was stored, so no shop changes.
+                MessageBox.Show("保存分组加价失败：" + ex.Message, "设置分组加价", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
             var changed = ApplyDyGroupPrice(target, r.multiply, r.add, r.discount);
             _jstService.SaveConfig();
             RefreshDyShopList();
@@ -99,7 +105,14 @@ namespace KuaishouUploader
 
             // The saved group is renamed first. If that fails, no shop's GroupName has been
             // touched.
-            if (!DouyinShopGroupService.Rename(target, newName))
+            bool renamed;
+            try { renamed = DouyinShopGroupService.Rename(target, newName); }
+            catch (Exception ex)
+            {
+                MessageBox.Show("重命名失败：分组文件读写出错（" + ex.Message + "）", "重命名分组", MessageBoxButton.OK, MessageBoxImage.Warning);
+                return;
+            }
+            if (!renamed)
             {
                 MessageBox.Show("重命名失败：名字为空或与已有分组重名。", "重命名分组", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -139,7 +152,10 @@ namespace KuaishouUploader
                 "删除分组", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (ok != MessageBoxResult.Yes) return;
 
-            var error = DouyinShopGroupService.RemoveWithReason(target);
+            string? error;
+            // A groups file that can't be read or written is a failure like the service's own reasons.
+            try { error = DouyinShopGroupService.RemoveWithReason(target); }
+            catch (Exception ex) { error = "分组文件读写出错（" + ex.Message + "）"; }
             if (error != null)
             {
                 MessageBox.Show($"删除失败：{error}", "删除分组", MessageBoxButton.OK, MessageBoxImage.Warning);

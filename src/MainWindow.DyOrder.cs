@@ -499,7 +499,15 @@ namespace KuaishouUploader
                 System.Windows.MessageBox.Show("分组「" + name + "」已存在。", "新建分组", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 return;
             }
-            if (!DouyinShopGroupService.Add(name, multiply, add, discount))
+            bool added;
+            try { added = DouyinShopGroupService.Add(name, multiply, add, discount); }
+            catch (Exception ex)
+            {
+                // The groups file could not be read or written, so the group was not stored.
+                System.Windows.MessageBox.Show("新建失败：分组文件读写出错（" + ex.Message + "）", "新建分组", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                return;
+            }
+            if (!added)
             {
                 System.Windows.MessageBox.Show("新建失败：分组名为空或已存在。", "新建分组", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
                 return;

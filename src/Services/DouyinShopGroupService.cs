@@ -14,13 +14,16 @@ public static class DouyinShopGroupService
     private static string FilePath => Path.Combine(UserDataService.Current.RootDir, "douyin_shop_groups.json");
     private static readonly object _lock = new();
 
-    public static List<DouyinShopGroup> Load()
+    /// <param name="forUpdate">Set by the callers that save the list back: a file that is there
+    /// but can't be read then throws, instead of yielding the default group that their Save would
+    /// write over every stored group.</param>
+    public static List<DouyinShopGroup> Load(bool forUpdate = false)
     {
         lock (_lock)
         {
             var groups = new List<DouyinShopGroup>();
-            // A missing or unreadable file yields an empty list here, so the caller gets just the
-            // default group.
+            // A missing file, or an unreadable one outside an update, yields an empty list here,
+            // so the caller gets just the default group.
             try
             {
                 if (File.Exists(FilePath))
@@ -30,7 +33,7 @@ public static class DouyinShopGroupService
                     if (data?.Groups != null) groups = data.Groups;
                 }
             }
-            catch { }
+            catch when (!forUpdate) { }
 
             // Drops blank names and keeps only the first of any names that match after trimming,
             // ignoring case. The kept entry's name is not trimmed.
@@ -51,19 +54,12 @@ public static class DouyinShopGroupService
     {
         lock (_lock)
         {
-            try
-            {
-                var path = FilePath;
-                var tmp = path + ".tmp";
-                var json = JsonSerializer.Serialize(
-                    new GroupFile { Groups = groups },
-                    new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
-                // Writing to a temp file and then moving it over the target means a reader never
-                // sees a half-written file.
-                File.WriteAllText(tmp, json);
-                File.Move(tmp, path, overwrite: true);
-            }
-            catch { }
+            var json = JsonSerializer.Serialize(
+                new GroupFile { Groups = groups },
+                new JsonSerializerOptions { WriteIndented = true, Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
+            // The shared writer never leaves a half-written file; a failed write is thrown to the
+            // caller, so Add, Rename, Remove and SetPrice never report a change that wasn't stored.
+            UserDataService.WriteAllTextAtomically(FilePath, json);
         }
     }
 
@@ -109,7 +105,7 @@ public static class DouyinShopGroupService
     {
         var trimmed = (name ?? "").Trim();
         if (string.IsNullOrWhiteSpace(trimmed)) return false;
-        var groups = Load();
+        var groups = Load(forUpdate: true);
         if (groups.Any(g => Same(g.GroupName, trimmed))) return false;
         groups.Add(new DouyinShopGroup { GroupName = trimmed, PriceMultiply = multiply, PriceAdd = add, PriceDiscount = discount });
         Save(groups);
@@ -125,7 +121,7 @@ public static class DouyinShopGroupService
         // Names that differ only in case or spaces count as the same, so this returns true without
         // saving anything.
         if (Same(from, to)) return true;
-        var groups = Load();
+        var groups = Load(forUpdate: true);
         if (groups.Any(g => Same(g.GroupName, to))) return false;
         var g = groups.FirstOrDefault(x => Same(x.GroupName, from));
         if (g == null) return false;
@@ -139,7 +135,7 @@ public static class DouyinShopGroupService
     {
         var trimmed = (name ?? "").Trim();
         if (string.IsNullOrWhiteSpace(trimmed)) return "分组名为空";
-        var groups = Load();
+        var groups = Load(forUpdate: true);
         var g = groups.FirstOrDefault(x => Same(x.GroupName, trimmed));
         if (g == null) return "分组不存在";
         // The default group can be removed only while another group exists.
@@ -169,7 +165,7 @@ public static class DouyinShopGroupService
     {
         var trimmed = (name ?? "").Trim();
         if (string.IsNullOrWhiteSpace(trimmed)) return;
-        var groups = Load();
+        var groups = Load(forUpdate: true);
         var g = groups.FirstOrDefault(x => Same(x.GroupName, trimmed));
         // This adds the group when the name is unknown.
         if (g == null)

@@ -53,6 +53,22 @@ public class DouyinTests : TestEnvironment
     }
 
     [Fact]
+    public void Group_changes_fail_and_keep_the_stored_groups_when_the_file_cant_be_read_or_written()
+    {
+        var path = Path.Combine(UserDataService.Current.RootDir, "douyin_shop_groups.json");
+        Directory.CreateDirectory(UserDataService.Current.RootDir);
+        const string cut = "{\"Groups\":[{\"GroupName\":\"女鞋\"";   // a file cut off mid-write
+        File.WriteAllText(path, cut);
+        Assert.ThrowsAny<Exception>(() => DouyinShopGroupService.SetPrice("家纺", 2m, 0m));
+        Assert.Equal(cut, File.ReadAllText(path));
+
+        File.Delete(path);
+        Directory.CreateDirectory(path + ".tmp");   // the write can't land
+        Assert.ThrowsAny<Exception>(() => DouyinShopGroupService.Add("家纺", 2m, 0m));
+        Assert.False(File.Exists(path));
+    }
+
+    [Fact]
     public async Task Templates_are_listed_read_through_JST_when_the_login_expired_and_created()
     {
         _dy.Templates.Add(new DouyinStandIn.Template { Id = "11", Name = "包邮" });
