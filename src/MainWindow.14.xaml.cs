@@ -215,9 +215,11 @@ public partial class MainWindow : Window
             TextWrapping = System.Windows.TextWrapping.Wrap,
             Margin = new System.Windows.Thickness(0, 10, 0, 0)
         });
+        // The saved ID is pre-filled only when the list can't show it: this box wins over the
+        // dropdown, so a pre-filled listed ID would silently undo a new choice there.
         var input = new System.Windows.Controls.TextBox
         {
-            Text = shop.FreightTemplateId,
+            Text = templates.Any(t => t.Id == shop.FreightTemplateId) ? "" : shop.FreightTemplateId,
             Margin = new System.Windows.Thickness(0, 4, 0, 0)
         };
         panel.Children.Add(input);
