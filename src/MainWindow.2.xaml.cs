@@ -312,8 +312,11 @@ namespace KuaishouUploader
                 MessageBox.Show("分组名不能为空。", "店铺分组", MessageBoxButton.OK, MessageBoxImage.Information);
                 return null;
             }
+            // A cleared box reads NaN, which no decimal can hold: it keeps the value it opened with.
+            decimal Read(ModernWpf.Controls.NumberBox box, decimal opened) => double.IsNaN(box.Value) ? opened : (decimal)box.Value;
             // Values come back rounded to two decimals, so 1.456 becomes 1.46.
-            return (name, Math.Round((decimal)multiplyBox.Value, 2), Math.Round((decimal)addBox.Value, 2), Math.Round((decimal)discountBox.Value, 2));
+            return (name, Math.Round(Read(multiplyBox, multiply), 2), Math.Round(Read(addBox, add), 2),
+                Math.Round(Read(discountBox, discount <= 0 || discount > 1 ? 1.0m : discount), 2));
         }
 
         /// <summary>

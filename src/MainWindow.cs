@@ -87,13 +87,14 @@ public partial class MainWindow : Window
 
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
 
-        shop.PriceMultiply = (decimal)multiplyBox.Value;
-        shop.PriceAdd = (decimal)addBox.Value;
+        // A cleared box reads NaN, which no decimal can hold: that field keeps the shop's old value.
+        if (!double.IsNaN(multiplyBox.Value)) shop.PriceMultiply = (decimal)multiplyBox.Value;
+        if (!double.IsNaN(addBox.Value)) shop.PriceAdd = (decimal)addBox.Value;
         shop.PriceFreightEnabled = freightEnabledBox.IsChecked == true;
         // Rounded to two decimals, e.g. 0.873 → 0.87. Example with multiplier 1.2, add 5 and
         // original price 100: discounted price 125, and with discount 0.5 the listing price is
         // 250.
-        shop.PriceDiscount = Math.Round((decimal)discountBox.Value, 2);
+        if (!double.IsNaN(discountBox.Value)) shop.PriceDiscount = Math.Round((decimal)discountBox.Value, 2);
         shop.LicenseLookupEnabled = licenseLookupBox.IsChecked == true;
         _jstService.SaveConfig();
         RefreshDyShopList();
