@@ -15,6 +15,8 @@ public partial class MainWindow
 {
     private const decimal VerifyPriceThreshold = 15m;
     private const int VerifyBatchLimit = 60;
+    // Rows that a low-price check has already covered, so the next click takes the unchecked ones.
+    private readonly HashSet<Product> _dyPriceVerified = new();
     private const decimal PriceMismatchRatio = 0.2m;
 
     /// <summary>向下全选。</summary>
@@ -211,12 +213,13 @@ public partial class MainWindow
     {
         var all = MainViewModel.Instance.DouyinProducts;
         var selected = all.Where(p => p.IsSelected).ToList();
-        // Scope is the ticked rows when any are ticked, otherwise the whole list. The cheapest
-        // rows come first, so the batch limit cuts off the dearer ones.
+        // Scope is the ticked rows when any are ticked, otherwise the whole list. Rows an earlier
+        // click already checked go last, so clicking again moves on to the rest; within each part
+        // the cheapest rows come first, so the batch limit cuts off the dearer ones.
         var candidates = (selected.Count > 0 ? selected : all.ToList())
             .Where(p => p.Price > 0m && p.Price <= VerifyPriceThreshold
                      && !string.IsNullOrWhiteSpace(p.SourceId))
-            .OrderBy(p => p.Price).ThenBy(p => p.RowIndex)
+            .OrderBy(p => _dyPriceVerified.Contains(p)).ThenBy(p => p.Price).ThenBy(p => p.RowIndex)
             .ToList();
 
         if (candidates.Count == 0)
@@ -228,10 +231,10 @@ public partial class MainWindow
             return;
         }
 
-        // At most VerifyBatchLimit rows are checked per click. The rest are only counted and
-        // reported.
+        // At most VerifyBatchLimit rows are checked per click. The rest not yet checked are only
+        // counted and reported.
         var targets = candidates.Take(VerifyBatchLimit).ToList();
-        var remaining = candidates.Count - targets.Count;
+        var remaining = candidates.Skip(targets.Count).Count(p => !_dyPriceVerified.Contains(p));
 
         var node = NodeResolver.Resolve();
         if (node == null)
@@ -330,6 +333,8 @@ public partial class MainWindow
                 consistent++;
             }
         }
+
+        foreach (var p in targets) _dyPriceVerified.Add(p);
 
         // 异常的直接取消勾选，免得动态改价前没看就上架去了
         if (mismatched.Count > 0)
