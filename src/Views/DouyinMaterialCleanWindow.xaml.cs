@@ -82,6 +82,21 @@ namespace KuaishouUploader.Views
             }
             var only = OnlyValue;
             var minAge = ParseInt(TxtMinAge.Text);
+            // The scope or age may have changed since the scan, and the recycle below follows the
+            // boxes: pick the set again from the saved report (no requests), so the count
+            // confirmed is the set moved.
+            try
+            {
+                if (File.Exists(_last.ReportPath)
+                    && await _service.ScanAsync(_cookiePath, only, minAge, false, CancellationToken.None) is { } current)
+                    ShowResult(current, fromCache: false);
+            }
+            catch (Exception ex) { AppendLog("清理异常：" + ex.Message); return; }
+            if (_last.Eligible == 0)
+            {
+                MessageBox.Show("当前范围和天数下没有可清理项。", "素材空间清理", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
             var msg = $"把扫描出的 {_last.Eligible:N0} 条素材（{_last.EligibleMb:N0} MB）移入抖店素材回收站？\n\n" +
                       "· 移入回收站可随时在抖店后台恢复\n· 被商品引用的图片不会出现在清单里\n\n确认执行？";
             if (MessageBox.Show(msg, "素材空间清理", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
