@@ -379,8 +379,13 @@ namespace KuaishouUploader.Views
             try
             {
                 LblEngine.Text = "写操作引擎：初始化…";
-                var env = await CoreWebView2Environment.CreateAsync(null, _profileDir);
-                await WriteEngine.EnsureCoreWebView2Async(env);
+                // A shop switch reloads an engine that is already up: it keeps its environment, since
+                // a second one would be refused and leave the engine without any login.
+                if (WriteEngine.CoreWebView2 == null)
+                {
+                    var env = await CoreWebView2Environment.CreateAsync(null, _profileDir);
+                    await WriteEngine.EnsureCoreWebView2Async(env);
+                }
 
                 var core = WriteEngine.CoreWebView2;
                 core.Settings.AreDefaultContextMenusEnabled = false;
@@ -826,10 +831,10 @@ namespace KuaishouUploader.Views
                 return;
             }
 
-            // The index is used directly into _shown, so it assumes the grid rows line up with
-            // _shown.
+            // The index is the row's place in the grid's view, which a column sort reorders
+            // without touching _shown; rows are read through that view (ShownAt).
             var row0 = row.GetIndex();
-            if (row0 < 0 || row0 >= _shown.Count)
+            if (row0 < 0 || row0 >= GridProducts.Items.Count)
             {
                 return;
             }
@@ -855,10 +860,10 @@ namespace KuaishouUploader.Views
                 // Every row in the range takes the state the clicked row would have after the
                 // click. For example, with anchor 2 and an unchecked row 5, rows 2 through 5 all
                 // become checked.
-                var value = !_shown[row0].IsSelected;
+                var value = !ShownAt(row0).IsSelected;
                 for (var i = from; i <= to; i++)
                 {
-                    _shown[i].IsSelected = value;
+                    ShownAt(i).IsSelected = value;
                 }
 
                 UpdateCounters();
@@ -879,19 +884,19 @@ namespace KuaishouUploader.Views
         {
             if (GridProducts.SelectedItem is DyProductRow picked)
             {
-                var i = _shown.IndexOf(picked);
+                var i = GridProducts.Items.IndexOf(picked);
                 if (i >= 0)
                 {
                     return i;
                 }
             }
-            if (_anchorRow >= 0 && _anchorRow < _shown.Count)
+            if (_anchorRow >= 0 && _anchorRow < GridProducts.Items.Count)
             {
                 return _anchorRow;
             }
-            for (var i = 0; i < _shown.Count; i++)
+            for (var i = 0; i < GridProducts.Items.Count; i++)
             {
-                if (_shown[i].IsSelected)
+                if (ShownAt(i).IsSelected)
                 {
                     return i;
                 }
@@ -937,7 +942,7 @@ namespace KuaishouUploader.Views
             }
             for (var i = 0; i <= len; i++)
             {
-                _shown[i].IsSelected = true;
+                ShownAt(i).IsSelected = true;
             }
             UpdateCounters();
         }
@@ -950,12 +955,15 @@ namespace KuaishouUploader.Views
                 MessageBox.Show("请先点击（或勾选）一行商品，再执行向下全选。", "抖店商品管理", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            for (var i = len; i < _shown.Count; i++)
+            for (var i = len; i < GridProducts.Items.Count; i++)
             {
-                _shown[i].IsSelected = true;
+                ShownAt(i).IsSelected = true;
             }
             UpdateCounters();
         }
+
+        /// <summary>The row at a place in the grid as shown, which a column sort may have reordered.</summary>
+        private DyProductRow ShownAt(int index) => (DyProductRow)GridProducts.Items[index];
 
         private List<DyProductRow> SelectedRows() => _shown.Where(x => x.IsSelected).ToList();
 
