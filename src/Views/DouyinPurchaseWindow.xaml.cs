@@ -41,13 +41,15 @@ public partial class DouyinPurchaseWindow
     private string _imageTempFile = "";
     private string _desktopUserAgent = "";
 
-    // 判定「这次跳转是不是已经付款」：支付成功页 URL 特征。
+    // 判定「这次跳转是不是已经付款」：支付成功页 URL 特征。Only success pages count: a bare payment
+    // result page may report a failure, and the order list or detail shows other, older orders.
     private static readonly Regex PaidUrlRe = new(
-        "payment2?\\.m\\.1688\\.com/page/success|page/success\\.html|pay-success|payment-result/success|payment-result|payresult|trade\\.1688\\.com/order|/order/success",
+        "payment2?\\.m\\.1688\\.com/page/success|page/success\\.html|pay-success|payment-result/success|/order/success",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
-    // 判定「请求是不是在创建/查询订单」：1688 mtop 下单接口。
+    // 判定「请求是不是在创建订单」：1688 mtop 下单接口。Queries are left out: they may read any
+    // other order, whose id is not this order's purchase.
     private static readonly Regex OrderApiRe = new(
-        "mtop\\.1688\\.[^=]*?(queryorder|createorder|getorder|orderdetail)|mtop\\.trade\\.[^=]*?order|create_order|order/submit",
+        "mtop\\.1688\\.[^=]*?createorder|mtop\\.trade\\.[^=]*?order\\.create|create_order|order/submit",
         RegexOptions.IgnoreCase | RegexOptions.Compiled);
     private static readonly Regex OrderIdRe = new(
         "(?:orderId|order_id|bizOrderId|tradeId|idStr)[\"'=:>\\s]*([0-9]{10,30})",
@@ -289,9 +291,11 @@ public partial class DouyinPurchaseWindow
     /// <summary>页面文本/URL 出现「支付成功/已付款」等关键词 → 认为已付款。</summary>
     private static bool LooksLikePaid(string? text, string? url)
     {
-        // A keyword hit in either the page text or the URL counts as paid.
+        // A keyword hit in either the page text or the URL counts as paid. Only payment words
+        // count: a submitted order may still be unpaid, and order states (交易成功, 买家已付款, ...)
+        // also show on lists of older orders.
         var blob = (text ?? "") + " " + (url ?? "");
-        if (Regex.IsMatch(blob, "订单提交成功|下单成功|支付成功|付款成功|交易成功|买家已付款|商品准备中|感谢您的购买|支付完成"))
+        if (Regex.IsMatch(blob, "支付成功|付款成功|感谢您的购买|支付完成"))
         {
             return true;
         }
@@ -335,12 +339,10 @@ public partial class DouyinPurchaseWindow
             {
                 orderId = ExtractOrderId((string?)body.SelectToken("request.postData") ?? "");
             }
-            if (orderId.Length > 0)
-            {
-                // Keyed by requestId; a later request with the same id overwrites the stored order
-                // id.
-                _pendingApiOrders[(string?)body["requestId"] ?? ""] = orderId;
-            }
+            // Every create request is kept, with or without an id yet: the new order's id is
+            // usually only in the response. Keyed by requestId; a later request with the same id
+            // overwrites the stored order id.
+            _pendingApiOrders[(string?)body["requestId"] ?? ""] = orderId;
         }
         catch { }
     }
@@ -353,7 +355,7 @@ public partial class DouyinPurchaseWindow
             var body = Newtonsoft.Json.Linq.JObject.Parse(e.ParameterObjectAsJson ?? "{}");
             var requestId = (string?)body["requestId"] ?? "";
             // Remove both checks and consumes the entry, so each request is handled at most once
-            // and only requests whose URL or post data carried an order id get a body read.
+            // and only create-order requests get a body read.
             if (requestId.Length == 0 || !_pendingApiOrders.Remove(requestId, out var orderId))
             {
                 return;
