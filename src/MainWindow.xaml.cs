@@ -162,6 +162,8 @@ namespace KuaishouUploader
             // uploadedRecord. They may run on different threads, so every access goes through this
             // lock.
             object uploadedRecordLock = new();
+            // Products uploaded so far, for the result should the multi-shop call throw.
+            int succeededSoFar = 0;
 
             var startedAt = DateTime.Now;
             int globalConcurrency = Math.Max(1, _settingsService.Settings.Concurrency);
@@ -209,6 +211,7 @@ namespace KuaishouUploader
                     LimitCostTemplateId = jobShop.FreightLimitTemplateId,
                     OnProductSucceeded = (product, douyinProductId, spuId) =>
                     {
+                        Interlocked.Increment(ref succeededSoFar);
                         var pid = GetDedupProductId(product);
                         if (!string.IsNullOrWhiteSpace(pid))
                         {
@@ -284,8 +287,11 @@ namespace KuaishouUploader
             }
             catch (Exception ex)
             {
-                // Estimate used only when the multi-shop call throws before returning its totals.
-                failed = uploadable.Count * selectedProducts.Count - success;
+                // Estimate used only when the multi-shop call throws before returning its totals:
+                // of the pairs handed to the jobs (after dedup and split), the rest of the
+                // successes so far.
+                success = succeededSoFar;
+                failed = totalPairs - success;
                 _logService.Error("[抖店] 上传异常: " + ex.Message);
                 MessageBox.Show("上传异常: " + ex.Message, "抖店上货", MessageBoxButton.OK, MessageBoxImage.Warning);
             }
