@@ -132,9 +132,16 @@ public partial class AlibabaLoginWindow : Window
                 : "1688 已登录：" + name + " ✓  可以关掉这个窗口去拍单了";
             BtnDone.Content = "完成（已登录）";
         }
-        catch
+        catch (Exception ex)
         {
-            // keep polling until the window is closed
+            // keep polling until the window is closed; a save that failed is tried again on the
+            // next tick, and the user is told why it isn't saved yet.
+            if (_saved)
+            {
+                _saved = false;
+                _poll?.Start();
+                LblState.Text = "1688 已登录，但登录状态保存失败（稍后自动重试）：" + ex.Message;
+            }
         }
     }
 
