@@ -288,8 +288,7 @@ namespace KuaishouUploader
             catch (Exception ex)
             {
                 // Estimate used only when the multi-shop call throws before returning its totals:
-                // of the pairs handed to the jobs (after dedup and split), the rest of the
-                // successes so far.
+                // the pairs handed to the jobs (after dedup and split) less the successes so far.
                 success = succeededSoFar;
                 failed = totalPairs - success;
                 _logService.Error("[抖店] 上传异常: " + ex.Message);
