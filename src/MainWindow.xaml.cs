@@ -320,16 +320,16 @@ namespace KuaishouUploader
                 // the summary to the limit wording.
                 if (_douyinUploadService.IsDyDailyLimitReached)
                 {
-                    DyStatusBarText.Text = $"已达抖店今日上架上限（1000），自动停止 ({elapsed.Minutes}分{elapsed.Seconds}秒)";
+                    DyStatusBarText.Text = $"已达抖店今日上架上限（1000），自动停止 ({(int)elapsed.TotalMinutes}分{elapsed.Seconds}秒)";
                     DyProgressText.Text = $"今日上限已停止 - 成功 {success} / 失败 {failed}";
                     DyResultFailedText.Text = $"失败: {failed}（今日上限）";
-                    _logService.Warning($"[抖店] 今日上架商品次数已达今日上限（1000次），已自动停止：成功 {success}, 失败 {failed}，耗时 {elapsed.Minutes}分{elapsed.Seconds}秒。剩余商品请明天再上，或换店铺。");
+                    _logService.Warning($"[抖店] 今日上架商品次数已达今日上限（1000次），已自动停止：成功 {success}, 失败 {failed}，耗时 {(int)elapsed.TotalMinutes}分{elapsed.Seconds}秒。剩余商品请明天再上，或换店铺。");
                 }
                 else
                 {
-                    DyStatusBarText.Text = $"上传完成 ({elapsed.Minutes}分{elapsed.Seconds}秒)";
+                    DyStatusBarText.Text = $"上传完成 ({(int)elapsed.TotalMinutes}分{elapsed.Seconds}秒)";
                     DyProgressText.Text = $"完成 - 成功 {success} / 失败 {failed}";
-                    _logService.Success($"[抖店] 全部完成: 成功 {success}, 失败 {failed}，耗时 {elapsed.Minutes}分{elapsed.Seconds}秒");
+                    _logService.Success($"[抖店] 全部完成: 成功 {success}, 失败 {failed}，耗时 {(int)elapsed.TotalMinutes}分{elapsed.Seconds}秒");
                 }
             }
         }
