@@ -20,7 +20,7 @@ public partial class MainWindow : Window
         // Whitespace-only text counts as no logs.
         if (string.IsNullOrWhiteSpace(text))
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 errorsOnly ? "当前没有错误或警告日志。" : "当前没有日志可复制。",
                 "运行日志", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
@@ -35,7 +35,7 @@ public partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "复制日志失败：" + ex.Message + "\n可改用「打开日志文件夹」直接取文件。",
                 "运行日志", MessageBoxButton.OK, MessageBoxImage.Warning);
         }
@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         {
             try
             {
-                System.Windows.Clipboard.SetText(text);
+                Clipboard.SetText(text);
                 return;
             }
             catch (Exception) when (i < retries)
@@ -71,13 +71,13 @@ public partial class MainWindow : Window
         var shops = _accountService.GetSelectedShops();
         if (shops.Count == 0)
         {
-            System.Windows.MessageBox.Show("请先选择要创建优惠券的店铺", "创建优惠券");
+            MessageBox.Show("请先选择要创建优惠券的店铺", "创建优惠券");
             return;
         }
 
         if (!TryBuildCouponOptions(out var options, out var error))
         {
-            System.Windows.MessageBox.Show(error, "创建优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show(error, "创建优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -147,7 +147,7 @@ public partial class MainWindow : Window
         // checked", so each case gets its own message.
         if (selected.Count > 0 && selectedCoupons.Count == 0)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "选中的优惠券都不是进行中状态，不能结束",
                 "结束优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -158,7 +158,7 @@ public partial class MainWindow : Window
 
         if (selectedCoupons.Count == 0)
         {
-            System.Windows.MessageBox.Show(
+            MessageBox.Show(
                 "请先勾选要结束的优惠券",
                 "结束优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
@@ -166,7 +166,7 @@ public partial class MainWindow : Window
 
         var shopCount = selectedCoupons.Select(c => c.ShopName).Distinct().Count();
         var endedHint = endedCount > 0 ? $"\n已跳过 {endedCount} 张非进行中优惠券" : "";
-        if (System.Windows.MessageBox.Show(
+        if (MessageBox.Show(
             $"确认结束选中的 {selectedCoupons.Count} 张进行中优惠券？\n涉及店铺：{shopCount} 个{endedHint}",
             "批量结束优惠券", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
@@ -319,7 +319,7 @@ public partial class MainWindow : Window
         // point, it shows this prompt and leaves the list as it was.
         if (shops.Count == 0)
         {
-            System.Windows.MessageBox.Show("请先选择要查询优惠券的店铺", "查询优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
+            MessageBox.Show("请先选择要查询优惠券的店铺", "查询优惠券", MessageBoxButton.OK, MessageBoxImage.Warning);
             return;
         }
 
@@ -569,7 +569,7 @@ public partial class MainWindow : Window
 
         if (string.IsNullOrWhiteSpace(mainImage))
         {
-            System.Windows.MessageBox.Show("当前商品没有可预览主图", "查看大图", MessageBoxButton.OK, MessageBoxImage.Information);
+            MessageBox.Show("当前商品没有可预览主图", "查看大图", MessageBoxButton.OK, MessageBoxImage.Information);
             return;
         }
 

@@ -13,6 +13,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using KuaishouUploader.Models;
 using KuaishouUploader.Services;
+using KuaishouUploader.ViewModels;
 using KuaishouUploader.Views;
 using ModernWpf;
 using Newtonsoft.Json;
@@ -97,7 +98,7 @@ namespace KuaishouUploader
                 MessageBox.Show("「默认分组」不能重命名。", "重命名分组", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var newName = KuaishouUploader.Views.DouyinSimpleInputDialog.Prompt(this, "重命名抖店店铺分组", "新的分组名：", target);
+            var newName = DouyinSimpleInputDialog.Prompt(this, "重命名抖店店铺分组", "新的分组名：", target);
             if (newName == null) return;
             newName = newName.Trim();
             // Renaming to a blank name or to the same group is a silent no-op.
@@ -264,7 +265,7 @@ namespace KuaishouUploader
             {
                 Text = tip,
                 TextWrapping = TextWrapping.Wrap,
-                Foreground = new SolidColorBrush(System.Windows.Media.Color.FromRgb(115, 106, 117)),
+                Foreground = new SolidColorBrush(Color.FromRgb(115, 106, 117)),
                 Margin = new Thickness(0, 0, 0, 10)
             });
             panel.Children.Add(new TextBlock { Text = "分组名:" });
@@ -322,19 +323,19 @@ namespace KuaishouUploader
         /// <summary>
         /// Any platform other than Douyin uses the Kuaishou selector.
         /// </summary>
-        private System.Windows.Controls.ComboBox? SourceListComboFor(KuaishouUploader.Services.SourcePlatform platform)
-            => platform == KuaishouUploader.Services.SourcePlatform.Douyin ? DySourceListCombo : SourceListCombo;
+        private ComboBox? SourceListComboFor(SourcePlatform platform)
+            => platform == SourcePlatform.Douyin ? DySourceListCombo : SourceListCombo;
 
         /// <summary>把持久化设置里的当前商品文件对齐到各平台当前货源列表。</summary>
         private void ApplyActiveSourceListFiles()
         {
             // Sets both platforms' product files, each to the file of its own active list.
-            _settingsService.SetActiveProductsFile(KuaishouUploader.Services.SourceLibraryService.FileOf(
-                KuaishouUploader.Services.SourcePlatform.Kuaishou,
-                KuaishouUploader.Services.SourceLibraryService.ActiveId(KuaishouUploader.Services.SourcePlatform.Kuaishou)));
-            _settingsService.SetActiveDouyinProductsFile(KuaishouUploader.Services.SourceLibraryService.FileOf(
-                KuaishouUploader.Services.SourcePlatform.Douyin,
-                KuaishouUploader.Services.SourceLibraryService.ActiveId(KuaishouUploader.Services.SourcePlatform.Douyin)));
+            _settingsService.SetActiveProductsFile(SourceLibraryService.FileOf(
+                SourcePlatform.Kuaishou,
+                SourceLibraryService.ActiveId(SourcePlatform.Kuaishou)));
+            _settingsService.SetActiveDouyinProductsFile(SourceLibraryService.FileOf(
+                SourcePlatform.Douyin,
+                SourceLibraryService.ActiveId(SourcePlatform.Douyin)));
         }
 
         /// <summary>从路径里提取文件夹名。</summary>
@@ -348,18 +349,17 @@ namespace KuaishouUploader
             {
                 var dir = Directory.Exists(path) ? path : Path.GetDirectoryName(path);
                 if (string.IsNullOrWhiteSpace(dir)) return null;
-                var info = new System.IO.DirectoryInfo(dir);
-                return info.Name;
+                return new DirectoryInfo(dir).Name;
             }
             catch { return null; }
         }
 
-        private void RefreshSourceListUi(KuaishouUploader.Services.SourcePlatform platform)
+        private void RefreshSourceListUi(SourcePlatform platform)
         {
             var combo = SourceListComboFor(platform);
             if (combo == null) return;
-            var activeId = KuaishouUploader.Services.SourceLibraryService.ActiveId(platform);
-            var lists = KuaishouUploader.Services.SourceLibraryService.GetLists(platform);
+            var activeId = SourceLibraryService.ActiveId(platform);
+            var lists = SourceLibraryService.GetLists(platform);
             // Marks the Items.Clear and SelectedItem changes below as programmatic rather than a
             // user pick. The finally resets it even if building an item throws.
             _switchingSourceList = true;
@@ -373,7 +373,7 @@ namespace KuaishouUploader
                         // 展示用列表名（不截断）
                         Content = $"{l.Name}（{l.Count}）",
                         Tag = l.Id,
-                        ToolTip = $"创建：{l.CreatedAt:yyyy-MM-dd HH:mm}\n更新：{l.UpdatedAt:yyyy-MM-dd HH:mm}\n文件：{KuaishouUploader.Services.SourceLibraryService.FileOf(platform, l.Id)}"
+                        ToolTip = $"创建：{l.CreatedAt:yyyy-MM-dd HH:mm}\n更新：{l.UpdatedAt:yyyy-MM-dd HH:mm}\n文件：{SourceLibraryService.FileOf(platform, l.Id)}"
                     });
                 }
 
@@ -391,17 +391,17 @@ namespace KuaishouUploader
             finally { _switchingSourceList = false; }
         }
 
-        private string? SelectedSourceListId(KuaishouUploader.Services.SourcePlatform platform)
+        private string? SelectedSourceListId(SourcePlatform platform)
             => (SourceListComboFor(platform)?.SelectedItem as ComboBoxItem)?.Tag as string;
 
         /// <summary>
         /// 切换货源商品列表：先把当前内存里的快手/抖店商品列表落盘到旧文件，
         /// 再切换文件路径并加载新列表，最后刷新那个平台的商品网格与货源列表选择器。
         /// </summary>
-        private async Task SwitchSourceListAsync(KuaishouUploader.Services.SourcePlatform platform, string listId)
+        private async Task SwitchSourceListAsync(SourcePlatform platform, string listId)
         {
             if (string.IsNullOrWhiteSpace(listId)) return;
-            var oldId = KuaishouUploader.Services.SourceLibraryService.ActiveId(platform);
+            var oldId = SourceLibraryService.ActiveId(platform);
             // Picking the list that is already active does no save or reload. It only rebuilds the
             // selector so its selection matches the active id again.
             if (string.Equals(oldId, listId, StringComparison.Ordinal))
@@ -411,7 +411,7 @@ namespace KuaishouUploader
             }
 
             // 1) 当前列表立刻落盘 —— 切走绝不残留未保存状态
-            var isDouyin = platform == KuaishouUploader.Services.SourcePlatform.Douyin;
+            var isDouyin = platform == SourcePlatform.Douyin;
             // The outgoing list is written out here, before SetActive and the Set*ProductsFile
             // calls below, while the settings still point at the old file. Doing it after the
             // switch would write the old products into the new list's file.
@@ -428,19 +428,19 @@ namespace KuaishouUploader
             // Read from the view model before the new list replaces it, so the old list's stored
             // count matches what was just saved.
             var oldCount = isDouyin
-                ? KuaishouUploader.ViewModels.MainViewModel.Instance.DouyinProducts.Count
-                : KuaishouUploader.ViewModels.MainViewModel.Instance.Products.Count;
-            KuaishouUploader.Services.SourceLibraryService.UpdateCount(platform, oldId, oldCount);
+                ? MainViewModel.Instance.DouyinProducts.Count
+                : MainViewModel.Instance.Products.Count;
+            SourceLibraryService.UpdateCount(platform, oldId, oldCount);
 
             // 2) 切换 active + 加载新列表
-            KuaishouUploader.Services.SourceLibraryService.SetActive(platform, listId);
-            var newFile = KuaishouUploader.Services.SourceLibraryService.FileOf(platform, listId);
+            SourceLibraryService.SetActive(platform, listId);
+            var newFile = SourceLibraryService.FileOf(platform, listId);
             List<Product> loaded;
             if (isDouyin)
             {
                 _settingsService.SetActiveDouyinProductsFile(newFile);
                 loaded = _settingsService.LoadDouyinProductList();
-                KuaishouUploader.ViewModels.MainViewModel.Instance.SetDouyinProducts(loaded);
+                MainViewModel.Instance.SetDouyinProducts(loaded);
                 RefreshDyProductGrid();
                 // 新文件归一化后再落盘一次
                 SaveDouyinProductListSnapshot();
@@ -449,16 +449,16 @@ namespace KuaishouUploader
             {
                 _settingsService.SetActiveProductsFile(newFile);
                 loaded = _settingsService.LoadProductList();
-                KuaishouUploader.ViewModels.MainViewModel.Instance.SetProducts(loaded);
+                MainViewModel.Instance.SetProducts(loaded);
                 RefreshProductGrid();
                 SaveProductListSnapshot(true);
             }
             // Stores the count of what was actually loaded for the new list.
-            KuaishouUploader.Services.SourceLibraryService.UpdateCount(platform, listId, loaded.Count);
+            SourceLibraryService.UpdateCount(platform, listId, loaded.Count);
 
             // 3) 刷选择器 + 状态栏反馈
             RefreshSourceListUi(platform);
-            var info = KuaishouUploader.Services.SourceLibraryService.GetActive(platform);
+            var info = SourceLibraryService.GetActive(platform);
             var msg = $"已切换到货源列表「{info.Name}」：{loaded.Count} 个商品";
             if (isDouyin)
             {
@@ -474,11 +474,11 @@ namespace KuaishouUploader
             await Task.CompletedTask;
         }
 
-        private async Task CreateSourceListAsync(KuaishouUploader.Services.SourcePlatform platform, string? suggestedHint = null)
+        private async Task CreateSourceListAsync(SourcePlatform platform, string? suggestedHint = null)
         {
-            var isDouyin = platform == KuaishouUploader.Services.SourcePlatform.Douyin;
-            var suggested = KuaishouUploader.Services.SourceLibraryService.SuggestName(platform, suggestedHint);
-            var name = KuaishouUploader.Views.DouyinSimpleInputDialog.Prompt(this, "新建货源列表",
+            var isDouyin = platform == SourcePlatform.Douyin;
+            var suggested = SourceLibraryService.SuggestName(platform, suggestedHint);
+            var name = DouyinSimpleInputDialog.Prompt(this, "新建货源列表",
                 "给新列表起个名字（默认已按时间/来源自动生成，可直接改）：", suggested);
             if (name == null) return;
             name = name.Trim();
@@ -487,7 +487,7 @@ namespace KuaishouUploader
                 MessageBox.Show("列表名不能为空。", "新建货源列表", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var info = KuaishouUploader.Services.SourceLibraryService.Create(platform, name);
+            var info = SourceLibraryService.Create(platform, name);
             RefreshSourceListUi(platform);
             // Switching also saves the list that was active before, so creating a list does not
             // drop the products in memory.
@@ -495,19 +495,19 @@ namespace KuaishouUploader
             _logService.Info((isDouyin ? "[抖店] " : "[快手上货] ") + $"新建货源列表「{info.Name}」");
         }
 
-        private void RenameSourceList(KuaishouUploader.Services.SourcePlatform platform)
+        private void RenameSourceList(SourcePlatform platform)
         {
             // Acts on the selector's current item, which need not be the active list.
             var id = SelectedSourceListId(platform);
             if (string.IsNullOrWhiteSpace(id)) return;
-            var info = KuaishouUploader.Services.SourceLibraryService.GetLists(platform).FirstOrDefault(l => l.Id == id);
+            var info = SourceLibraryService.GetLists(platform).FirstOrDefault(l => l.Id == id);
             if (info == null) return;
-            var name = KuaishouUploader.Views.DouyinSimpleInputDialog.Prompt(this, "重命名货源列表",
+            var name = DouyinSimpleInputDialog.Prompt(this, "重命名货源列表",
                 "新的列表名：", info.Name);
             if (name == null) return;
             // The raw name is passed, and the service decides on blanks and duplicates. The log
             // shows the name trimmed.
-            if (!KuaishouUploader.Services.SourceLibraryService.Rename(platform, id, name))
+            if (!SourceLibraryService.Rename(platform, id, name))
             {
                 MessageBox.Show("重命名失败：名字为空或与已有列表重名。", "重命名货源列表", MessageBoxButton.OK, MessageBoxImage.Warning);
                 return;
@@ -516,7 +516,7 @@ namespace KuaishouUploader
             _logService.Info($"货源列表「{info.Name}」已重命名为「{name.Trim()}」");
         }
 
-        private async void DeleteSourceList(KuaishouUploader.Services.SourcePlatform platform)
+        private async void DeleteSourceList(SourcePlatform platform)
         {
             var id = SelectedSourceListId(platform);
             if (string.IsNullOrWhiteSpace(id)) return;
@@ -529,14 +529,14 @@ namespace KuaishouUploader
                     "删除货源列表", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            var info = KuaishouUploader.Services.SourceLibraryService.GetLists(platform).FirstOrDefault(l => l.Id == id);
+            var info = SourceLibraryService.GetLists(platform).FirstOrDefault(l => l.Id == id);
             if (info == null) return;
             var confirm = MessageBox.Show(
                 $"确认删除货源列表「{info.Name}」？\n该列表包含 {info.Count} 个商品，删除后不可恢复。",
                 "删除货源列表", MessageBoxButton.YesNo, MessageBoxImage.Warning);
             if (confirm != MessageBoxResult.Yes) return;
             await SwitchSourceListAsync(platform, "default");
-            if (KuaishouUploader.Services.SourceLibraryService.Delete(platform, id))
+            if (SourceLibraryService.Delete(platform, id))
             {
                 RefreshSourceListUi(platform);
                 _logService.Info($"已删除货源列表「{info.Name}」");
@@ -552,9 +552,9 @@ namespace KuaishouUploader
         /// 返回值：(导入目标, 新列表名；仅新建列表时有值)
         /// </summary>
         private async Task<(ImportTarget target, string? newListName)> AskImportTargetAsync(
-            KuaishouUploader.Services.SourcePlatform platform, int incomingCount, string? hint)
+            SourcePlatform platform, int incomingCount, string? hint)
         {
-            var active = KuaishouUploader.Services.SourceLibraryService.GetActive(platform);
+            var active = SourceLibraryService.GetActive(platform);
             var dialog = new ModernWpf.Controls.ContentDialog
             {
                 Title = "导入到哪个货源列表？",
@@ -572,8 +572,8 @@ namespace KuaishouUploader
             if (result == ModernWpf.Controls.ContentDialogResult.None) return (ImportTarget.Cancel, null);
             if (result == ModernWpf.Controls.ContentDialogResult.Primary) return (ImportTarget.Append, null);
 
-            var suggested = KuaishouUploader.Services.SourceLibraryService.SuggestName(platform, hint);
-            var name = KuaishouUploader.Views.DouyinSimpleInputDialog.Prompt(this, "新建货源列表",
+            var suggested = SourceLibraryService.SuggestName(platform, hint);
+            var name = DouyinSimpleInputDialog.Prompt(this, "新建货源列表",
                 "给新列表起个名字（默认已按时间/来源自动生成，可直接改）：", suggested);
             if (name == null) return (ImportTarget.Cancel, null);
             name = name.Trim();
@@ -584,14 +584,14 @@ namespace KuaishouUploader
         }
 
         /// <summary>把内存商品数同步到当前列表的数量元数据里（刷新选择器标签/持久化用）。</summary>
-        private void SyncSourceListCount(KuaishouUploader.Services.SourcePlatform platform)
+        private void SyncSourceListCount(SourcePlatform platform)
         {
             // Writes the in-memory product count into the active list of that platform.
-            var activeId = KuaishouUploader.Services.SourceLibraryService.ActiveId(platform);
-            var count = platform == KuaishouUploader.Services.SourcePlatform.Douyin
-                ? KuaishouUploader.ViewModels.MainViewModel.Instance.DouyinProducts.Count
-                : KuaishouUploader.ViewModels.MainViewModel.Instance.Products.Count;
-            KuaishouUploader.Services.SourceLibraryService.UpdateCount(platform, activeId, count);
+            var activeId = SourceLibraryService.ActiveId(platform);
+            var count = platform == SourcePlatform.Douyin
+                ? MainViewModel.Instance.DouyinProducts.Count
+                : MainViewModel.Instance.Products.Count;
+            SourceLibraryService.UpdateCount(platform, activeId, count);
         }
     }
 }

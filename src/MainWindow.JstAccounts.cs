@@ -420,60 +420,60 @@ namespace KuaishouUploader
 
         private async Task OpenConcurrencyDialogAsync(JstAccount account)
         {
-            var dialog = new ModernWpf.Controls.ContentDialog
+            var dialog = new ContentDialog
             {
                 Title = "设置并发 - " + account.DisplayName,
                 PrimaryButtonText = "保存",
                 CloseButtonText   = "取消",
             };
 
-            var panel = new System.Windows.Controls.StackPanel();
+            var panel = new StackPanel();
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "账号：" + account.DisplayName,
             });
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "该聚水潭账号的并发数量，范围 1-32。",
-                Foreground = System.Windows.Media.Brushes.Gray,
-                Margin = new System.Windows.Thickness(0, 6, 0, 4),
+                Foreground = Brushes.Gray,
+                Margin = new Thickness(0, 6, 0, 4),
             });
 
             // 说明本账号全局共用一份并发这一事实，避免用户以为绑定了多少店铺就是多少并发
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "该账号下的所有店铺（快手/抖店）共用这一份并发：账号内多店抢单执行，不同账号之间并行。",
-                Foreground = System.Windows.Media.Brushes.Gray,
+                Foreground = Brushes.Gray,
                 FontSize = 11,
-                TextWrapping = System.Windows.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 360,
-                Margin = new System.Windows.Thickness(0, 0, 0, 8),
+                Margin = new Thickness(0, 0, 0, 8),
             });
 
-            var numBox = new ModernWpf.Controls.NumberBox
+            var numBox = new NumberBox
             {
                 Value = account.PerAccountConcurrency,
                 Minimum = 1,
                 Maximum = 32,
-                SpinButtonPlacementMode = ModernWpf.Controls.NumberBoxSpinButtonPlacementMode.Inline,
+                SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 Width = 120,
             };
             panel.Children.Add(numBox);
 
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "注意：过高的并发可能导致账号风控或接口限流",
-                Foreground = System.Windows.Media.Brushes.Orange,
+                Foreground = Brushes.Orange,
                 FontSize = 11,
-                Margin = new System.Windows.Thickness(0, 6, 0, 0),
+                Margin = new Thickness(0, 6, 0, 0),
             });
 
             dialog.Content = panel;
 
             var result = await dialog.ShowAsync();
-            if (result == ModernWpf.Controls.ContentDialogResult.Primary)
+            if (result == ContentDialogResult.Primary)
             {
                 // NumberBox holds a double, and the cast drops any fractional part. The box limits
                 // input to 1–32.

@@ -19,7 +19,7 @@ namespace KuaishouUploader;
 public partial class MainWindow
 {
     /// <summary>聚水潭账号右键「手动配绑店铺」：弹框手工指定账号下某聚水潭店铺对应的快手店铺。</summary>
-    private async System.Threading.Tasks.Task OpenManualBindDialogAsync(JstAccount account, BoundShop boundShop)
+    private async Task OpenManualBindDialogAsync(JstAccount account, BoundShop boundShop)
     {
         // With no shops added there is nothing to choose, so the dialog is not shown.
         if (_accountService.Shops.Count == 0)

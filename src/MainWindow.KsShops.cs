@@ -97,7 +97,7 @@ public partial class MainWindow : Window
     }
     private async void AddShop_Click(object sender, RoutedEventArgs e)
     {
-        var loginWindow = new KuaishouUploader.Views.LoginWindow
+        var loginWindow = new LoginWindow
         {
             Owner = this,
         };
@@ -324,7 +324,7 @@ public partial class MainWindow : Window
             Foreground = Brushes.Gray,
             FontSize = 11,
             Margin = new Thickness(0, 10, 0, 0),
-            TextWrapping = System.Windows.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
         rightPanel.Children.Add(messageText);
 
@@ -507,17 +507,17 @@ public partial class MainWindow : Window
             Text = "折后价 = 原价 x 倍数 + 加价金额\n挂牌价 = 折后价 ÷ 折扣（折扣 1 = 不打折，0.5 = 五折）",
             Foreground = Brushes.Gray,
             Margin = new Thickness(0, 6, 0, 8),
-            TextWrapping = System.Windows.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         });
 
         panel.Children.Add(new TextBlock { Text = "价格倍数:" });
         // The multiplier is limited to 0.1..10, and the markup to -10000..10000 yuan.
-        var multiplyBox = new ModernWpf.Controls.NumberBox
+        var multiplyBox = new NumberBox
         {
             Minimum = 0.1,
             Maximum = 10,
             Value = (double)group.PriceMultiply,
-            SpinButtonPlacementMode = ModernWpf.Controls.NumberBoxSpinButtonPlacementMode.Inline
+            SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline
         };
         panel.Children.Add(multiplyBox);
 
@@ -526,12 +526,12 @@ public partial class MainWindow : Window
             Text = "加价金额 (元):",
             Margin = new Thickness(0, 10, 0, 0)
         });
-        var addBox = new ModernWpf.Controls.NumberBox
+        var addBox = new NumberBox
         {
             Minimum = -10000,
             Maximum = 10000,
             Value = (double)group.PriceAdd,
-            SpinButtonPlacementMode = ModernWpf.Controls.NumberBoxSpinButtonPlacementMode.Inline
+            SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline
         };
         panel.Children.Add(addBox);
 
@@ -540,12 +540,12 @@ public partial class MainWindow : Window
             Text = "折扣 (0.5=五折, 1=不打折):",
             Margin = new Thickness(0, 10, 0, 0)
         });
-        var discountBox = new ModernWpf.Controls.NumberBox
+        var discountBox = new NumberBox
         {
             Minimum = 0.01,
             Maximum = 1,
             Value = (double)(group.PriceDiscount <= 0 || group.PriceDiscount > 1 ? 1.0m : group.PriceDiscount),
-            SpinButtonPlacementMode = ModernWpf.Controls.NumberBoxSpinButtonPlacementMode.Inline,
+            SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             SmallChange = 0.05
         };
         panel.Children.Add(discountBox);

@@ -57,7 +57,7 @@ public partial class MainWindow : Window
         }
 
         // 并发实查所有被绑定账号（已在线的直接通过）
-        var verifications = await System.Threading.Tasks.Task.WhenAll(
+        var verifications = await Task.WhenAll(
             boundAccounts.Select(async pair =>
             {
                 var acc = pair.Value;
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
 
         // --- 构建每个店铺的作业清单（品牌检测未通过/已上传过/重复 在此按店铺即时去重） ---
         // 全部作业一次交给 StartMultiShopUploadAsync，日志按聚水潭账号分组。
-        int multiAccountConcurrency = System.Math.Max(1, _settingsService.Settings.Concurrency);
+        int multiAccountConcurrency = Math.Max(1, _settingsService.Settings.Concurrency);
         var shopJobs = new List<UploadService.ShopUploadJob>();
         foreach (var shop in selectedShops)
         {

@@ -46,7 +46,7 @@ namespace KuaishouUploader
 
         private void MotionProductSelect_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
-            if (sender is not System.Windows.FrameworkElement { DataContext: KuaishouProductItem product })
+            if (sender is not FrameworkElement { DataContext: KuaishouProductItem product })
                 return;
 
             var displayedProducts = GetDisplayedMotionProductGroups()
