@@ -39,19 +39,19 @@ namespace KuaishouUploader
                 // An indeterminate checkbox counts as off.
                 bool licEnabled = DyLicenseLookupBox.IsChecked == true;
                 // Config is written only when at least one selected shop differs from the switch.
-                if (shops.Any(kv => kv.LicenseLookupEnabled != licEnabled))
+                if (shops.Any(shop => shop.LicenseLookupEnabled != licEnabled))
                 {
-                    foreach (var kv in shops) kv.LicenseLookupEnabled = licEnabled;
+                    foreach (var shop in shops) shop.LicenseLookupEnabled = licEnabled;
                     _jstService.SaveConfig();
                     _logService.Info($"[抖店] 生产许可证自动取证开关（一级页面）= {licEnabled}，已应用 {shops.Count} 店");
                 }
             }
 
             // 运费模板校验：没配运费模板的店铺发货会被算成「全国包邮」（新疆/西藏亏损）。上货前逐店提示，避免忘配
-            var noFreight = shops.Where(on => string.IsNullOrWhiteSpace(on.FreightTemplateId)).ToList();
+            var noFreight = shops.Where(shop => string.IsNullOrWhiteSpace(shop.FreightTemplateId)).ToList();
             if (noFreight.Count > 0)
             {
-                var names = string.Join("\n- ", noFreight.Select(@or => @or.DisplayText));
+                var names = string.Join("\n- ", noFreight.Select(shop => shop.DisplayText));
                 var r = MessageBox.Show(
                     $"以下店铺还没有配置运费模板：\n\n- {names}\n\n不配置就上货会按「全国包邮」发布，新疆/西藏发货会亏损。\n（右键店铺名 → 配置运费模板）\n\n现在就为这些店铺配置吗？",
                     "请先配置运费模板", MessageBoxButton.OKCancel, MessageBoxImage.Warning);
@@ -73,26 +73,26 @@ namespace KuaishouUploader
             // 可上传的店铺：处在线态 + 有 cookie 文件 + 已经从聚水潭拉到 shop_id（鉴权要用）
             var blockedReasons = new List<string>();
             var uploadable = new List<DouyinShop>();
-            foreach (var @or in shops)
+            foreach (var shop in shops)
             {
                 // Checks run in this order and each failure continues. A shop therefore reports
                 // only its first blocking reason.
-                if (!@or.HasJstShopId)
+                if (!shop.HasJstShopId)
                 {
-                    blockedReasons.Add($"{@or.DisplayText}：还没匹配到聚水潭的抖店店铺，请点中间「聚水潭账号」的「更新店铺」从聚水潭拉取后重试");
+                    blockedReasons.Add($"{shop.DisplayText}：还没匹配到聚水潭的抖店店铺，请点中间「聚水潭账号」的「更新店铺」从聚水潭拉取后重试");
                     continue;
                 }
-                if (!@or.IsOnline || string.IsNullOrWhiteSpace(@or.CookieFilePath) || !File.Exists(@or.CookieFilePath))
+                if (!shop.IsOnline || string.IsNullOrWhiteSpace(shop.CookieFilePath) || !File.Exists(shop.CookieFilePath))
                 {
-                    blockedReasons.Add($"{@or.DisplayText}：抖店后台登录态已失效，请点「登录抖店」重新登录该店铺");
+                    blockedReasons.Add($"{shop.DisplayText}：抖店后台登录态已失效，请点「登录抖店」重新登录该店铺");
                     continue;
                 }
-                if (string.IsNullOrWhiteSpace(@or.JstCookieFilePath) || !File.Exists(@or.JstCookieFilePath))
+                if (string.IsNullOrWhiteSpace(shop.JstCookieFilePath) || !File.Exists(shop.JstCookieFilePath))
                 {
-                    blockedReasons.Add($"{@or.DisplayText}：没有可用的聚水潭账号登录态，请先到「上货中心」的「聚水潭账号」里扫码登录");
+                    blockedReasons.Add($"{shop.DisplayText}：没有可用的聚水潭账号登录态，请先到「上货中心」的「聚水潭账号」里扫码登录");
                     continue;
                 }
-                uploadable.Add(@or);
+                uploadable.Add(shop);
             }
             if (uploadable.Count == 0)
             {
@@ -122,19 +122,19 @@ namespace KuaishouUploader
             var dyAssignMode = _settingsService.Settings.MultiShopAssignMode;
             // Null means overlay mode: every uploadable shop gets the full selection. Otherwise
             // each shop name maps to its own slice.
-            var dySingleShopPlan = MultiShopAssignment.Plan(dyAssignMode, selectedProducts, uploadable.Select(sd => sd.ShopName).ToList());
+            var dySingleShopPlan = MultiShopAssignment.Plan(dyAssignMode, selectedProducts, uploadable.Select(shop => shop.ShopName).ToList());
 
             // 重置商品状态（所有店铺共用的是同一份商品引用，开始时统一置为「待上货」）
-            foreach (var def in selectedProducts)
+            foreach (var product in selectedProducts)
             {
                 // Products are shared by reference across shops, so they are reset once here,
                 // before any shop's dedup pass relabels skipped ones.
-                def.Status = "待上货";
-                def.ProgressPercent = 0;
-                def.ErrorMessage = "";
-                def.UploadDuration = "";
-                def.ProgressText = "";
-                def.DouyinProductId = "";
+                product.Status = "待上货";
+                product.ProgressPercent = 0;
+                product.ErrorMessage = "";
+                product.UploadDuration = "";
+                product.ProgressText = "";
+                product.DouyinProductId = "";
             }
             RefreshDyProductGrid();
             // Persists the reset states so a saved snapshot does not keep the previous run's
@@ -229,12 +229,12 @@ namespace KuaishouUploader
                             // recomputed, not just this job's shop.
                             lock (uploadedRecordLock)
                             {
-                                foreach (var to in _dyShops)
-                                    to.TodayUploadedCount = _settingsService.GetTodayUploadedCount(to.ShopName, uploadedRecord);
+                                foreach (var s in _dyShops)
+                                    s.TodayUploadedCount = _settingsService.GetTodayUploadedCount(s.ShopName, uploadedRecord);
                             }
-                            DyUploadStatsLabel.Text = $"今日: {_dyShops.Sum(to => to.TodayUploadedCount)}";
+                            DyUploadStatsLabel.Text = $"今日: {_dyShops.Sum(s => s.TodayUploadedCount)}";
                             // 「今日上货：N」主标签也要刷（用户看见的那行）
-                            DyTodayStatsLabel.Text = $"今日上货: {_dyShops.Sum(@add => @add.TodayUploadedCount)}";
+                            DyTodayStatsLabel.Text = $"今日上货: {_dyShops.Sum(s => s.TodayUploadedCount)}";
                             RequestDySnapshotSave();   // 队列化持久化
                             UpdateDySelectionLabel();  // 「已选 X / Y」也随勾选变化
                         }));
