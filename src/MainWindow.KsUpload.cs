@@ -146,11 +146,11 @@ public partial class MainWindow : Window
         _uploadService.BrandCheckTimeoutSeconds = _settingsService.Settings.BrandCheckTimeoutSeconds;
         _uploadService.NvidiaApiKeys = _settingsService.Settings.NvidiaApiKeys;
         _uploadService.ZhipuApiKeys = _settingsService.Settings.ZhipuApiKeys;
-        // V11: 标题前缀
+        // 标题前缀
         _uploadService.TitlePrefix = _settingsService.Settings.TitlePrefix;
-        // V12: 不支持七天免理由退货
+        // 不支持七天免理由退货
         _uploadService.NoSevenDayReturn = _settingsService.Settings.NoSevenDayReturn;
-        // V13: 价格追加默认 .99 尾数
+        // 价格追加默认 .99 尾数
         _uploadService.PriceTail99 = _settingsService.Settings.PriceTail99;
         _uploadService.DropMainFirst = _settingsService.Settings.DropMainFirst;
         _uploadService.DropMainLast = _settingsService.Settings.DropMainLast;
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
             int todayCount = shop != null ? RefreshShopTodayCount(shop, uploadedRecord, uploadedRecordLock) : 0;
             _logService.Info($"[{shopResult.ShopName}] 本轮结果: 成功 {shopResult.Success}, 失败 {shopResult.Failed}, 今日累计 {todayCount}");
 
-            // V14: 当日上货数量上限（仅影响本店铺，其它店铺继续）
+            // 当日上货数量上限（仅影响本店铺，其它店铺继续）
             if (shopResult.DailyLimitReached)
             {
                 _logService.Warning($"[{shopResult.ShopName}] 今日新增商品数达到上限，已停止该店铺上货（其它店铺不受影响）");
