@@ -456,7 +456,7 @@ namespace KuaishouUploader
             {
                 Value = account.PerAccountConcurrency,
                 Minimum = 1,
-                Maximum = 32,
+                Maximum = JstConcurrencyPolicy.MaxConcurrency,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 Width = 120,
             };
