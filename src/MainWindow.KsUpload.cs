@@ -171,7 +171,7 @@ public partial class MainWindow : Window
 
         // --- 构建每个店铺的作业清单（品牌检测未通过/已上传过/重复 在此按店铺即时去重） ---
         // 全部作业一次交给 StartMultiShopUploadAsync，日志按聚水潭账号分组。
-        int multiAccountConcurrency = Math.Max(1, _settingsService.Settings.Concurrency);
+        int globalConcurrency = Math.Max(1, _settingsService.Settings.Concurrency);
         var shopJobs = new List<UploadService.ShopUploadJob>();
         foreach (var shop in selectedShops)
         {
@@ -199,7 +199,7 @@ public partial class MainWindow : Window
 
             var selectedAccount = resolvedJst.Value.Account;
             // 每个店铺的并发由所绑定聚水潭账号的并发策略决定
-            int perShopConcurrency = JstConcurrencyPolicy.Resolve(selectedAccount, multiAccountConcurrency);
+            int perShopConcurrency = JstConcurrencyPolicy.Resolve(selectedAccount, globalConcurrency);
             var jobShop = shop;
             shopJobs.Add(new UploadService.ShopUploadJob
             {
@@ -224,7 +224,7 @@ public partial class MainWindow : Window
         {
             var first = group.First();
             var shopNames = string.Join("、", group.Select(j => j.Shop.ShopName));
-            _logService.Info($"聚水潭账号 {first.Account.DisplayName}: {group.Count()} 个店铺（{shopNames}），共 {group.Sum(j => j.Products.Count)} 个商品，并发 {JstConcurrencyPolicy.Describe(first.Account, multiAccountConcurrency, group.Max(j => j.Concurrency))}");
+            _logService.Info($"聚水潭账号 {first.Account.DisplayName}: {group.Count()} 个店铺（{shopNames}），共 {group.Sum(j => j.Products.Count)} 个商品，并发 {JstConcurrencyPolicy.Describe(first.Account, globalConcurrency, group.Max(j => j.Concurrency))}");
         }
         if (shopJobs.Count == 0)
         {
@@ -269,8 +269,7 @@ public partial class MainWindow : Window
         // Precheck is stopped only after every shop job has finished.
         _brandCheckService.StopPrecheck();
 
-        var endTime = DateTime.Now;
-        var totalDuration = endTime - uploadStartTime;
+        var totalDuration = DateTime.Now - uploadStartTime;
 
         StartUploadBtn.IsEnabled = true;
         StopUploadBtn.IsEnabled = false;
