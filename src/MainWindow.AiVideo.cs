@@ -4,7 +4,7 @@ using KuaishouUploader.Models;
 
 namespace KuaishouUploader;
 
-// AI video page: selection, progress and the create / stop handlers (the query is in MainWindow.9).
+// AI video page: selection, progress and the create / stop handlers (the query is in MainWindow.ManagedProductDeleteSort.cs).
 public partial class MainWindow
 {
     private CancellationTokenSource? _aiVideoCts;

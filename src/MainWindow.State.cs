@@ -5,7 +5,7 @@ using KuaishouUploader.Services;
 namespace KuaishouUploader;
 
 // Services and state fields that the other MainWindow parts read. The services are created in
-// the constructor (MainWindow.3), before InitializeComponent.
+// the constructor, before InitializeComponent.
 public partial class MainWindow
 {
     private readonly LogService _logService;
