@@ -55,7 +55,7 @@ public partial class MainWindow : Window
     /// refreshed deleted count once it reaches plannedTotal, that is once nothing remains. If it
     /// never does, one more refresh after the loop gives the result.
     /// </summary>
-    private async Task<int> WaitForJstCleanupUntilZeroAsync(KuaishouUploader.Models.JstAccount account, int plannedTotal, string stage, int lastDeleted)
+    private async Task<int> WaitForJstCleanupUntilZeroAsync(JstAccount account, int plannedTotal, string stage, int lastDeleted)
     {
         for (int i = 0; i < 20; i++)
         {

@@ -209,7 +209,7 @@ public partial class MainWindow
                 // The "ks:" and "jst:" prefixes keep shop keys and inventory-account keys apart
                 // when looking up browser windows.
                 GetOrCreateShopBrowser("ks:" + key, () =>
-                    new Views.BrowserWindow(
+                    new BrowserWindow(
                         shop.CookieFilePath,
                         backendUrl,
                         shop.ShopName,

@@ -18,7 +18,7 @@ namespace KuaishouUploader
     {
         private readonly AccountService _accountService;
         private readonly MotionService _motionService;
-        private System.Threading.CancellationTokenSource? _batchPaymentCts;
+        private CancellationTokenSource? _batchPaymentCts;
         private Views.PaymentBrowserWindow? _activePaymentWindow;
         private bool _isBatchPaymentRunning;
 
@@ -48,7 +48,7 @@ namespace KuaishouUploader
             }
 
             _isBatchPaymentRunning = true;
-            _batchPaymentCts = new System.Threading.CancellationTokenSource();
+            _batchPaymentCts = new CancellationTokenSource();
             PaymentPaySelectedBtn.Content = "停止支付";
             PaymentSelectAllBtn.IsEnabled = false;
             var token = _batchPaymentCts.Token;
@@ -159,7 +159,7 @@ namespace KuaishouUploader
             }
         }
 
-        private Task<PaymentWindowOutcome> OpenPaymentWindowAndWaitAsync(MotionTaskItem task, string cookie, System.Threading.CancellationToken cancellationToken)
+        private Task<PaymentWindowOutcome> OpenPaymentWindowAndWaitAsync(MotionTaskItem task, string cookie, CancellationToken cancellationToken)
         {
             var completion = new TaskCompletionSource<PaymentWindowOutcome>(TaskCreationOptions.RunContinuationsAsynchronously);
             var window = _activePaymentWindow;
@@ -190,14 +190,14 @@ namespace KuaishouUploader
 
             _activePaymentWindow = window;
             var finished = 0;
-            System.Threading.CancellationTokenRegistration cancellationRegistration = default;
+            CancellationTokenRegistration cancellationRegistration = default;
             Action? succeededHandler = null;
             Action<bool, string>? resolvedHandler = null;
             EventHandler? closedHandler = null;
 
             void Finish(PaymentWindowOutcome outcome)
             {
-                if (System.Threading.Interlocked.Exchange(ref finished, 1) != 0)
+                if (Interlocked.Exchange(ref finished, 1) != 0)
                 {
                     return;
                 }
@@ -382,7 +382,7 @@ namespace KuaishouUploader
                     {
                         continue;
                     }
-                    var result = await _motionService.GetAlipayPayUrlAsync(task.OrderId, cookie, System.Threading.CancellationToken.None, task.PrePayTransparentParam);
+                    var result = await _motionService.GetAlipayPayUrlAsync(task.OrderId, cookie, CancellationToken.None, task.PrePayTransparentParam);
                     if (!result.Item1 && IsAlreadyPaidMessage(result.Item3))
                     {
                         MarkPaymentTaskPaid(task);

@@ -124,39 +124,39 @@ public partial class MainWindow : Window
         };
 
         var panel = new StackPanel();
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = $"店铺：{shop.ShopName}",
-            FontWeight = System.Windows.FontWeights.Bold
+            FontWeight = FontWeights.Bold
         });
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "上货时会把这里选的模板写进建品参数（costTemplateId）。\n"
                 + "⚠ 不配置不允许上货：脚本留空会按「全国包邮」发布，新疆/西藏发货会亏运费。",
-            Foreground = System.Windows.Media.Brushes.Gray,
-            TextWrapping = System.Windows.TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 6, 0, 10)
+            Foreground = Brushes.Gray,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 6, 0, 10)
         });
         if (fetchError != null)
         {
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = $"没能自动拉取模板列表：{fetchError}\n可以在抖店后台「物流 · 运费模板」里看到模板 ID，直接填到下面。",
-                Foreground = System.Windows.Media.Brushes.OrangeRed,
-                TextWrapping = System.Windows.TextWrapping.Wrap,
-                Margin = new System.Windows.Thickness(0, 0, 0, 8)
+                Foreground = Brushes.OrangeRed,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 0, 0, 8)
             });
         }
 
         ComboBox? normalCombo = null;
         if (templates.Count > 0)
         {
-            panel.Children.Add(new System.Windows.Controls.TextBlock { Text = "运费模板:" });
-            normalCombo = new System.Windows.Controls.ComboBox
+            panel.Children.Add(new TextBlock { Text = "运费模板:" });
+            normalCombo = new ComboBox
             {
                 DisplayMemberPath = nameof(DyTemplateOption.DisplayText),
                 ItemsSource = templates,
-                Margin = new System.Windows.Thickness(0, 4, 0, 0)
+                Margin = new Thickness(0, 4, 0, 0)
             };
             // Preselection order is the shop's saved template, then the first non-system template,
             // then the first template.
@@ -170,16 +170,16 @@ public partial class MainWindow : Window
         ComboBox? limitCombo = null;
         if (templates.Count > 0)
         {
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "不能发海南的商品用（可选）:",
-                Margin = new System.Windows.Thickness(0, 10, 0, 0)
+                Margin = new Thickness(0, 10, 0, 0)
             });
-            limitCombo = new System.Windows.Controls.ComboBox
+            limitCombo = new ComboBox
             {
                 DisplayMemberPath = nameof(DyTemplateOption.DisplayText),
                 ItemsSource = templates,
-                Margin = new System.Windows.Thickness(0, 4, 0, 0)
+                Margin = new Thickness(0, 4, 0, 0)
             };
             // A saved limit template missing from the fetched list is added as an extra entry so
             // it still shows as selected. It goes into a copy so the normal combo's list is not
@@ -197,41 +197,41 @@ public partial class MainWindow : Window
             }
             limitCombo.SelectedItem = currentLimit;
             panel.Children.Add(limitCombo);
-            panel.Children.Add(new System.Windows.Controls.TextBlock
+            panel.Children.Add(new TextBlock
             {
                 Text = "上货时商品**类目**命中「香水香薰/清洁养护/玻璃水机油/漆料胶粘/电池易燃」等不能发海南"
                      + "类目的，自动改绑这个模板；该模板需要自带「限售地区」规则。不选 = 全店都用上面的普通模板。",
-                Foreground = System.Windows.Media.Brushes.Gray,
-                TextWrapping = System.Windows.TextWrapping.Wrap,
-                Margin = new System.Windows.Thickness(0, 4, 0, 0)
+                Foreground = Brushes.Gray,
+                TextWrapping = TextWrapping.Wrap,
+                Margin = new Thickness(0, 4, 0, 0)
             });
         }
 
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = templates.Count > 0
                 ? "或手动指定模板 ID（填了就以这里为准；留空＝用上面选中的模板）:"
                 : "运费模板 ID（例如 917175650）:",
-            TextWrapping = System.Windows.TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 10, 0, 0)
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 10, 0, 0)
         });
         // The saved ID is pre-filled only when the list can't show it: this box wins over the
         // dropdown, so a pre-filled listed ID would silently undo a new choice there.
-        var input = new System.Windows.Controls.TextBox
+        var input = new TextBox
         {
             Text = templates.Any(t => t.Id == shop.FreightTemplateId) ? "" : shop.FreightTemplateId,
-            Margin = new System.Windows.Thickness(0, 4, 0, 0)
+            Margin = new Thickness(0, 4, 0, 0)
         };
         panel.Children.Add(input);
 
-        panel.Children.Add(new System.Windows.Controls.TextBlock
+        panel.Children.Add(new TextBlock
         {
             Text = "模板规则（哪些省份加价、续件多少钱）请到抖店后台「物流 · 运费模板」里改；"
                  + "这里只负责上货时绑哪一个。\n"
                  + "后台还没有合适的模板 → 点下面「自动创建模板」，按「全国包邮 + 新疆西藏首件 20 续件 10」建一个并自动绑定。",
-            Foreground = System.Windows.Media.Brushes.Gray,
-            TextWrapping = System.Windows.TextWrapping.Wrap,
-            Margin = new System.Windows.Thickness(0, 10, 0, 0)
+            Foreground = Brushes.Gray,
+            TextWrapping = TextWrapping.Wrap,
+            Margin = new Thickness(0, 10, 0, 0)
         });
 
         dialog.Content = panel;

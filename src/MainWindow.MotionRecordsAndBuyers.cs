@@ -25,7 +25,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var filePath = KuaishouUploader.Services.UserDataService.Current.MotionTasksFile;
+            var filePath = UserDataService.Current.MotionTasksFile;
             if (!File.Exists(filePath)) return;
             var json = File.ReadAllText(filePath);
             // A file containing only "null" deserializes to null and is treated as an empty list.
@@ -125,7 +125,7 @@ public partial class MainWindow : Window
             foreach (JObject item in jArray.OfType<JObject>())
                 item.Remove("BuyerCookie");
             // The file is overwritten in full on every save.
-            File.WriteAllText(KuaishouUploader.Services.UserDataService.Current.MotionTasksFile, jArray.ToString(Formatting.Indented));
+            File.WriteAllText(UserDataService.Current.MotionTasksFile, jArray.ToString(Formatting.Indented));
         }
         catch (Exception ex)
         {
@@ -138,7 +138,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var filePath = KuaishouUploader.Services.UserDataService.Current.PaymentHistoryFile;
+            var filePath = UserDataService.Current.PaymentHistoryFile;
             if (!File.Exists(filePath)) return;
             // A "null" file gives null, which leaves the history empty.
             var history = JsonConvert.DeserializeObject<List<PaymentHistoryEntry>>(File.ReadAllText(filePath));
@@ -149,7 +149,7 @@ public partial class MainWindow : Window
 
     private void SavePaymentHistory()
     {
-        try { File.WriteAllText(KuaishouUploader.Services.UserDataService.Current.PaymentHistoryFile, JsonConvert.SerializeObject(_paymentHistory, Formatting.Indented)); }
+        try { File.WriteAllText(UserDataService.Current.PaymentHistoryFile, JsonConvert.SerializeObject(_paymentHistory, Formatting.Indented)); }
         catch (Exception ex) { _logService.Warning("保存支付历史失败：" + ex.Message); }
     }
 
@@ -264,7 +264,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var filePath = KuaishouUploader.Services.UserDataService.Current.BuyerAccountsFile;
+            var filePath = UserDataService.Current.BuyerAccountsFile;
             _logService.Info("买手配置路径: " + filePath);
             if (!File.Exists(filePath)) return;
             var json = File.ReadAllText(filePath);
@@ -303,7 +303,7 @@ public partial class MainWindow : Window
     {
         try
         {
-            var filePath = KuaishouUploader.Services.UserDataService.Current.BuyerAccountsFile;
+            var filePath = UserDataService.Current.BuyerAccountsFile;
             var json = JsonConvert.SerializeObject(_buyerAccounts.ToList(), Formatting.Indented);
             File.WriteAllText(filePath, json);
             _logService.Info("买手配置已保存: " + filePath);
