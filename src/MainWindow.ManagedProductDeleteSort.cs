@@ -55,9 +55,9 @@ namespace KuaishouUploader
                     // and processed, so they must not reach the delete step and be counted again.
                     var failedDownShelfIds = new HashSet<string>();
 
-                    foreach (var batch5 in onSaleProducts.Chunk(20))
+                    foreach (var chunk in onSaleProducts.Chunk(20))
                     {
-                        var batch = batch5.ToList();
+                        var batch = chunk.ToList();
                         ManagedProductStatusText.Text = $"正在先下架 {shop.ShopName}: {batch.Count} 个待删除商品，进度 {processed}/{selected.Count}";
                         var downResults = await _productManageService.SetStatusAsync(
                             shop,
@@ -84,9 +84,9 @@ namespace KuaishouUploader
                         .Where(x => !failedDownShelfIds.Contains(x.ItemId))
                         .ToList();
 
-                    foreach (var batch20 in deleteCandidates.Chunk(20))
+                    foreach (var chunk in deleteCandidates.Chunk(20))
                     {
-                        var batch = batch20.ToList();
+                        var batch = chunk.ToList();
                         ManagedProductStatusText.Text = $"正在删除 {shop.ShopName}: {processed}/{selected.Count}，本批 {batch.Count} 个";
                         var results = await _productManageService.DeleteAsync(
                             shop,
@@ -438,7 +438,7 @@ namespace KuaishouUploader
                         // shop's share never fills until the final update.
                         int estimatedTotal = maxFetchCount > 0
                             ? maxFetchCount
-                            : Math.Max(group.Products.Count + 50, group.Products.Count);
+                            : group.Products.Count + 50;
                         UpdateAiVideoProgress(group.Products.Count, estimatedTotal, i, shops.Count);
                         AiVideoStatusText.Text = $"正在读取 {shop.ShopName}: 第 {p.PageNum} 页，已读取 {group.Products.Count} 个";
                     });

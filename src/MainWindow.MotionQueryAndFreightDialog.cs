@@ -192,8 +192,7 @@ public partial class MainWindow : Window
                     Id = shop.FreightLimitTemplateId,
                     Name = shop.FreightLimitTemplateName
                 };
-                var stillThere = new List<DyTemplateOption>(templates) { currentLimit };
-                limitCombo.ItemsSource = stillThere;
+                limitCombo.ItemsSource = new List<DyTemplateOption>(templates) { currentLimit };
             }
             limitCombo.SelectedItem = currentLimit;
             panel.Children.Add(limitCombo);

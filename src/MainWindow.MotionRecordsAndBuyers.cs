@@ -190,10 +190,9 @@ public partial class MainWindow : Window
         {
             // The fields are read by position (1, 3, 5), so the order of the Children.Add calls
             // above must not change; the TextBox names play no part in this lookup.
-            var s = (StackPanel)dialog.Content;
-            var name = ((TextBox)s.Children[1]).Text.Trim();
-            var phone = ((TextBox)s.Children[3]).Text.Trim();
-            var cookie = ((TextBox)s.Children[5]).Text.Trim();
+            var name = ((TextBox)sp.Children[1]).Text.Trim();
+            var phone = ((TextBox)sp.Children[3]).Text.Trim();
+            var cookie = ((TextBox)sp.Children[5]).Text.Trim();
 
             // Phone may stay empty; only name and cookie are required.
             if (string.IsNullOrWhiteSpace(name) || string.IsNullOrWhiteSpace(cookie))
