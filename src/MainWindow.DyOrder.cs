@@ -440,7 +440,7 @@ namespace KuaishouUploader
             var deleteItem = new System.Windows.Controls.MenuItem
             {
                 Header = "删除分组（" + shop.GroupText + "）",
-                IsEnabled = !SameDyGroup(shop.GroupText, "默认分组"),
+                IsEnabled = !SameDyGroup(shop.GroupText, DouyinShopGroupService.DefaultGroupName),
             };
             deleteItem.Click += (_, _) => DeleteDyShopGroup(shop.GroupText);
             root.Items.Add(deleteItem);
@@ -452,7 +452,7 @@ namespace KuaishouUploader
         {
             // A blank or null name falls back to the default group. Moving into the current group
             // changes and saves nothing.
-            var target = string.IsNullOrWhiteSpace(groupName) ? "默认分组" : groupName.Trim();
+            var target = string.IsNullOrWhiteSpace(groupName) ? DouyinShopGroupService.DefaultGroupName : groupName.Trim();
             if (SameDyGroup(shop.GroupText, target))
             {
                 DyStatusBarText.Text = $"「{shop.ShopName}」已在分组「{target}」";
