@@ -16,10 +16,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;
-using KuaishouUploader.ViewModels;
-using KuaishouUploader.Views;
-using KuaishouUploader.Services;
-using KuaishouUploader.Models;
 
 namespace KuaishouUploader;
 
