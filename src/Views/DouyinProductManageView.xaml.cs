@@ -263,10 +263,10 @@ namespace KuaishouUploader.Views
         private void SetProgress(double percent, string stage = null)
         {
             // Out-of-range values are clamped. For example, 120 shows as 100%.
-            var p = Math.Clamp(percent, 0, 100);
+            var clamped = Math.Clamp(percent, 0, 100);
             Bar.IsIndeterminate = false;
-            Bar.Value = p;
-            LblProgressPct.Text = $"{p:0}%";
+            Bar.Value = clamped;
+            LblProgressPct.Text = $"{clamped:0}%";
             if (stage != null)
             {
                 Stage(stage);
@@ -284,7 +284,7 @@ namespace KuaishouUploader.Views
         /// Only these six buttons are disabled. Selection buttons and filters stay usable while
         /// busy.
         /// </summary>
-        private void DumpStage()
+        private void UpdateActionButtons()
         {
             // 忙的时候把所有动作按钮一起禁掉，免得重入。
             var busy = _busy;
@@ -307,7 +307,7 @@ namespace KuaishouUploader.Views
 
             _busy = true;
             SetIndeterminate(stage);
-            DumpStage();
+            UpdateActionButtons();
 
             try
             {
@@ -321,7 +321,7 @@ namespace KuaishouUploader.Views
             finally
             {
                 _busy = false;
-                DumpStage();
+                UpdateActionButtons();
                 UpdateCounters();
                 // Only an action that never reported numeric progress leaves the bar
                 // indeterminate. In that case it is snapped to 100% here.
@@ -503,12 +503,12 @@ namespace KuaishouUploader.Views
                         // CreateCookie gets the domain without its leading dot. This path sets
                         // only name, value, domain, path, HttpOnly and Secure; SameSite and expiry
                         // are not carried over.
-                        var ck = core.CookieManager.CreateCookie(
+                        var cookie = core.CookieManager.CreateCookie(
                             (string)item["name"], (string)item["value"],
                             ((string)item["domain"]).TrimStart('.'), (string)item["path"]);
-                        ck.IsHttpOnly = (bool)item["httpOnly"];
-                        ck.IsSecure = (bool)item["secure"];
-                        core.CookieManager.AddOrUpdateCookie(ck);
+                        cookie.IsHttpOnly = (bool)item["httpOnly"];
+                        cookie.IsSecure = (bool)item["secure"];
+                        core.CookieManager.AddOrUpdateCookie(cookie);
                     }
                     catch { }
                 }
@@ -548,10 +548,10 @@ namespace KuaishouUploader.Views
             })()";
             try
             {
-                var v = (await EvalAsync(js) ?? "").Trim();
-                if (v.Length > 0)
+                var token = (await EvalAsync(js) ?? "").Trim();
+                if (token.Length > 0)
                 {
-                    return v;
+                    return token;
                 }
             }
             catch { }
@@ -567,8 +567,8 @@ namespace KuaishouUploader.Views
             var core = WriteEngine.CoreWebView2 ?? throw new InvalidOperationException("写操作引擎未就绪");
             // awaitPromise lets the async IIFE results come back resolved, and returnByValue
             // returns them as plain values. A value such as undefined comes back as null.
-            var ps = JsonConvert.SerializeObject(new { expression, awaitPromise = true, returnByValue = true, userGesture = true });
-            var resp = JObject.Parse(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", ps));
+            var parameters = JsonConvert.SerializeObject(new { expression, awaitPromise = true, returnByValue = true, userGesture = true });
+            var resp = JObject.Parse(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", parameters));
             // A script exception inside the page is rethrown here with its description, so callers
             // see it as a normal exception.
             if (resp["exceptionDetails"] is JObject ex)
@@ -615,12 +615,12 @@ namespace KuaishouUploader.Views
                 return new JObject();
             }
 
-            JObject w;
+            JObject wrapper;
             // A non-JSON wrapper or body is returned as {raw}, which JudgeWrite always treats as a
             // failure. At most 120 characters of it are shown.
-            try { w = JObject.Parse(wrapped); } catch { return new JObject { ["raw"] = wrapped }; }
-            var body = w["text"]?.ToString() ?? "";
-            try { return JObject.Parse(body.Length == 0 ? "{}" : body); } catch { return new JObject { ["raw"] = body, ["http"] = w["http"] }; }
+            try { wrapper = JObject.Parse(wrapped); } catch { return new JObject { ["raw"] = wrapped }; }
+            var body = wrapper["text"]?.ToString() ?? "";
+            try { return JObject.Parse(body.Length == 0 ? "{}" : body); } catch { return new JObject { ["raw"] = body, ["http"] = wrapper["http"] }; }
         }
 
         /// <summary>把一组 product_id 组装成表单提交一样的 search 字符串。</summary>
@@ -731,21 +731,21 @@ namespace KuaishouUploader.Views
 
         private void ApplyView()
         {
-            IEnumerable<DyProductRow> x = _all;
+            IEnumerable<DyProductRow> rows = _all;
             var onlyNoTpl = ChkOnlyNoTemplate.IsChecked == true;
             var templateId = (CmbTemplateFilter.SelectedItem as DyTemplateOption)?.Id;
 
             // 只看无模板 takes precedence over the template dropdown.
             if (onlyNoTpl)
             {
-                x = x.Where(r => string.IsNullOrWhiteSpace(r.TemplateId));
+                rows = rows.Where(r => string.IsNullOrWhiteSpace(r.TemplateId));
             }
             else if (!string.IsNullOrWhiteSpace(templateId))
             {
-                x = x.Where(r => r.TemplateId == templateId);
+                rows = rows.Where(r => r.TemplateId == templateId);
             }
 
-            var list = x.ToList();
+            var list = rows.ToList();
             // A new collection is built on every call. IsSelected lives on the rows, so checks
             // survive a change of filter.
             _shown = new ObservableCollection<DyProductRow>(list);
@@ -833,8 +833,8 @@ namespace KuaishouUploader.Views
 
             // The index is the row's place in the grid's view, which a column sort reorders
             // without touching _shown; rows are read through that view (ShownAt).
-            var row0 = row.GetIndex();
-            if (row0 < 0 || row0 >= GridProducts.Items.Count)
+            var rowIndex = row.GetIndex();
+            if (rowIndex < 0 || rowIndex >= GridProducts.Items.Count)
             {
                 return;
             }
@@ -843,7 +843,7 @@ namespace KuaishouUploader.Views
             if (!withShift)
             {
                 // 普通点击：记下锚点，勾选交给复选框自己处理。
-                _anchorRow = row0;
+                _anchorRow = rowIndex;
                 return;
             }
 
@@ -855,12 +855,12 @@ namespace KuaishouUploader.Views
             _inShiftBatch = true;
             try
             {
-                var from = Math.Min(_anchorRow, row0);
-                var to = Math.Max(_anchorRow, row0);
+                var from = Math.Min(_anchorRow, rowIndex);
+                var to = Math.Max(_anchorRow, rowIndex);
                 // Every row in the range takes the state the clicked row would have after the
                 // click. For example, with anchor 2 and an unchecked row 5, rows 2 through 5 all
                 // become checked.
-                var value = !ShownAt(row0).IsSelected;
+                var value = !ShownAt(rowIndex).IsSelected;
                 for (var i = from; i <= to; i++)
                 {
                     ShownAt(i).IsSelected = value;
@@ -933,14 +933,14 @@ namespace KuaishouUploader.Views
 
         private void BtnSelectUp_Click(object sender, RoutedEventArgs e)
         {
-            // len is an index. Selecting up includes the base row, so base 3 selects rows 0 to 3.
-            var len = GetAnchorIndex();
-            if (len < 0)
+            // Selecting up includes the base row, so base 3 selects rows 0 to 3.
+            var baseIndex = GetAnchorIndex();
+            if (baseIndex < 0)
             {
                 MessageBox.Show("请先点击（或勾选）一行商品，再执行向上全选。", "抖店商品管理", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            for (var i = 0; i <= len; i++)
+            for (var i = 0; i <= baseIndex; i++)
             {
                 ShownAt(i).IsSelected = true;
             }
@@ -949,13 +949,13 @@ namespace KuaishouUploader.Views
 
         private void BtnSelectDown_Click(object sender, RoutedEventArgs e)
         {
-            var len = GetAnchorIndex();
-            if (len < 0)
+            var baseIndex = GetAnchorIndex();
+            if (baseIndex < 0)
             {
                 MessageBox.Show("请先点击（或勾选）一行商品，再执行向下全选。", "抖店商品管理", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            for (var i = len; i < GridProducts.Items.Count; i++)
+            for (var i = baseIndex; i < GridProducts.Items.Count; i++)
             {
                 ShownAt(i).IsSelected = true;
             }
@@ -988,10 +988,10 @@ namespace KuaishouUploader.Views
                 return;
             }
 
-            var ok = MessageBox.Show($"要对 {targets.Count} 个商品执行「上架」？\n\n"
+            var answer = MessageBox.Show($"要对 {targets.Count} 个商品执行「上架」？\n\n"
                                      + $"（勾选 {picked.Count} 个，其中 {picked.Count - targets.Count} 个已在售自动跳过）",
                 "批量上架", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (ok != MessageBoxResult.Yes)
+            if (answer != MessageBoxResult.Yes)
             {
                 return;
             }
@@ -1068,10 +1068,10 @@ namespace KuaishouUploader.Views
                 return;
             }
 
-            var ok = MessageBox.Show($"要对 {targets.Count} 个商品执行「下架」？\n\n"
+            var answer = MessageBox.Show($"要对 {targets.Count} 个商品执行「下架」？\n\n"
                                      + $"（勾选 {picked.Count} 个，其中 {picked.Count - targets.Count} 个非在售自动跳过）",
                 "批量下架", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-            if (ok != MessageBoxResult.Yes)
+            if (answer != MessageBoxResult.Yes)
             {
                 return;
             }
@@ -1196,7 +1196,7 @@ namespace KuaishouUploader.Views
 
             // Parsing uses the current culture. Zero, negative and unparsable input are rejected
             // before any request is sent.
-            if (!decimal.TryParse(price.Trim(), out var p) || p <= 0)
+            if (!decimal.TryParse(price.Trim(), out var newPrice) || newPrice <= 0)
             {
                 MessageBox.Show("价格要大于 0。", "批量改价");
                 return;
@@ -1206,7 +1206,7 @@ namespace KuaishouUploader.Views
             {
                 // Converts yuan to fen. decimal Math.Round rounds midpoints to even: 19.9 gives
                 // 1990, and 12.345 gives 1234.
-                var fen = (long)Math.Round(p * 100);
+                var fen = (long)Math.Round(newPrice * 100);
                 var succ = 0;
                 var fail = new List<string>();
                 var blocked = false;
@@ -1236,8 +1236,8 @@ namespace KuaishouUploader.Views
                     {
                         succ++;
                         // After a success both the low and high price show the single new price.
-                        row.PriceLower = p;
-                        row.PriceHigher = p;
+                        row.PriceLower = newPrice;
+                        row.PriceHigher = newPrice;
                     }
                     else
                     {
