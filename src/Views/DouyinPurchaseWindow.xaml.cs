@@ -156,7 +156,7 @@ public partial class DouyinPurchaseWindow
             ? _order.SourceUrl
             : string.IsNullOrWhiteSpace(_order.OfferId) ? "" : $"https://detail.1688.com/offer/{_order.OfferId}.html";
         TxtPurchaseOrderId.Text = _order.PurchaseOrderId;
-        UpdateProfitLine();
+        UpdatePurchaseStateLine();
 
         if (!_order.HasPlainReceiver)
         {
@@ -174,9 +174,9 @@ public partial class DouyinPurchaseWindow
             : "列表里的打码值：" + _order.ReceiverMasked + "。点「读取收件信息」从抖店接口取明文。";
     }
 
-    private void UpdateProfitLine()
+    private void UpdatePurchaseStateLine()
     {
-        TxtProfit.Text = _order.PurchaseStatus switch
+        TxtPurchaseState.Text = _order.PurchaseStatus switch
         {
             "已拍单" => "状态：已拍单 ✓  采购单号 " + _order.PurchaseOrderId,
             "已发货" => "状态：已发货 ✓  采购单号 " + _order.PurchaseOrderId,
@@ -249,9 +249,9 @@ public partial class DouyinPurchaseWindow
             }
         };
 
-        // Runs synchronously despite its name; the mode is applied before the first navigation so
-        // the first page already loads with the chosen user agent.
-        ApplyModeToWebViewAsync();
+        // The mode is applied before the first navigation so the first page already loads with the
+        // chosen user agent.
+        ApplyModeToWebView();
         ApplyModeUi();
 
         NavigateToSource();
@@ -395,10 +395,10 @@ public partial class DouyinPurchaseWindow
         {
             return null;
         }
-        Newtonsoft.Json.Linq.JObject? obj = null;
+        Newtonsoft.Json.Linq.JObject? root = null;
         try
         {
-            obj = Newtonsoft.Json.Linq.JObject.Parse(rawBody);
+            root = Newtonsoft.Json.Linq.JObject.Parse(rawBody);
         }
         catch
         {
@@ -408,19 +408,19 @@ public partial class DouyinPurchaseWindow
             if (start >= 0 && end > start)
             {
                 // Keeps everything from the first '{' to the last '}' inclusive, so a wrapper such
-                // as cb({...}) parses as {...}; if that fails too, obj stays null and the method
+                // as cb({...}) parses as {...}; if that fails too, root stays null and the method
                 // returns null.
-                try { obj = Newtonsoft.Json.Linq.JObject.Parse(rawBody[start..(end + 1)]); }
+                try { root = Newtonsoft.Json.Linq.JObject.Parse(rawBody[start..(end + 1)]); }
                 catch { }
             }
         }
-        if (obj is null)
+        if (root is null)
         {
             return null;
         }
         // The order id is searched in data.model, then model, then data, then the whole object,
         // using the serialized text of that token, so the first id in text order wins.
-        var model = obj.SelectToken("data.model") ?? obj["model"] ?? obj["data"] ?? (Newtonsoft.Json.Linq.JToken)obj;
+        var model = root.SelectToken("data.model") ?? root["model"] ?? root["data"] ?? root;
         var orderId = ExtractOrderId(model.ToString(Newtonsoft.Json.Formatting.None));
         if (orderId.Length == 0)
         {
@@ -485,10 +485,10 @@ public partial class DouyinPurchaseWindow
             double price = 0;
             // The first labelled amount wins, with up to two decimals, e.g. "实付款 ¥128.50" gives
             // 128.50; no match leaves the price at 0.
-            var payM = Regex.Match(text, @"(?:总实付|实付款|实付金额|支付金额|付款金额|需付款|合计)\s*[:：]?\s*[¥￥]?\s*(\d+(?:\.\d{1,2})?)");
-            if (payM.Success && double.TryParse(payM.Groups[1].Value, out var p1) && p1 > 0)
+            var amountMatch = Regex.Match(text, @"(?:总实付|实付款|实付金额|支付金额|付款金额|需付款|合计)\s*[:：]?\s*[¥￥]?\s*(\d+(?:\.\d{1,2})?)");
+            if (amountMatch.Success && double.TryParse(amountMatch.Groups[1].Value, out var amount) && amount > 0)
             {
-                price = p1;
+                price = amount;
             }
 
             SavePurchaseResult(orderId, price, "1688 采购成功页面", true);
@@ -514,7 +514,7 @@ public partial class DouyinPurchaseWindow
         _order.PurchaseOrderId = orderId;
         _order.PurchaseStatus = "已拍单";
         SaveState();
-        UpdateProfitLine();
+        UpdatePurchaseStateLine();
         _purchaseSaved = true;
         var priceText = price > 0 ? $"，采购价 ¥{price:0.00}" : "";
         LblHint.Text = $"已自动捕获采购单号 {orderId}（{detectedBy}{priceText}），已标记为已拍单。";
@@ -545,7 +545,7 @@ public partial class DouyinPurchaseWindow
         // 做法：把明文收件信息写进 1688 地址簿 → 重新打开货源页。
         var name = TxtName.Text.Trim();
         var mobile = TxtMobile.Text.Trim();
-        var add = TxtAddress.Text.Trim();
+        var address = TxtAddress.Text.Trim();
         // Name, mobile and the plain region are required; the detail address may be empty.
         if (name.Length == 0 || mobile.Length == 0 || _plainRegion.Length == 0)
         {
@@ -575,7 +575,7 @@ public partial class DouyinPurchaseWindow
                 Province = prov,
                 City = city,
                 District = dist,
-                Detail = add
+                Detail = address
             });
             LblHint.Text = result.Message + "（下单页会自动选中买家地址）";
             AppendLog?.Invoke("[抖音拍单] " + _order.OrderId + " " + result.Message);
@@ -659,7 +659,7 @@ public partial class DouyinPurchaseWindow
             return;
         }
         _mobileMode = wantMobile;
-        ApplyModeToWebViewAsync();
+        ApplyModeToWebView();
         ApplyModeUi();
         NavigateToSource();
         LblHint.Text = _mobileMode
@@ -679,7 +679,7 @@ public partial class DouyinPurchaseWindow
         BtnModeDesktop.Foreground = _mobileMode ? new SolidColorBrush(Color.FromRgb(0xb9, 0xb0, 0xa5)) : Brushes.White;
     }
 
-    private void ApplyModeToWebViewAsync()
+    private void ApplyModeToWebView()
     {
         if (!_webViewReady || WebView.CoreWebView2 is null)
         {
@@ -1175,18 +1175,18 @@ public partial class DouyinPurchaseWindow
 
     private void BtnMarkPurchased_Click(object sender, RoutedEventArgs e)
     {
-        var poid = TxtPurchaseOrderId.Text.Trim();
+        var purchaseOrderId = TxtPurchaseOrderId.Text.Trim();
         // An empty purchase order id needs confirmation; with Yes the order is marked with an
         // empty id.
-        if (string.IsNullOrWhiteSpace(poid) &&
+        if (string.IsNullOrWhiteSpace(purchaseOrderId) &&
             MessageBox.Show("还没填 1688 采购单号，仍然标记为「已拍单」吗？", "确认", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
         {
             return;
         }
         _order.PurchaseStatus = "已拍单";
-        _order.PurchaseOrderId = poid;
+        _order.PurchaseOrderId = purchaseOrderId;
         SaveState();
-        UpdateProfitLine();
+        UpdatePurchaseStateLine();
         LblHint.Text = "已标记为已拍单。";
     }
 
@@ -1195,7 +1195,7 @@ public partial class DouyinPurchaseWindow
         // The purchase order id is kept when reverting.
         _order.PurchaseStatus = "未拍单";
         SaveState();
-        UpdateProfitLine();
+        UpdatePurchaseStateLine();
         LblHint.Text = "已恢复为未拍单。";
     }
 
@@ -1203,7 +1203,7 @@ public partial class DouyinPurchaseWindow
     {
         _order.PurchaseStatus = "已跳过";
         SaveState();
-        UpdateProfitLine();
+        UpdatePurchaseStateLine();
         LblHint.Text = "已跳过此单（不会再计入待拍统计）。";
     }
 
