@@ -96,7 +96,7 @@ public partial class AlibabaLoginWindow : Window
             string[] domains = { "https://www.1688.com", "https://login.1688.com", "https://h5api.m.1688.com" };
             foreach (var domain in domains)
             {
-                System.Collections.Generic.List<CoreWebView2Cookie> cookies;
+                List<CoreWebView2Cookie> cookies;
                 try
                 {
                     cookies = await WebView.CoreWebView2.CookieManager.GetCookiesAsync(domain);

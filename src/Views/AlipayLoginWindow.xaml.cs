@@ -38,9 +38,9 @@ public partial class AlipayLoginWindow : Window
         {
             // This is a persistent profile folder under the app's root directory, so cookies
             // survive between runs. That is why initialization clears them before navigating.
-            var dataDir = System.IO.Path.Combine(
+            var dataDir = Path.Combine(
                 UserDataService.Current.RootDir, "WebView2Data_Alipay");
-            System.IO.Directory.CreateDirectory(dataDir);
+            Directory.CreateDirectory(dataDir);
             var env = await CoreWebView2Environment.CreateAsync(null, dataDir);
             await WebView.EnsureCoreWebView2Async(env);
         }

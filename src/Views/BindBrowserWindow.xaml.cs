@@ -27,7 +27,7 @@ namespace KuaishouUploader.Views
                 // logins in this browser stay separate for each signed-in account. The folder must
                 // exist before the environment is created.
                 var userDataFolder = KuaishouUploader.Services.UserDataService.Current.JstWebViewDir;
-                System.IO.Directory.CreateDirectory(userDataFolder);
+                Directory.CreateDirectory(userDataFolder);
                 var env = await CoreWebView2Environment.CreateAsync(null, userDataFolder);
                 // Completion raises CoreWebView2InitializationCompleted, where the first page is
                 // opened. Any failure here closes the window.
@@ -54,9 +54,8 @@ namespace KuaishouUploader.Views
             WebView.CoreWebView2.NewWindowRequested += (s, args) =>
             {
                 args.Handled = true;
-                var uri = args.Uri;
-                var bw = new BrowserWindow("", uri, "快手授权 - " + _ksShopName, false, "", false, _ksShopName);
-                bw.Show();
+                var authWindow = new BrowserWindow("", args.Uri, "快手授权 - " + _ksShopName, false, "", false, _ksShopName);
+                authWindow.Show();
                 StatusText.Text = "已打开快手授权窗口";
             };
 

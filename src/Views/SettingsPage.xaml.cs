@@ -121,7 +121,7 @@ public partial class SettingsPage : System.Windows.Controls.Page
         settings.AutoStopCount = ToCount(AutoStopCountBox.Value, settings.AutoStopCount);
         settings.AutoDedupOnImport = AutoDedupOnImportCb.IsChecked ?? false;
         settings.PersistProductList = PersistProductListCb.IsChecked ?? false;
-        settings.MultiShopAssignMode = (AssignSingleShopRb.IsChecked ?? false) ? "single" : "all";
+        settings.MultiShopAssignMode = (AssignSingleShopRb.IsChecked ?? false) ? MultiShopAssignment.ModeSingle : MultiShopAssignment.ModeAll;
         settings.ZhipuApiKeys   = ZhipuApiKeyBox.Text?.Trim() ?? "";
         settings.NvidiaApiKeys  = NvidiaApiKeyBox.Text?.Trim() ?? "";
         settings.BrandCheckEnabled    = BrandCheckEnabledCb.IsChecked ?? false;
@@ -238,10 +238,9 @@ public partial class SettingsPage : System.Windows.Controls.Page
 
     private void AlipayWebLogin_Click(object sender, RoutedEventArgs e)
     {
-        var window = Window.GetWindow(this);
         var loginWindow = new AlipayLoginWindow(AlipayAccountBox.Text?.Trim() ?? "")
         {
-            Owner = window
+            Owner = Window.GetWindow(this)
         };
         // Fields change only when the dialog returns true. A blank account name keeps the typed
         // one, but the cookie is always replaced.
