@@ -11,13 +11,13 @@ namespace KuaishouUploader.Views;
 
 public partial class LoginWindow : Window
 {
+    private readonly string _cookieDir;
+    private bool _isLoggedIn;
+    private bool _isSaving;
     /// <summary>
     /// Set only after a successful save, and stays null when the window is cancelled or the save
     /// fails.
     /// </summary>
-    private readonly string _cookieDir;
-    private bool _isLoggedIn;
-    private bool _isSaving;
     public Shop? ResultShop { get; private set; }
 
     public LoginWindow()
@@ -227,7 +227,7 @@ public partial class LoginWindow : Window
                 CookieFilePath = cookiePath,
                 IsOnline = true,
                 IsSelected = true,
-                GroupName = "默认分组"
+                GroupName = AccountService.DefaultGroupName
             };
 
             StatusText.Text = "✅ 已保存: " + ResultShop.ShopName;
