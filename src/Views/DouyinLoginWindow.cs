@@ -122,8 +122,8 @@ public class DouyinLoginWindow : Window
             var all = JObject.Parse(await _webView.CoreWebView2.CallDevToolsProtocolMethodAsync("Network.getAllCookies", "{}"))["cookies"] as JArray ?? new JArray();
             var picked = all.OfType<JObject>().Where(c =>
             {
-                var d = c["domain"]?.ToString() ?? "";
-                return d.Contains("jinritemai", StringComparison.OrdinalIgnoreCase) || d.Contains("douyin", StringComparison.OrdinalIgnoreCase);
+                var domain = c["domain"]?.ToString() ?? "";
+                return domain.Contains("jinritemai", StringComparison.OrdinalIgnoreCase) || domain.Contains("douyin", StringComparison.OrdinalIgnoreCase);
             }).ToList();
             if (picked.Count == 0 || !_loggedIn)
             {

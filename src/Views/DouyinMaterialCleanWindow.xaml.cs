@@ -64,10 +64,10 @@ namespace KuaishouUploader.Views
             {
                 // Each run gets a new source. Only the latest one is kept for cancelling on close.
                 _cts = new CancellationTokenSource();
-                var r = await _service.ScanAsync(_cookiePath, only, minAge, ChkRefresh.IsChecked == true, _cts.Token);
-                if (r == null) { AppendLog("扫描失败：" + _service.LastError); return; }
-                ShowResult(r, fromCache: false);
-                AppendLog($"报告：{r.ReportPath}");
+                var result = await _service.ScanAsync(_cookiePath, only, minAge, ChkRefresh.IsChecked == true, _cts.Token);
+                if (result == null) { AppendLog("扫描失败：" + _service.LastError); return; }
+                ShowResult(result, fromCache: false);
+                AppendLog($"报告：{result.ReportPath}");
             }
             catch (Exception ex) { AppendLog("扫描异常：" + ex.Message); }
             finally { SetBusy(false); }
@@ -141,22 +141,22 @@ namespace KuaishouUploader.Views
         }
 
         /// <summary>
-        /// Keeps r as the basis for the clean button's count check and replaces every grid row with
-        /// r.Items.
+        /// Keeps result as the basis for the clean button's count check and replaces every grid row
+        /// with result.Items.
         /// </summary>
-        private void ShowResult(MaterialScanResult r, bool fromCache)
+        private void ShowResult(MaterialScanResult result, bool fromCache)
         {
-            _last = r;
-            LblCap.Text = $"容量：{r.UsedGb:F2} GB / {r.LimitGb:F2} GB · 素材 {r.MaterialNum:N0} 个 · 商品 {r.Products:N0} 个";
+            _last = result;
+            LblCap.Text = $"容量：{result.UsedGb:F2} GB / {result.LimitGb:F2} GB · 素材 {result.MaterialNum:N0} 个 · 商品 {result.Products:N0} 个";
             // The size arrives in MB and is shown in GB, so 3072 MB shows as 3.00 GB.
-            LblTotal.Text = $"{r.Scanned:N0} 条 / {r.TotalSizeMb / 1024.0:F2} GB（去重后 {r.UniqueImages:N0} 张图）";
-            LblOrphan.Text = $"{r.Orphan:N0} 条 / {r.OrphanMb:N0} MB";
-            LblDup.Text = $"{r.Duplicate:N0} 条 / {r.DuplicateMb:N0} MB";
-            LblEligible.Text = $"{r.Eligible:N0} 条 / {r.EligibleMb:N0} MB";
+            LblTotal.Text = $"{result.Scanned:N0} 条 / {result.TotalSizeMb / 1024.0:F2} GB（去重后 {result.UniqueImages:N0} 张图）";
+            LblOrphan.Text = $"{result.Orphan:N0} 条 / {result.OrphanMb:N0} MB";
+            LblDup.Text = $"{result.Duplicate:N0} 条 / {result.DuplicateMb:N0} MB";
+            LblEligible.Text = $"{result.Eligible:N0} 条 / {result.EligibleMb:N0} MB";
             _rows.Clear();
-            foreach (var it in r.Items) _rows.Add(it);
+            foreach (var item in result.Items) _rows.Add(item);
             if (fromCache)
-                AppendLog($"已载入上次扫描结果（{r.Items.Count:N0} 条）。点「开始扫描」可刷新。");
+                AppendLog($"已载入上次扫描结果（{result.Items.Count:N0} 条）。点「开始扫描」可刷新。");
         }
 
         /// <summary>
