@@ -60,7 +60,7 @@ public partial class MotionService
                 var uriParams = (JObject)orderBody["uriParams"]!;
                 var itemParam = JArray.Parse((string)uriParams["itemParam"]!);
                 itemParam[0]["itemCount"] = quantity;
-                uriParams["itemParam"] = itemParam.ToString(Newtonsoft.Json.Formatting.None);
+                uriParams["itemParam"] = itemParam.ToString(Formatting.None);
             }
             _logService?.Info($"单商品确认页使用 itemParam 协议: itemId={itemId}, skuId={skuId}, sellerId={sellerId}, cartItemId={detailCartItemId}, quantity={quantity}");
 
@@ -77,7 +77,7 @@ public partial class MotionService
                 var errorMsg = pageData?["error_msg"]?.ToString()
                     ?? pageData?["toast"]?.ToString()
                     ?? $"result={confirmResult}";
-                _logService?.Error($"订单确认页失败: itemId={itemId}, skuId={skuId}, addressId={addressId}, result={confirmResult}, message={errorMsg}, data={pageData?.ToString(Newtonsoft.Json.Formatting.None) ?? "(null)"}");
+                _logService?.Error($"订单确认页失败: itemId={itemId}, skuId={skuId}, addressId={addressId}, result={confirmResult}, message={errorMsg}, data={pageData?.ToString(Formatting.None) ?? "(null)"}");
                 if (confirmResult == 50)
                     errorMsg = "快手拒绝订单确认(result=50)，请重新拉取商品 SKU/库存后再试；若仍失败再检查买手 Cookie";
                 else if (confirmResult == 21)
@@ -111,7 +111,7 @@ public partial class MotionService
                 ?? FindKeyString(createResp, "tid")
                 ?? "";
 
-            _logService?.Info($"订单创建接口返回: result={(resultCode?.ToString() ?? "(null)")}, orderId={orderId}, data={createResp?.ToString(Newtonsoft.Json.Formatting.None) ?? "(null)"}");
+            _logService?.Info($"订单创建接口返回: result={(resultCode?.ToString() ?? "(null)")}, orderId={orderId}, data={createResp?.ToString(Formatting.None) ?? "(null)"}");
 
             // Either result 1 or any found order id counts as success, so the order number can be
             // empty on success.

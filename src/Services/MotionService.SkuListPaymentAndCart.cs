@@ -182,7 +182,7 @@ public partial class MotionService
     }
 
     private async Task<(KuaishouTradePipeline Pipeline, long SellerId, bool NeedsCheckout)> ClearCartBeforeExactCreateAsync(
-        KuaishouUploader.Models.BuyerAccount buyer,
+        BuyerAccount buyer,
         string shopCookieFilePath,
         CancellationToken token)
     {

@@ -19,7 +19,7 @@ namespace KuaishouUploader.Services
         /// </summary>
         public async Task<(bool success, string message)> ChangeSkuPriceAsync(
             string cookieFilePath, KuaishouSkuInfo sku, string itemId, int priceFen, int changeType, int stock,
-            System.Threading.CancellationToken ct)
+            CancellationToken ct)
         {
             try
             {
@@ -58,7 +58,7 @@ namespace KuaishouUploader.Services
                 var request = new HttpRequestMessage(HttpMethod.Post, SkuUpdateUrl);
                 request.Content = new StringContent(
                     reqBody.ToString(Newtonsoft.Json.Formatting.None),
-                    System.Text.Encoding.UTF8,
+                    Encoding.UTF8,
                     "application/json");
 
                 var resp = await client.SendAsync(request, ct).ConfigureAwait(false);

@@ -12,7 +12,7 @@ namespace KuaishouUploader.Services
     public partial class MotionService
     {
         /// <summary>一键加购：经交易管道写入购物车，按 result 码处理购物车已满与交易端同步延迟的重试。</summary>
-        public async System.Threading.Tasks.Task<(bool ok, string msg, long cartItemId)> AddToCartAsync(
+        public async Task<(bool ok, string msg, long cartItemId)> AddToCartAsync(
             KuaishouTradePipeline pipeline, long itemId, long skuId, int quantity,
             CancellationToken ct = default)
         {
@@ -58,7 +58,7 @@ namespace KuaishouUploader.Services
                         // that is still full.
                         if (!clr.Ok)
                             return (false, ("加购失败 result=5005 " + (addResult.Data?["error_msg"]?.ToString() ?? addResult.Error ?? "")).Trim(), 0);
-                        await System.Threading.Tasks.Task.Delay(1500, ct).ConfigureAwait(false);
+                        await Task.Delay(1500, ct).ConfigureAwait(false);
                         continue;
                     }
                     if (top == 101 && attempt < maxAttempts1102)
@@ -68,7 +68,7 @@ namespace KuaishouUploader.Services
                         // waits 3000ms.
                         int retryWaitMs = Math.Min(3000, 750 + attempt * 500);
                         _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{maxAttempts1102})");
-                        await System.Threading.Tasks.Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
+                        await Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
                         continue;
                     }
                     if (top == 101)
@@ -87,7 +87,7 @@ namespace KuaishouUploader.Services
                     {
                         int retryWaitMs = Math.Min(3000, 750 + attempt * 500);
                         _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{maxAttempts1102})");
-                        await System.Threading.Tasks.Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
+                        await Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
                         continue;
                     }
                     if (resultCode == "5005" && attempt < maxAttempts1102)
@@ -100,7 +100,7 @@ namespace KuaishouUploader.Services
                         // generic failure message below.
                         if (clr.Ok)
                         {
-                            await System.Threading.Tasks.Task.Delay(1500, ct).ConfigureAwait(false);
+                            await Task.Delay(1500, ct).ConfigureAwait(false);
                             continue;
                         }
                     }

@@ -162,15 +162,15 @@ namespace KuaishouUploader.Services
 
         // 节流落盘：SaveProductList 高频调用时合并为一次整表写入。
         private List<ProductSaveData>? _pendingDouyinData;
-        private readonly System.Threading.Timer _douyinSaveDebounce;
+        private readonly Timer _douyinSaveDebounce;
         private List<ProductSaveData>? _pendingKsData;
-        private readonly System.Threading.Timer _ksSaveDebounce;
+        private readonly Timer _ksSaveDebounce;
 
         // 默认路径跟当前登录账号走。
         public UploadSettingsService()
         {
             var ctx = UserDataService.Current;
-            System.IO.Directory.CreateDirectory(ctx.RootDir);
+            Directory.CreateDirectory(ctx.RootDir);
             _settingsFile = ctx.UploadSettingsFile;
             _uploadedFile = ctx.UploadedProductsFile;
             _productsFile = ctx.ProductListFile;
@@ -179,14 +179,14 @@ namespace KuaishouUploader.Services
             // Both timers start disabled and only fire once a save arms them. Exceptions are
             // swallowed because an exception escaping a thread-pool timer callback ends the
             // process.
-            _douyinSaveDebounce = new System.Threading.Timer(_ =>
+            _douyinSaveDebounce = new Timer(_ =>
             {
                 try { FlushDouyinProductListCore(); } catch { }
-            }, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
-            _ksSaveDebounce = new System.Threading.Timer(_ =>
+            }, null, Timeout.Infinite, Timeout.Infinite);
+            _ksSaveDebounce = new Timer(_ =>
             {
                 try { FlushProductListCore(); } catch { }
-            }, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            }, null, Timeout.Infinite, Timeout.Infinite);
         }
 
         public void LoadSettings()
@@ -343,7 +343,7 @@ namespace KuaishouUploader.Services
                 lock (_ksPendingLock) { _pendingKsData = data; }
                 // Every call pushes the due time back to 1 s from now. Calls that keep coming less
                 // than 1 s apart delay the write until they stop or FlushProductList runs.
-                _ksSaveDebounce.Change(1000, System.Threading.Timeout.Infinite);
+                _ksSaveDebounce.Change(1000, Timeout.Infinite);
             }
             catch { }
         }
@@ -351,9 +351,9 @@ namespace KuaishouUploader.Services
         // 立即刷 pending，别让最后一次改动丢在 timer 里
         public void FlushProductList()
         {
-            try { _ksSaveDebounce.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); } catch { }
+            try { _ksSaveDebounce.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
             // 有界等待，避免锁被占死时卡住调用线程
-            try { System.Threading.Tasks.Task.Run(() => FlushProductListCore()).Wait(8000); } catch { }
+            try { Task.Run(() => FlushProductListCore()).Wait(8000); } catch { }
         }
 
         private void FlushProductListCore()
@@ -611,7 +611,7 @@ namespace KuaishouUploader.Services
 
         public void ClearProductList()
         {
-            try { _ksSaveDebounce.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); } catch { }
+            try { _ksSaveDebounce.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
             // The timer is stopped and the pending snapshot dropped before emptying, so a save
             // queued earlier cannot refill the file from that snapshot.
             lock (_ksPendingLock) { _pendingKsData = null; }
@@ -646,14 +646,14 @@ namespace KuaishouUploader.Services
                 // 同快手：批量保存节流
                 lock (_douyinPendingLock) { _pendingDouyinData = data; }
                 // The 抖店 list is saved 800 ms after the last call, against 1 s for the 快手 list.
-                _douyinSaveDebounce.Change(800, System.Threading.Timeout.Infinite);
+                _douyinSaveDebounce.Change(800, Timeout.Infinite);
             }
             catch { }
         }
 
         public void FlushDouyinProductList()
         {
-            try { _douyinSaveDebounce.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); } catch { }
+            try { _douyinSaveDebounce.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
             // Runs inline with no time limit, unlike the bounded wait in FlushProductList.
             try { FlushDouyinProductListCore(); } catch { }
         }
@@ -670,7 +670,7 @@ namespace KuaishouUploader.Services
 
         public void ClearDouyinProductList()
         {
-            try { _douyinSaveDebounce.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite); } catch { }
+            try { _douyinSaveDebounce.Change(Timeout.Infinite, Timeout.Infinite); } catch { }
             lock (_douyinPendingLock) { _pendingDouyinData = null; }
             try
             {
@@ -739,7 +739,7 @@ namespace KuaishouUploader.Services
             for (int i = 0; ; i++)
             {
                 try { File.Move(tmp, target, overwrite: true); return; }
-                catch when (i < maxRetries) { System.Threading.Thread.Sleep(200); }
+                catch when (i < maxRetries) { Thread.Sleep(200); }
             }
         }
 
