@@ -16,7 +16,7 @@ namespace KuaishouUploader.Services
             KuaishouTradePipeline pipeline, long itemId, long skuId, int quantity,
             CancellationToken ct = default)
         {
-            const int maxAttempts1102 = 6;
+            const int retryAttemptLimit = 6;
             const int maxTransientRetryAttempts = 6;
 
             // Each pass is one add attempt, and 5005 and 101 retries share this count. A retry
@@ -45,7 +45,7 @@ namespace KuaishouUploader.Services
                         return (false, "加购失败 result=11：加购过多或当前已登录账号受风控限制，请切换商品或稍后重试", 0);
                     if (top == 5011)
                         return (false, "已达最大加购数量(5011)", 0);
-                    if (top == 5005 && attempt < maxAttempts1102)
+                    if (top == 5005 && attempt < retryAttemptLimit)
                     {
                         // If Data is null, the raw RespData is scanned instead. Ids from the
                         // failed response are recorded under the buyer scope before the cart is
@@ -53,7 +53,7 @@ namespace KuaishouUploader.Services
                         foreach (var cid in KuaishouTradeClient.CollectCartItemIds(addResult.Data ?? addResult.RespData))
                             KuaishouTradeClient.RememberCartItem(cid, 0, 0, 0, pipeline.BuyerScope);
                         var clr = await pipeline.ClearBuyerCartAsync(ct).ConfigureAwait(false);
-                        _logService?.Warning($"购物车已满(result=5005)，已尝试清空 ok={clr.Ok}，随后重试 ({attempt}/{maxAttempts1102})");
+                        _logService?.Warning($"购物车已满(result=5005)，已尝试清空 ok={clr.Ok}，随后重试 ({attempt}/{retryAttemptLimit})");
                         // If the clear fails, this returns at once instead of retrying into a cart
                         // that is still full.
                         if (!clr.Ok)
@@ -61,13 +61,13 @@ namespace KuaishouUploader.Services
                         await Task.Delay(1500, ct).ConfigureAwait(false);
                         continue;
                     }
-                    if (top == 101 && attempt < maxAttempts1102)
+                    if (top == 101 && attempt < retryAttemptLimit)
                     {
                         // The wait grows by 500ms per attempt and is capped at 3000ms: attempt 1
                         // waits 1250ms, 2 waits 1750ms, 4 waits 2750ms, and 5 would be 3250ms but
                         // waits 3000ms.
                         int retryWaitMs = Math.Min(3000, 750 + attempt * 500);
-                        _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{maxAttempts1102})");
+                        _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{retryAttemptLimit})");
                         await Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
                         continue;
                     }
@@ -83,19 +83,19 @@ namespace KuaishouUploader.Services
                     var resultCode = ro?["result"]?.ToString() ?? ro?["code"]?.ToString() ?? "";
                     if (resultCode == "11")
                         return (false, "加购失败 result=11：加购过多或当前已登录账号受风控限制，请切换商品或稍后重试", 0);
-                    if (resultCode == "101" && attempt < maxAttempts1102)
+                    if (resultCode == "101" && attempt < retryAttemptLimit)
                     {
                         int retryWaitMs = Math.Min(3000, 750 + attempt * 500);
-                        _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{maxAttempts1102})");
+                        _logService?.Info($"交易端价格/库存尚未同步(result=101)，{retryWaitMs}ms 后重试 ({attempt}/{retryAttemptLimit})");
                         await Task.Delay(retryWaitMs, ct).ConfigureAwait(false);
                         continue;
                     }
-                    if (resultCode == "5005" && attempt < maxAttempts1102)
+                    if (resultCode == "5005" && attempt < retryAttemptLimit)
                     {
                         foreach (var cid in KuaishouTradeClient.CollectCartItemIds(ro))
                             KuaishouTradeClient.RememberCartItem(cid, 0, 0, 0, pipeline.BuyerScope);
                         var clr = await pipeline.ClearBuyerCartAsync(ct).ConfigureAwait(false);
-                        _logService?.Warning($"购物车已满(result=5005)，已尝试清空 ok={clr.Ok}，随后重试 ({attempt}/{maxAttempts1102})");
+                        _logService?.Warning($"购物车已满(result=5005)，已尝试清空 ok={clr.Ok}，随后重试 ({attempt}/{retryAttemptLimit})");
                         // If the clear fails, there is no retry. Control falls through to the
                         // generic failure message below.
                         if (clr.Ok)
