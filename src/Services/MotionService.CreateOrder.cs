@@ -40,7 +40,6 @@ public partial class MotionService
             if (cartItemId <= 0)
                 return (false, "", "缺少真实 cartItemId，无法创建订单", null, addressId);
 
-            var detailCartItemId = cartItemId;
             var orderBody = KuaishouTradePipeline.BuildMultiItemOrderPageInfoBody(new[]
             {
                 new KuaishouTradePipeline.MultiCartItem
@@ -48,7 +47,7 @@ public partial class MotionService
                     ItemId = itemId,
                     SkuId = skuId,
                     SellerId = sellerId,
-                    CartItemId = detailCartItemId,
+                    CartItemId = cartItemId,
                     Quantity = 1
                 }
             }, addressId);
@@ -62,7 +61,7 @@ public partial class MotionService
                 itemParam[0]["itemCount"] = quantity;
                 uriParams["itemParam"] = itemParam.ToString(Formatting.None);
             }
-            _logService?.Info($"单商品确认页使用 itemParam 协议: itemId={itemId}, skuId={skuId}, sellerId={sellerId}, cartItemId={detailCartItemId}, quantity={quantity}");
+            _logService?.Info($"单商品确认页使用 itemParam 协议: itemId={itemId}, skuId={skuId}, sellerId={sellerId}, cartItemId={cartItemId}, quantity={quantity}");
 
             var pageData = await pipeline.GetOrderPageInfoAsync(orderBody, ct).ConfigureAwait(false);
 
