@@ -186,7 +186,7 @@ public partial class UploadService
                 ["spuId"] = spuId,
                 ["shopId"] = shop.Job.BoundShop?.ShopId ?? "",
                 ["platform"] = "kuaishou",
-                // The template chosen for the shop (J14); empty lets the site pick the shop's default.
+                // The template chosen for the shop; empty lets the site pick the shop's default.
                 ["freightTemplateId"] = shop.Job.Shop.FreightTemplateId ?? ""
             }).ConfigureAwait(false);
             if (!Succeeded(distributed))
