@@ -39,7 +39,7 @@ public sealed class UserDataContext
     public string MotionTasksFile { get; init; } = "";
     public string PaymentHistoryFile { get; init; } = "";
     /// <summary>
-    /// 运动任务抢货进度持久化文件路径。
+    /// 动销改价后待恢复原价的记录文件路径。
     /// </summary>
     public string MotionPriceRecoveryFile { get; init; } = "";
     public string DanHaoCookieFile { get; init; } = "";
