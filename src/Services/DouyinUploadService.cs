@@ -185,7 +185,7 @@ public class DouyinUploadService
         var prices = new Dictionary<Product, Price>();
         lock (PreviewGate)
         {
-            var (m, a, d, t, n) = (DyPricePreview.Multiply, DyPricePreview.Add, DyPricePreview.Discount, DyPricePreview.Tail99, DyPricePreview.ShopName);
+            var (oldMultiply, oldAdd, oldDiscount, oldTail99, oldShopName) = (DyPricePreview.Multiply, DyPricePreview.Add, DyPricePreview.Discount, DyPricePreview.Tail99, DyPricePreview.ShopName);
             DyPricePreview.Configure(multiply, add, discount, PriceTail99, shop.ShopName);
             try
             {
@@ -197,7 +197,7 @@ public class DouyinUploadService
             }
             finally
             {
-                DyPricePreview.Configure(m, a, d, t, n);
+                DyPricePreview.Configure(oldMultiply, oldAdd, oldDiscount, oldTail99, oldShopName);
             }
         }
         return prices;
