@@ -18,7 +18,7 @@ namespace KuaishouUploader.Services;
 /// NVIDIA with the NVIDIA keys. Keys rotate; a key that keeps failing rests for the cooldown.
 /// Definite answers are kept per product in UserDataService.Current.BrandCheckRecordsFile.
 /// </summary>
-public partial class BrandCheckService
+public class BrandCheckService
 {
     private const string NvidiaUrl = "https://integrate.api.nvidia.com/v1/chat/completions";
     private const string ZhipuUrl = "https://open.bigmodel.cn/api/paas/v4/chat/completions";

@@ -1,7 +1,7 @@
 namespace KuaishouUploader.Services;
 
 /// <summary>JST is still running an earlier delete task; the caller waits and tries again.</summary>
-public partial class JstDeleteBusyException : Exception
+public class JstDeleteBusyException : Exception
 {
     public JstDeleteBusyException(string message) : base(message) { }
 }

@@ -1,7 +1,7 @@
 namespace KuaishouUploader.Services;
 
 /// <summary>A JST account's goods quota: goods (SPU) in use, the maximum, and how many more fit.</summary>
-public partial class JstQuotaResult
+public class JstQuotaResult
 {
     public int SpuTotal { get; set; }
     public int MaxSpuQty { get; set; }

@@ -1,7 +1,7 @@
 namespace KuaishouUploader.Services;
 
 /// <summary>JST answered with a risk check (verification, abnormal operation); cleanup must stop.</summary>
-public partial class JstRiskDetectedException : Exception
+public class JstRiskDetectedException : Exception
 {
     public JstRiskDetectedException(string message) : base(message) { }
 }

@@ -11,7 +11,7 @@ namespace KuaishouUploader.Services;
 /// quota and quota cleanup. JST answers { code: 0, data } on success and { code, msg } otherwise;
 /// a signed-out session gets its login page, which reads as an empty object.
 /// </summary>
-public partial class JstService
+public class JstService
 {
     private const string BaseUrl = "https://sc.scm121.com";
     private const int StorePageSize = 50;

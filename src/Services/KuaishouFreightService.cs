@@ -5,7 +5,7 @@ using KuaishouUploader.Models;
 namespace KuaishouUploader.Services;
 
 /// <summary>Reads a Kuaishou shop's freight templates from the merchant site, for the template picker.</summary>
-public partial class KuaishouFreightService
+public class KuaishouFreightService
 {
     private const string ListUrl = "https://s.kwaixiaodian.com/rest/pc/logistics/template/list";
     private const int PageSize = 50;

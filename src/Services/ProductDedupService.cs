@@ -7,7 +7,7 @@ namespace KuaishouUploader.Services;
 /// ArticleNo, else SourceId, else ProductId (trimmed, case ignored); a product without any id is
 /// always kept, as the upload step does.
 /// </summary>
-public partial class ProductDedupService
+public class ProductDedupService
 {
     /// <summary>
     /// Drops incoming products already in the list or repeated in the batch. With the "global"

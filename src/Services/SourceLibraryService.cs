@@ -11,7 +11,7 @@ namespace KuaishouUploader.Services;
 /// that folder. Every call reads the index from disk, so it follows the signed-in user and
 /// survives a restart without any cache to invalidate.
 /// </summary>
-public partial class SourceLibraryService
+public class SourceLibraryService
 {
     public const string DefaultId = "default";
     private const string DefaultName = "默认列表";

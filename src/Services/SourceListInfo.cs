@@ -1,7 +1,7 @@
 namespace KuaishouUploader.Services;
 
 /// <summary>One named source product list in the index kept by SourceLibraryService.</summary>
-public partial class SourceListInfo
+public class SourceListInfo
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

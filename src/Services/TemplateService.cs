@@ -9,7 +9,7 @@ namespace KuaishouUploader.Services;
 /// 货号 points back to the source and the upload record keys stay the id dedupe already uses.
 /// An article number that came with the product is kept.
 /// </summary>
-public partial class TemplateService
+public class TemplateService
 {
     public static void ApplyToProducts(List<Product> products, List<string> shopNames)
     {

@@ -15,7 +15,7 @@ namespace KuaishouUploader.Services;
 /// account that the shop is bound to, then distributed to the bound Kuaishou shop. Shops of
 /// different JST accounts run in parallel; shops of one account share that account's workers.
 /// </summary>
-public partial class UploadService
+public class UploadService
 {
     private const string PublishUrl = "https://sc.scm121.com/api/goods/publish";
     private const string DistributeUrl = "https://sc.scm121.com/api/goods/distribute";
@@ -391,7 +391,7 @@ public partial class UploadService
 
     private sealed record WorkItem(ShopState Shop, Product Product);
 
-    public partial class ShopUploadJob
+    public class ShopUploadJob
     {
         public Shop Shop { get; set; } = null!;
         public List<Product> Products { get; set; } = new();
