@@ -18,7 +18,7 @@ public class AuthTests : TestEnvironment
         File.WriteAllText(SessionFile, $"{{\"Username\":\"seller\",\"Token\":\"t\",\"ConfirmedAtUtc\":\"{DateTime.UtcNow:O}\"}}");
 
     [Fact]
-    public async Task J1_login_ignores_the_stand_in_setting_and_keeps_no_session()
+    public async Task Login_ignores_the_stand_in_setting_and_keeps_no_session()
     {
         var result = await _auth.LoginAsync(" seller ", "secret1");
 
@@ -30,7 +30,7 @@ public class AuthTests : TestEnvironment
     }
 
     [Fact]
-    public async Task J2_registration_ignores_the_stand_in_setting()
+    public async Task Registration_ignores_the_stand_in_setting()
     {
         var result = await _auth.RegisterAsync("seller", "secret1", "abcd-EFGH-1234-ijkl", "a@b.c");
 
@@ -40,7 +40,7 @@ public class AuthTests : TestEnvironment
     }
 
     [Fact]
-    public void J3_logout_forgets_the_saved_session()
+    public void Logout_forgets_the_saved_session()
     {
         CraftSessionFile();
         Assert.Equal("seller", _auth.LoadSession()?.Username);

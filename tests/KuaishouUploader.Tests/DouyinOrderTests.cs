@@ -35,7 +35,7 @@ public class DouyinOrderTests : TestEnvironment
     }
 
     [Fact]
-    public async Task J51_orders_are_pulled_over_pages_and_reload_with_their_purchase_status()
+    public async Task Orders_are_pulled_over_pages_and_reload_with_their_purchase_status()
     {
         var service = new DouyinOrderService();
         var orders = await service.FetchOrdersAsync("店A", _cookieFile, "all", 5, 2, CancellationToken.None);
@@ -64,7 +64,7 @@ public class DouyinOrderTests : TestEnvironment
     }
 
     [Fact]
-    public async Task J52_receiver_is_read_in_plain_text()
+    public async Task Receiver_is_read_in_plain_text()
     {
         var receiver = await new DouyinOrderService().FetchReceiverAsync("O1", _cookieFile);
         Assert.Equal(("张三", "13800000000", "1234"), (receiver.Name, receiver.Mobile, receiver.Ext));
@@ -98,11 +98,11 @@ public class DouyinOrderTests : TestEnvironment
     [InlineData("https://m.1688.com/page/x.html?offerId=987654321", "987654321")]
     [InlineData(" 123456789 ", "123456789")]
     [InlineData("看看这个", null)]
-    public void J54_offer_id_is_read_from_links_and_plain_text(string text, string? expected) =>
+    public void Offer_id_is_read_from_links_and_plain_text(string text, string? expected) =>
         Assert.Equal(expected, DouyinOrderService.ExtractOfferId(text));
 
     [Fact]
-    public void J53_login_state_counts_only_a_signed_in_member()
+    public void Login_state_counts_only_a_signed_in_member()
     {
         var signedIn = new List<(string, string)> { ("cookie2", "c"), ("__cn_logon__", "true"), ("__cn_logon_id__", "%E9%87%87%E8%B4%AD01") };
         Assert.True(AlibabaLoginState.IsAuthed(signedIn));
@@ -118,7 +118,7 @@ public class DouyinOrderTests : TestEnvironment
     }
 
     [Fact]
-    public async Task J54_receiver_becomes_the_default_1688_address_once()
+    public async Task Receiver_becomes_the_default_1688_address_once()
     {
         var alibaba = new Alibaba1688StandIn(Server);
         alibaba.Addresses.Add(new Newtonsoft.Json.Linq.JObject { ["addressId"] = 1, ["fullName"] = "旧地址", ["isDefault"] = true });

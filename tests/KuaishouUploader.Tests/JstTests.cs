@@ -31,7 +31,7 @@ public class JstTests : TestEnvironment
         return fresh;
     }
 
-    [Fact] // J17, J27
+    [Fact]
     public async Task Added_account_with_its_shops_survives_reload_and_removal_deletes_it()
     {
         var service = new JstService();
@@ -55,7 +55,7 @@ public class JstTests : TestEnvironment
         Assert.False(File.Exists(account.CookieFilePath));
     }
 
-    [Fact] // J25, J26
+    [Fact]
     public async Task Manual_binding_unbinding_and_concurrency_are_saved()
     {
         var service = new JstService();
@@ -77,7 +77,7 @@ public class JstTests : TestEnvironment
         Assert.Equal(JstConcurrencyPolicy.MaxConcurrency, reloaded.PerAccountConcurrency);
     }
 
-    [Fact] // J18
+    [Fact]
     public async Task Verify_sets_online_name_and_phone_and_reports_an_expired_session()
     {
         var service = new JstService();
@@ -94,7 +94,7 @@ public class JstTests : TestEnvironment
         Assert.Equal("登录失效", account.StatusText);
     }
 
-    [Fact] // J20, J21
+    [Fact]
     public async Task Store_list_gives_kuaishou_bound_shops_and_douyin_shops_without_touching_the_account()
     {
         _remote.Stores.Add(("k1", "快手一店", "kuaishou"));
@@ -129,7 +129,7 @@ public class JstTests : TestEnvironment
         await Assert.ThrowsAsync<InvalidOperationException>(() => service.FetchDouyinShopsAsync(account));
     }
 
-    [Fact] // J22
+    [Fact]
     public async Task Quota_reads_used_maximum_and_available_onto_the_account()
     {
         _remote.Goods.AddRange(Enumerable.Range(1, 30).Select(i => "spu" + i));
@@ -144,7 +144,7 @@ public class JstTests : TestEnvironment
         await Assert.ThrowsAsync<InvalidOperationException>(() => new JstService().CheckQuotaAsync(account));
     }
 
-    [Fact] // J23
+    [Fact]
     public async Task Cleanup_deletes_a_page_in_batches_reporting_progress()
     {
         _remote.Goods.AddRange(Enumerable.Range(1, 25).Select(i => "spu" + i));
@@ -159,7 +159,7 @@ public class JstTests : TestEnvironment
         Assert.Equal(100, reports[^1].Percent);
     }
 
-    [Fact] // J23
+    [Fact]
     public async Task Cleanup_stops_on_cancel_and_raises_busy_and_risk_answers()
     {
         _remote.Goods.AddRange(Enumerable.Range(1, 25).Select(i => "spu" + i));

@@ -146,7 +146,7 @@ public class KuaishouShopTests : TestEnvironment
         Assert.Equal((1.5m, 8m, 0.85m), (again.PriceMultiply, again.PriceAdd, again.PriceDiscount));
     }
 
-    [Fact] // J12
+    [Fact]
     public async Task A_shop_moved_into_a_group_takes_its_markup_and_keeps_both_after_a_reload()
     {
         var service = await ReloadAsync();

@@ -6,7 +6,7 @@ namespace KuaishouUploader.Tests;
 public class LogServiceTests : TestEnvironment
 {
     [Fact]
-    public void J7_entries_are_kept_written_to_the_daily_file_and_filtered()
+    public void Entries_are_kept_written_to_the_daily_file_and_filtered()
     {
         UserDataService.Configure(new AuthSession { Username = "seller" });
         var log = LogService.Instance;

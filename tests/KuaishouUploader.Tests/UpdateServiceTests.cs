@@ -17,7 +17,7 @@ public class UpdateServiceTests : TestEnvironment
     }
 
     [Fact]
-    public async Task J4_newer_version_is_an_update_with_its_log_and_the_same_version_is_not()
+    public async Task Newer_version_is_an_update_with_its_log_and_the_same_version_is_not()
     {
         _server.Version = "99.0.0";
         var newer = await _updates.CheckAsync();
