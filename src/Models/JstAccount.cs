@@ -53,13 +53,13 @@ public partial class JstAccount : ObservableObject
     /// Three states: online, else a cookie file on disk, else off. File.Exists runs on every read
     /// and is false for an empty path.
     /// </summary>
-    public string StatusIcon => IsOnline ? "Online" : System.IO.File.Exists(CookieFilePath) ? "Login" : "Off";
+    public string StatusIcon => IsOnline ? "Online" : File.Exists(CookieFilePath) ? "Login" : "Off";
 
-    public string StatusColor => IsOnline ? "#2C6E54" : System.IO.File.Exists(CookieFilePath) ? "#B45309" : "#8A92A6";
+    public string StatusColor => IsOnline ? "#2C6E54" : File.Exists(CookieFilePath) ? "#B45309" : "#8A92A6";
 
-    public string StatusBg => IsOnline ? "#EAF8F2" : System.IO.File.Exists(CookieFilePath) ? "#FFF4D8" : "#F1F4F8";
+    public string StatusBg => IsOnline ? "#EAF8F2" : File.Exists(CookieFilePath) ? "#FFF4D8" : "#F1F4F8";
 
-    public string StatusDotColor => IsOnline ? "#087C45" : System.IO.File.Exists(CookieFilePath) ? "#B45309" : "#8A92A6";
+    public string StatusDotColor => IsOnline ? "#087C45" : File.Exists(CookieFilePath) ? "#B45309" : "#8A92A6";
 
     public string PhoneDisplay => string.IsNullOrWhiteSpace(Phone) ? "" : "手机号 " + Phone;
 

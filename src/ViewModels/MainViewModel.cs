@@ -15,7 +15,7 @@ public partial class MainViewModel : ObservableObject
         [ObservableProperty]
         private ObservableCollection<Product> _products = new();
 
-        public void SetProducts(System.Collections.Generic.List<Product> list)
+        public void SetProducts(List<Product> list)
         {
             // Replaces the whole collection instead of editing it, so bindings receive one
             // property change.
@@ -35,7 +35,7 @@ public partial class MainViewModel : ObservableObject
         [ObservableProperty]
         private ObservableCollection<Product> _douyinProducts = new();
 
-        public void SetDouyinProducts(System.Collections.Generic.List<Product> list)
+        public void SetDouyinProducts(List<Product> list)
         {
             DouyinProducts = new ObservableCollection<Product>(list);
         }
