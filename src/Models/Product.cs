@@ -110,15 +110,15 @@ public partial class Product : ObservableObject
 
     public static string BuildSourceUrlFromId(string sourceId, string filePath)
     {
-        var producer = (sourceId ?? "").Trim();
+        var id = (sourceId ?? "").Trim();
         // Only an all-digit id produces a link. Blank ids and ids with any other character return
         // "".
-        if (string.IsNullOrWhiteSpace(producer) || !producer.All(char.IsDigit)) return "";
+        if (string.IsNullOrWhiteSpace(id) || !id.All(char.IsDigit)) return "";
         var path = (filePath ?? "").Replace('\\', '/');
         // A path containing "淘" gives a Taobao item link. Every other path gives a 1688 offer
         // link.
-        if (path.Contains("淘")) return $"https://item.taobao.com/item.htm?id={producer}";
-        return $"https://detail.1688.com/offer/{producer}.html";
+        if (path.Contains("淘")) return $"https://item.taobao.com/item.htm?id={id}";
+        return $"https://detail.1688.com/offer/{id}.html";
     }
 
     private static bool ContainsAny(string? text, params string[] values)
