@@ -1,7 +1,7 @@
 namespace KuaishouUploader.Models;
 
 /// <summary>One freight template of a Kuaishou shop, as the merchant site lists it.</summary>
-public partial class KuaishouFreightTemplate
+public class KuaishouFreightTemplate
 {
     public string Id { get; set; } = "";
     public string Name { get; set; } = "";

@@ -4,7 +4,7 @@ namespace KuaishouUploader.Models;
 /// A Kuaishou shop group and its markup. AccountService keeps Shops and the shops' own price fields
 /// in step with it; the tree is rebuilt by the window after each change.
 /// </summary>
-public partial class ShopGroup
+public class ShopGroup
 {
     public string GroupName { get; set; } = "";
     public List<Shop> Shops { get; set; } = new();
