@@ -29,7 +29,7 @@ namespace KuaishouUploader
         private async Task OpenDyGroupPriceDialogAsync(string? groupName)
         {
             // A null or blank name means the default group. Other names are used trimmed.
-            var target = string.IsNullOrWhiteSpace(groupName) ? "默认分组" : groupName.Trim();
+            var target = string.IsNullOrWhiteSpace(groupName) ? DouyinShopGroupService.DefaultGroupName : groupName.Trim();
             var saved = DouyinShopGroupService.TryGetSaved(target);
             var members = _jstService.Accounts
                 .SelectMany(a => a.DouyinShops)
@@ -92,8 +92,8 @@ namespace KuaishouUploader
 
         private void RenameDyShopGroup(string? groupName)
         {
-            var target = string.IsNullOrWhiteSpace(groupName) ? "默认分组" : groupName.Trim();
-            if (SameDyGroup(target, "默认分组"))
+            var target = string.IsNullOrWhiteSpace(groupName) ? DouyinShopGroupService.DefaultGroupName : groupName.Trim();
+            if (SameDyGroup(target, DouyinShopGroupService.DefaultGroupName))
             {
                 MessageBox.Show("「默认分组」不能重命名。", "重命名分组", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
@@ -132,7 +132,7 @@ namespace KuaishouUploader
 
         private void DeleteDyShopGroup(string? groupName)
         {
-            var target = string.IsNullOrWhiteSpace(groupName) ? "默认分组" : groupName.Trim();
+            var target = string.IsNullOrWhiteSpace(groupName) ? DouyinShopGroupService.DefaultGroupName : groupName.Trim();
             // Resolved before RemoveWithReason so the confirmation text can name where the shops
             // will go.
             var fallback = DouyinShopGroupService.ResolveFallbackGroup(target);
@@ -141,7 +141,7 @@ namespace KuaishouUploader
                 .Count(s => SameDyGroup(s.GroupName, target));
             // The default group can be deleted only when no shop belongs to it. Members of any
             // other group move to the fallback.
-            if (SameDyGroup(target, "默认分组") && memberCount > 0)
+            if (SameDyGroup(target, DouyinShopGroupService.DefaultGroupName) && memberCount > 0)
             {
                 MessageBox.Show($"「默认分组」下还有 {memberCount} 个店铺，请先右键店铺把它们移到其他分组再删除。", "删除分组", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;

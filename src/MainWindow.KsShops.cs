@@ -469,7 +469,7 @@ public partial class MainWindow : Window
     {
         // The default group gets its own hint because it can only be removed while it has no
         // shops.
-        string hint = group.GroupName == "默认分组"
+        string hint = group.GroupName == AccountService.DefaultGroupName
             ? $"确认删除分组「{group.GroupName}」？\n（默认分组只有在没有店铺时才能删除）"
             : $"确认删除分组「{group.GroupName}」？该分组下的 {group.Shops.Count} 个店铺会移动到默认分组。";
         // 二次确认：鼠标正好落在删除按钮上时，误触最可能在这一下
